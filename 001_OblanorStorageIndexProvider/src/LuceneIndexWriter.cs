@@ -1,0 +1,360 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Lucene.Net.Analysis;
+using Lucene.Net.Documents;
+using Lucene.Net.Index;
+using Oblanor.Storage.Index.Api;
+
+namespace Oblanor.Storage.Index.Provider
+{
+    /// <summary>
+    /// Batches pending updates and deletes under one lock and writes them to the index on Flush.
+    /// Commit then persists them together with the commit user data.
+    /// </summary>
+    internal class LuceneIndexWriter : ILuceneIndexWriter, IDocumentProvider
+    {
+        private const int INITIAL_CACHE_SIZE = 1000;
+
+        private readonly Dictionary<LuceneTerm, LuceneWriterDocument> changedDocs = new Dictionary<LuceneTerm, LuceneWriterDocument>();
+        private readonly ConcurrentDictionary<CultureInfo, Analyzer> analyzers = new ConcurrentDictionary<CultureInfo, Analyzer>();
+        private readonly List<TokenStream> streams = new List<TokenStream>();
+        private readonly HashSet<LuceneTerm> deletedDocs = new HashSet<LuceneTerm>();
+
+        private readonly object lockObject = new object();
+
+        private readonly LuceneTransaction transaction = new LuceneTransaction();
+
+        private readonly LuceneIndex index;
+        private readonly IndexWriter writer;
+        private readonly IDictionary<string, string> userData;
+        private readonly SemaphoreSlim indexWriterLock;
+        
+        private IndexReader reader;
+        private bool hasChanges;
+        private bool disposed;
+
+        public int CacheSize { get; set; } = INITIAL_CACHE_SIZE;
+
+        internal LuceneIndexWriter(LuceneIndex index, SemaphoreSlim indexWriterLock)
+        {
+            this.index = index;
+
+            // If no index exists yet, the create flag makes the writer build a fresh one.
+            // Otherwise it appends to the existing index rather than overwriting it.
+            bool alreadyExisting = index.IndexExists;
+
+            this.writer = new IndexWriter(index.Directory, index.CreateAnalyzer(), !alreadyExisting, IndexWriter.MaxFieldLength.UNLIMITED);
+            this.reader = this.writer.GetReader();
+
+            // Starts from the user data of the last commit so that its keys carry over into the
+            // next commit. The "modified" stamp is taken once per writer instance, not once per
+            // commit.
+            this.userData = IndexReader.GetCommitUserData(this.writer.Directory) ?? new Dictionary<string, string>();
+            this.userData["modified"] = LuceneIndex.CreateTimeStamp();
+
+            this.indexWriterLock = indexWriterLock;
+        }
+
+        ~LuceneIndexWriter()
+        {
+            Dispose(false);
+        }
+
+        public IDictionary<string, string> UserData
+        {
+            get { return this.userData; }
+        }
+        
+
+        private Document CreateDocument(LuceneTerm id)
+        {
+            Document doc = new Document();
+
+            Field idField = new Field(id.FieldName, id.Value, Field.Store.YES, Field.Index.NOT_ANALYZED_NO_NORMS);
+            doc.Add(idField);
+
+            return doc;
+        }
+
+        /// <summary>
+        /// Culture-specific analyzers are cached per culture and disposed with the writer. Each
+        /// stream is tracked so it can be disposed once Flush has indexed the documents that may
+        /// read it.
+        /// </summary>
+        internal TokenStream CreateTokenStream(string fieldName, TextReader reader, CultureInfo culture)
+        {
+            Analyzer analyzer = this.writer.Analyzer;
+            if (culture != null)
+            {
+                analyzer = this.analyzers.GetOrAdd(culture, c => this.index.CreateAnalyzer(c));
+            }
+            TokenStream stream = analyzer.TokenStream(fieldName, reader);
+            this.streams.Add(stream);
+            return stream;
+        }
+
+        public ILuceneIndex Index
+        {
+            get { return this.index; }
+        }
+
+        private static Term CreateTerm(LuceneTerm id)
+        {
+            Term term = new Term(id.FieldName, id.Value);
+            return term;
+        }
+
+        private Document SearchById(LuceneTerm id)
+        {
+            Term term = CreateTerm(id);
+            // Ids are expected to be unique. Finding a second match for the same id term throws
+            // instead of picking one.
+            using (var docs = reader.TermDocs(term))
+            {
+                if (docs.Next())
+                {
+                    int docId = docs.Doc;
+                    if (docs.Next())
+                    {
+                        throw new Exception("More than one document with id=" + id);
+                    }
+                    return reader[docId];
+                }
+            }
+            return null;
+        }
+
+        public ILuceneWriterDocument CreateOrUpdate(LuceneTerm id)
+        {
+            CheckUnDisposed();
+
+            lock (this.lockObject)
+            {
+                this.transaction.OpenTransaction();
+
+                // Pending updates and deletes share one limit. With CacheSize 1000, 600 changes
+                // plus 400 deletes make the next call flush first.
+                if (changedDocs.Count + deletedDocs.Count >= CacheSize)
+                {
+                    Flush();
+                }
+
+                LuceneWriterDocument changed = null;
+                // A repeated id within the same batch returns the same cached document, so edits
+                // accumulate on one object. Otherwise the document starts from its stored fields
+                // when it is found, or from a new document holding only the id field.
+                if (!changedDocs.TryGetValue(id, out changed))
+                {
+                    Document oldDoc = SearchById(id);
+                    bool newDoc = oldDoc != null;
+                    if (!newDoc)
+                    {
+                        oldDoc = CreateDocument(id);
+                    }
+
+                    changed = new LuceneWriterDocument(this, newDoc, oldDoc);
+                    this.changedDocs[id] = changed;
+                }
+                return changed;
+            }
+        }
+
+        public void DeleteDocument(LuceneTerm id)
+        {
+            CheckUnDisposed();
+
+            lock (this.lockObject)
+            {
+                this.transaction.OpenTransaction();
+
+                if (changedDocs.Count + deletedDocs.Count >= CacheSize)
+                {
+                    Flush();
+                }
+
+                // A delete of an id also pending as a change is applied after that change during
+                // Flush, so the document ends up deleted.
+                deletedDocs.Add(id);
+            }
+        }
+        
+        public IEnumerable<ILuceneReaderDocument> Search(LuceneTerm term)
+        {
+            CheckUnDisposed();
+
+            Term luceneTerm = CreateTerm(term);
+            TermDocs docs = reader.TermDocs(luceneTerm);
+            while (docs.Next())
+            {
+                yield return new LuceneReaderDocument(this, docs.Doc);
+            }
+        }
+
+        internal async Task WaitForCommitAsync(TimeSpan timeout)
+        {
+            // After disposal this returns at once instead of waiting on the transaction.
+            if (!this.disposed)
+            {
+                await this.transaction.WaitForCommitAsync(timeout);
+            }
+        }
+
+        public event DocumentIndexingEventHandler DocumentIndexing;
+
+        private void OnDocumentIndexing(LuceneTerm id, ILuceneWriterDocument document)
+        {
+            DocumentIndexing?.Invoke(this, new DocumentIndexingEventArgs(id, document));
+        }
+        
+        public event DocumentDeletingEventHandler DocumentDeleting;
+
+        private void OnDocumentDeleting(LuceneTerm term)
+        {
+            DocumentDeleting?.Invoke(this, new DocumentDeletingEventArgs(term));
+        }
+
+        /// <summary>
+        /// Runs under lockObject in every call shown. Updates are written before deletes, and only
+        /// then are token streams disposed, because UpdateDocument may still consume them.
+        /// </summary>
+        private void Flush()
+        {
+            if (this.changedDocs.Count > 0 || this.deletedDocs.Count > 0)
+            {
+                foreach (KeyValuePair<LuceneTerm, LuceneWriterDocument> entry in changedDocs)
+                {
+                    LuceneTerm updateTerm = entry.Key;
+                    LuceneWriterDocument doc = entry.Value;
+
+                    OnDocumentIndexing(updateTerm, doc);
+
+                    Term term = CreateTerm(updateTerm);
+                    this.writer.UpdateDocument(term, doc.Document);
+                }
+                this.changedDocs.Clear();
+
+                foreach (TokenStream stream in this.streams)
+                {
+                    stream?.Dispose();
+                }
+                this.streams.Clear();
+
+                foreach (LuceneTerm deleteTerm in deletedDocs)
+                {
+                    OnDocumentDeleting(deleteTerm);
+
+                    Term term = CreateTerm(deleteTerm);
+                    this.writer.DeleteDocuments(term);
+                }
+                this.deletedDocs.Clear();
+
+                // Reopens the reader from the writer so that later SearchById and Search calls see
+                // what was just flushed.
+                this.reader.Dispose();
+                this.reader = this.writer.GetReader();
+
+                // Kept until Commit, so a commit still happens when an earlier Flush triggered by
+                // CacheSize did all the work.
+                this.hasChanges = true;
+            }
+        }
+
+        public void Commit(long? changeTrackingVersion)
+        {
+            CheckUnDisposed();
+
+            lock (this.lockObject)
+            {
+                this.Flush();
+
+                if (this.hasChanges)
+                {
+                    // The key is always overwritten. A commit without a version therefore does not
+                    // carry forward the version loaded from the previous commit.
+                    if (changeTrackingVersion != null)
+                    {
+                        this.userData["change_tracking_version"] = changeTrackingVersion.Value.ToString();
+                    }
+                    else
+                    {
+                        this.userData["change_tracking_version"] = "";
+                    }
+                    this.writer.Commit(this.userData);
+                    this.hasChanges = false;
+
+                    this.index.OnIndexModified();
+                }
+
+                // Completes the transaction even when there was nothing to commit, so
+                // WaitForCommitAsync callers are released.
+                this.transaction.CommitTransaction();
+            }
+        }
+        
+        private void CheckUnDisposed()
+        {
+            if (this.disposed)
+            {
+                throw new ObjectDisposedException("LuceneIndexWriter");
+            }
+        }
+
+        public Document GetDocument(int id)
+        {
+            return this.reader.Document(id);
+        }
+
+        public bool IsDisposed
+        {
+            get { return this.disposed; }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+            // The disposed flag makes sure the semaphore is released exactly once, on both the
+            // Dispose and the finalizer path. Managed resources are only touched when disposing.
+            if (!this.disposed)
+            {
+                this.disposed = true;
+
+                if (disposing)
+                {
+                    DocumentDeleting = null;
+                    DocumentIndexing = null;
+
+                    this.changedDocs.Clear();
+                    this.deletedDocs.Clear();
+
+                    // Discards whatever was flushed but not committed before the writer is closed.
+                    this.writer.Rollback();
+                    this.reader.Dispose();
+                    this.writer.Dispose();
+
+                    foreach (TokenStream stream in this.streams)
+                    {
+                        stream?.Dispose();
+                    }
+                    this.streams.Clear();
+
+                    foreach (var analyzer in this.analyzers.Values)
+                    {
+                        analyzer?.Dispose();
+                    }
+                    this.analyzers.Clear();
+                }
+                this.indexWriterLock.Release();
+            }
+        }
+    }
+}

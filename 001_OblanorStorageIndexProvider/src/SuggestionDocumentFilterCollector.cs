@@ -1,0 +1,73 @@
+namespace Oblanor.Storage.Index.Provider
+{
+    using System;
+    using System.Collections;
+    using System.Threading;
+    using Lucene.Net.Index;
+    using Lucene.Net.Search;
+
+    /// <summary>
+    /// Marks matching documents in a bitset sized to the reader's max doc, and counts them.
+    /// </summary>
+    internal sealed class SuggestionDocumentFilterCollector : Collector
+    {
+        private int docBase;
+        private int count;
+        private readonly BitArray documents;
+        private readonly CancellationToken token;
+
+        internal SuggestionDocumentFilterCollector(int maxDocs, CancellationToken token)
+        {
+            this.documents = new BitArray(maxDocs);
+            this.token = token;
+        }
+
+        public int Count
+        {
+            get
+            {
+                return this.count;
+            }
+        }
+
+        public BitArray Documents
+        {
+            get
+            {
+                return this.documents;
+            }
+        }
+
+        public sealed override bool AcceptsDocsOutOfOrder
+        {
+            get
+            {
+                // Order does not matter since hits only set bits.
+                return true;
+            }
+        }
+
+        public sealed override void Collect(int doc)
+        {
+            // Checks cancellation once every 256 hits to keep the per-hit cost low.
+            if ((this.count & 0xFF) == 0)
+            {
+                this.token.ThrowIfCancellationRequested();
+            }
+
+            this.count++;
+            // Turns the segment-local id into an index-wide id for the bitset.
+            doc += this.docBase;
+            this.documents.Set(doc, true);
+        }
+
+        public sealed override void SetNextReader(IndexReader reader, int docBase)
+        {
+            this.docBase = docBase;
+        }
+
+        public sealed override void SetScorer(Scorer scorer)
+        {
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using Newtonsoft.Json;
+
+namespace norvilor.BTApp.Foundation.ApiConnection.WebApi.Models
+{
+	public class PmProductFamilyVolumeRelation : ZalvevelModel
+	{
+		/// <summary>
+		/// Both ids are required; a missing or null key throws during deserialization.
+		/// </summary>
+		[JsonProperty ("pm_productfamily_id")]
+		[JsonRequired]
+		public int PmProductFamilyId { get; set; }
+
+		[JsonProperty ("pm_volume_id")]
+		[JsonRequired]
+		public int PmVolumeId { get; set; }
+	}
+}
