@@ -1,4 +1,5 @@
 using Lucene.Net.Documents;
+using Lucene.Net.Index;
 using System;
 using System.Collections.Generic;
 
@@ -16,11 +17,11 @@ namespace Oblanor.Storage.Index.Provider
             {
                 throw new ArgumentNullException("fieldName");
             }
-            foreach (IFieldable field in document.GetFields())
+            foreach (IIndexableField field in document.Fields)
             {
-                if (field.Name.Equals(fieldName) && !field.IsBinary)
+                if (field.Name.Equals(fieldName) && field.GetBinaryValue() == null)
                 {
-                    return field.StringValue;
+                    return field.GetStringValue();
                 }
             }
             return null;
@@ -36,11 +37,11 @@ namespace Oblanor.Storage.Index.Provider
             {
                 throw new ArgumentNullException("fieldName");
             }
-            foreach (IFieldable field in document.GetFields())
+            foreach (IIndexableField field in document.Fields)
             {
-                if (field.Name.Equals(fieldName) && !field.IsBinary)
+                if (field.Name.Equals(fieldName) && field.GetBinaryValue() == null)
                 {
-                    yield return field.StringValue;
+                    yield return field.GetStringValue();
                 }
             }
         }
@@ -52,9 +53,9 @@ namespace Oblanor.Storage.Index.Provider
         internal static IEnumerable<string> GetFieldNames(this Document document)
         {
             HashSet<string> names = new HashSet<string>();
-            foreach (IFieldable field in document.GetFields())
+            foreach (IIndexableField field in document.Fields)
             {
-                if (!field.IsBinary && !names.Contains(field.Name))
+                if (field.GetBinaryValue() == null && !names.Contains(field.Name))
                 {
                     names.Add(field.Name);
                     yield return field.Name;

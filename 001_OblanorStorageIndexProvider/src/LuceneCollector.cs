@@ -7,7 +7,7 @@ namespace Oblanor.Storage.Index.Provider
     /// <summary>
     /// Base for hit collectors. Ids are stored as top-level ids across all segments.
     /// </summary>
-    internal abstract class LuceneCollector : Collector
+    internal abstract class LuceneCollector : ICollector
     {
         public static int[] EMPTY = new int[0];
         
@@ -21,7 +21,9 @@ namespace Oblanor.Storage.Index.Provider
 
         protected Scorer Scorer => this.scorer;
 
-        public sealed override void Collect(int doc)
+        public abstract bool AcceptsDocsOutOfOrder { get; }
+
+        public void Collect(int doc)
         {
             // The segment-relative id plus the segment start gives the top-level id.
             doc += this.docBase;
@@ -32,13 +34,13 @@ namespace Oblanor.Storage.Index.Provider
 
         public abstract int[] GetDocuments(int skip);
 
-        public sealed override void SetNextReader(IndexReader reader, int docBase)
+        public void SetNextReader(AtomicReaderContext context)
         {
-            this.reader = reader;
-            this.docBase = docBase;
+            this.reader = context.Reader;
+            this.docBase = context.DocBase;
         }
 
-        public sealed override void SetScorer(Scorer scorer)
+        public void SetScorer(Scorer scorer)
         {
             this.scorer = scorer;
         }

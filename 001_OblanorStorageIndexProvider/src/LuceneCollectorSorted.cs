@@ -44,7 +44,7 @@ namespace Oblanor.Storage.Index.Provider
             }
 
             documents[count] = doc;
-            scores[count] = Scorer.Score();
+            scores[count] = Scorer.GetScore();
             count++;
         }
 

@@ -1,5 +1,6 @@
 using Lucene.Net.Index;
 using Lucene.Net.Search;
+using Lucene.Net.Util;
 using System.Collections.Generic;
 
 namespace Oblanor.Storage.Index.Provider
@@ -21,9 +22,14 @@ namespace Oblanor.Storage.Index.Provider
             this.values = values;
         }
 
-        public override DocIdSet GetDocIdSet(IndexReader reader)
+        /// <summary>
+        /// The searcher runs over one atomic view of the whole index, so the context's reader
+        /// holds index-wide document ids. Deleted documents are skipped by the field index
+        /// iterators, so the accepted documents are the live ones already.
+        /// </summary>
+        public override DocIdSet GetDocIdSet(AtomicReaderContext context, IBits acceptDocs)
         {
-            return new ContainsDocIdSet(reader, field, isIn, values);
+            return new ContainsDocIdSet(context.AtomicReader, field, isIn, values);
         }
 
         private class ContainsDocIdSet : DocIdSet
@@ -41,7 +47,7 @@ namespace Oblanor.Storage.Index.Provider
                 this.values = values;
             }
 
-            public override DocIdSetIterator Iterator()
+            public override DocIdSetIterator GetIterator()
             {
                 // The field index is built on first use for this reader and field, then reused
                 // from the per-reader cache.

@@ -6,22 +6,22 @@ namespace Oblanor.Storage.Index.Provider
     /// <summary>
     /// Counts hits only. Ids, segments and scores are ignored, so any hit order is accepted.
     /// </summary>
-    internal sealed class LuceneCounter : Collector
+    internal sealed class LuceneCounter : ICollector
     {
         private int count;
 
-        public LuceneCounter() : base() { }
+        public LuceneCounter() { }
 
-        public sealed override bool AcceptsDocsOutOfOrder => true;
+        public bool AcceptsDocsOutOfOrder => true;
 
-        public sealed override void Collect(int doc)
+        public void Collect(int doc)
         {
             this.count++;
         }
 
-        public override void SetNextReader(IndexReader reader, int docBase) { }
+        public void SetNextReader(AtomicReaderContext context) { }
 
-        public override void SetScorer(Scorer scorer) { }
+        public void SetScorer(Scorer scorer) { }
 
         public int Count => count;
     }

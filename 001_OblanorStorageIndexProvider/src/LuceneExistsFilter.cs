@@ -1,5 +1,6 @@
 using Lucene.Net.Index;
 using Lucene.Net.Search;
+using Lucene.Net.Util;
 
 namespace Oblanor.Storage.Index.Provider
 {
@@ -20,9 +21,14 @@ namespace Oblanor.Storage.Index.Provider
             this.value = value;
         }
 
-        public override DocIdSet GetDocIdSet(IndexReader reader)
+        /// <summary>
+        /// The searcher runs over one atomic view of the whole index, so the context's reader
+        /// holds index-wide document ids. Deleted documents are skipped by the field index
+        /// iterators, so the accepted documents are the live ones already.
+        /// </summary>
+        public override DocIdSet GetDocIdSet(AtomicReaderContext context, IBits acceptDocs)
         {
-            return new ExistsDocIdSet(reader, field, equals, value);
+            return new ExistsDocIdSet(context.AtomicReader, field, equals, value);
         }
 
         private class ExistsDocIdSet : DocIdSet
@@ -40,7 +46,7 @@ namespace Oblanor.Storage.Index.Provider
                 this.value = value;
             }
 
-            public override DocIdSetIterator Iterator()
+            public override DocIdSetIterator GetIterator()
             {
                 // Built on first use for this reader and field, then reused.
                 return LuceneFieldIndexCache.GetIndex(this.reader, this.field).CreateDocIdSetIterator(this.reader, this.equals, this.value);

@@ -48,7 +48,7 @@ namespace Oblanor.Storage.Index.Provider
         private static object lockObject = new object();
 
         /// <summary>
-        /// Finds the cache whose reader shares this reader's FieldCacheKey and drops entries whose
+        /// Finds the cache whose reader shares this reader's CoreCacheKey and drops entries whose
         /// reader was collected. The scan is linear and runs under one global lock.
         /// </summary>
         private static LuceneFieldIndexCache GetCache(IndexReader reader)
@@ -62,7 +62,7 @@ namespace Oblanor.Storage.Index.Provider
                 {
                     if (item.Reader.TryGetTarget(out IndexReader ir))
                     {
-                        if (ir.FieldCacheKey == reader.FieldCacheKey)
+                        if (ir.CoreCacheKey == reader.CoreCacheKey)
                         {
                             cache = item;
                         }
@@ -132,27 +132,21 @@ namespace Oblanor.Storage.Index.Provider
         {
             int count = 0;
 
-            using (TermEnum termEnum = reader.Terms(new Term(fieldName)))
+            TermsEnum termEnum = GetTermsEnum(reader, fieldName);
+            while (count < limit && termEnum.MoveNext())
             {
-                while (true)
-                {
-                    Term curTerm = termEnum.Term;
-                    if (count >= limit || curTerm == null)
-                    {
-                        break;
-                    }
-                    if (curTerm.Field != fieldName)
-                    {
-                        break;
-                    }
-                    count++;
-                    if (!termEnum.Next())
-                    {
-                        break;
-                    }
-                }
+                count++;
             }
             return count;
+        }
+
+        /// <summary>
+        /// The terms of one field in order, or none when the field has no terms.
+        /// </summary>
+        internal static TermsEnum GetTermsEnum(IndexReader reader, string fieldName)
+        {
+            Terms terms = MultiFields.GetTerms(reader, fieldName);
+            return terms == null ? TermsEnum.EMPTY : terms.GetEnumerator();
         }
 
 
@@ -161,7 +155,6 @@ namespace Oblanor.Storage.Index.Provider
             Stopwatch sw = new Stopwatch();
             sw.Start();
 
-            fieldName = StringHelper.Intern(fieldName);
             int termCount = LuceneFieldIndex.GetTermCount(reader, fieldName, 32);
             IFieldIndex fieldIndex = null;
 

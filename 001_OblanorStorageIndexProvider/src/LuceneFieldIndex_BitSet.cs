@@ -45,60 +45,33 @@ namespace Oblanor.Storage.Index.Provider
 
         public static IFieldIndex CreateFieldIndex(IndexReader reader, string fieldName, int termCount)
         {
-            fieldName = StringHelper.Intern(fieldName);
-
             string[] lookup = new string[termCount + 1];
             int[] counts = new int[termCount + 1];
             // termCount comes from the same reader, so index stays below it and every bit fits the
             // chosen width.
             IDocumentBitSet bitSet = CreateBitSet(reader.MaxDoc, termCount);
 
-            int[] docs = new int[32];
-            int[] freqs = new int[32];
+            IBits liveDocs = MultiFields.GetLiveDocs(reader);
+            DocsEnum termDocs = null;
             int index = 0;
 
-            using (TermDocs termDocs = reader.TermDocs())
+            TermsEnum termEnum = LuceneFieldIndex.GetTermsEnum(reader, fieldName);
+            while (termEnum.MoveNext())
             {
-                using (TermEnum termEnum = reader.Terms(new Term(fieldName)))
+                lookup[index + 1] = termEnum.Term.Utf8ToString();
+
+                // Postings are read with the live documents as accepted ones. Deleted documents
+                // are left out of both bits and counts.
+                termDocs = termEnum.Docs(liveDocs, termDocs, DocsFlags.NONE);
+                int docNr;
+
+                while ((docNr = termDocs.NextDoc()) != DocIdSetIterator.NO_MORE_DOCS)
                 {
-                    while (true)
-                    {
-                        Term curTerm = termEnum.Term;
-                        if (curTerm == null)
-                        {
-                            break;
-                        }
-                        if (curTerm.Field != fieldName)
-                        {
-                            break;
-                        }
-                        lookup[index + 1] = curTerm.Text;
-                        
-                        // Postings are read 32 at a time. Deleted documents are left out of both
-                        // bits and counts.
-                        termDocs.Seek(termEnum);
-                        int count = 0;
-
-                        while ((count = termDocs.Read(docs, freqs)) > 0)
-                        {
-                            for (int i = 0; i < count; i++)
-                            {
-                                int docNr = docs[i];
-                                if (!reader.IsDeleted(docNr))
-                                {
-                                    bitSet.SetBit(docNr, index);
-                                    counts[index + 1]++;
-                                }
-                            }
-                        }
-
-                        index++;
-                        if (!termEnum.Next())
-                        {
-                            break;
-                        }
-                    }
+                    bitSet.SetBit(docNr, index);
+                    counts[index + 1]++;
                 }
+
+                index++;
             }
             return new LuceneFieldIndex_BitSet(bitSet, lookup, counts);
         }
@@ -113,11 +86,12 @@ namespace Oblanor.Storage.Index.Provider
             IDocumentBitSet bitSet = this.bitSet;
 
             int[] counts = new int[lookup.Length]; // <IFieldValue, int>
+            IBits liveDocs = MultiFields.GetLiveDocs(reader);
             
             for (int i = documents.Length - 1; i >= 0; i--)
             {
                 int doc = documents[i];
-                if (!reader.IsDeleted(doc))
+                if (liveDocs == null || liveDocs.Get(doc))
                 {
                     int bits = bitSet.GetBits(doc);
                     if (bits == 0)
@@ -186,7 +160,7 @@ namespace Oblanor.Storage.Index.Provider
 
         private class BitsDocIdSetIterator : DocIdSetIterator
         {
-            private readonly IndexReader reader;
+            private readonly IBits liveDocs;
             private readonly IDocumentBitSet bitSet;
             private readonly int maxDoc;
 
@@ -196,7 +170,7 @@ namespace Oblanor.Storage.Index.Provider
 
             public BitsDocIdSetIterator(IndexReader reader, IDocumentBitSet bitSet, bool equals, int lookup)
             {
-                this.reader = reader;
+                this.liveDocs = MultiFields.GetLiveDocs(reader);
                 this.bitSet = bitSet;
                 this.maxDoc = bitSet.MaxDocs;
                 this.equals = equals;
@@ -209,9 +183,11 @@ namespace Oblanor.Storage.Index.Provider
                 return this.current;
             }
 
-            public override int DocID()
+            public override int DocID => this.current;
+
+            public override long GetCost()
             {
-                return this.current;
+                return this.maxDoc;
             }
 
             public override int NextDoc()
@@ -228,7 +204,7 @@ namespace Oblanor.Storage.Index.Provider
             {
                 for (; target >= 0 && target < this.maxDoc; target++)
                 {
-                    if (!this.reader.IsDeleted(target))
+                    if (this.liveDocs == null || this.liveDocs.Get(target))
                     {
                         int bits = bitSet.GetBits(target);
 

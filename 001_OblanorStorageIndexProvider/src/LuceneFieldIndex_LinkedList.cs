@@ -28,99 +28,72 @@ namespace Oblanor.Storage.Index.Provider
 
         public static IFieldIndex CreateFieldIndex(IndexReader reader, string fieldName)
         {
-            fieldName = StringHelper.Intern(fieldName);
-
             int[] order = new int[reader.MaxDoc]; // [docNr] = index
             int[] next = null; // [docNr] = nextDocNr, may be null
 
             string[] lookup = new string[64]; // initial size <IFieldValue>
             int[] counts = new int[64]; // <IFieldValue, int>
 
-            int[] docs = new int[32];
-            int[] freqs = new int[32];
-
             // Positions start at 1 because 0 in order means "no value".
             int index = 1;
             int arrayIndex = 0;
 
-            using (TermDocs termDocs = reader.TermDocs())
+            IBits liveDocs = MultiFields.GetLiveDocs(reader);
+            DocsEnum termDocs = null;
+            TermsEnum termEnum = LuceneFieldIndex.GetTermsEnum(reader, fieldName);
+            while (termEnum.MoveNext())
             {
-                using (TermEnum termEnum = reader.Terms(new Term(fieldName)))
+                if (index >= lookup.Length)
                 {
-                    while (true)
-                    {
-                        Term curTerm = termEnum.Term;
-                        if (curTerm == null)
-                        {
-                            break;
-                        }
-                        if (curTerm.Field != fieldName)
-                        {
-                            break;
-                        }
-                        if (index >= lookup.Length)
-                        {
-                            Array.Resize<string>(ref lookup, lookup.Length * 2);
-                            Array.Resize<int>(ref counts, counts.Length * 2);
-                        }
-                        lookup[index] = curTerm.Text;
-
-                        termDocs.Seek(termEnum);
-                        int count = 0;
-
-                        while ((count = termDocs.Read(docs, freqs)) > 0)
-                        {
-                            for (int i = 0; i < count; i++)
-                            {
-                                int docNr = docs[i];
-                                if (!reader.IsDeleted(docNr))
-                                {
-                                    counts[index]++;
-
-                                    // The older value moves to a new overflow slot linked in front
-                                    // of the existing chain, and the document's own slot takes the
-                                    // new value. Example with MaxDoc 10 and doc 3 holding terms 1,
-                                    // 2, 3: after term 2, order[10]=1 and next[3]=10. After term
-                                    // 3, order[11]=2, next[11]=10, next[3]=11 and order[3]=3, so
-                                    // the chain reads 3, 2, 1.
-                                    if (order[docNr] != 0)
-                                    {
-                                        // document has already a value
-                                        if (next == null)
-                                        {
-                                            // On the first multiple value, both arrays get room
-                                            // for MaxDoc overflow slots. Later growth adds MaxDoc
-                                            // more slots. order and next always keep the same
-                                            // length.
-                                            arrayIndex = order.Length;
-                                            next = new int[reader.MaxDoc * 2];
-                                            Array.Resize<int>(ref order, next.Length);
-                                        }
-                                        if (arrayIndex == order.Length)
-                                        {
-                                            // Array full
-                                            int size = order.Length + reader.MaxDoc;
-                                            Array.Resize<int>(ref order, size);
-                                            Array.Resize<int>(ref next, size);
-                                        }
-                                        order[arrayIndex] = order[docNr];
-                                        next[arrayIndex] = next[docNr];
-                                        next[docNr] = arrayIndex;
-                                        arrayIndex++;
-                                    }
-
-                                    order[docNr] = index;
-                                }
-                            }
-                        }
-                        
-                        index++;
-                        if (!termEnum.Next())
-                        {
-                            break;
-                        }
-                    }
+                    Array.Resize<string>(ref lookup, lookup.Length * 2);
+                    Array.Resize<int>(ref counts, counts.Length * 2);
                 }
+                lookup[index] = termEnum.Term.Utf8ToString();
+
+                // Deleted documents are not accepted, so they get no value.
+                termDocs = termEnum.Docs(liveDocs, termDocs, DocsFlags.NONE);
+                int docNr;
+
+                while ((docNr = termDocs.NextDoc()) != DocIdSetIterator.NO_MORE_DOCS)
+                {
+                    counts[index]++;
+
+                    // The older value moves to a new overflow slot linked in front
+                    // of the existing chain, and the document's own slot takes the
+                    // new value. Example with MaxDoc 10 and doc 3 holding terms 1,
+                    // 2, 3: after term 2, order[10]=1 and next[3]=10. After term
+                    // 3, order[11]=2, next[11]=10, next[3]=11 and order[3]=3, so
+                    // the chain reads 3, 2, 1.
+                    if (order[docNr] != 0)
+                    {
+                        // document has already a value
+                        if (next == null)
+                        {
+                            // On the first multiple value, both arrays get room
+                            // for MaxDoc overflow slots. Later growth adds MaxDoc
+                            // more slots. order and next always keep the same
+                            // length.
+                            arrayIndex = order.Length;
+                            next = new int[reader.MaxDoc * 2];
+                            Array.Resize<int>(ref order, next.Length);
+                        }
+                        if (arrayIndex == order.Length)
+                        {
+                            // Array full
+                            int size = order.Length + reader.MaxDoc;
+                            Array.Resize<int>(ref order, size);
+                            Array.Resize<int>(ref next, size);
+                        }
+                        order[arrayIndex] = order[docNr];
+                        next[arrayIndex] = next[docNr];
+                        next[docNr] = arrayIndex;
+                        arrayIndex++;
+                    }
+
+                    order[docNr] = index;
+                }
+                
+                index++;
             }
 
             // Trims to the terms found plus slot 0, so Lookup.Length is the term count plus 1.
@@ -197,7 +170,7 @@ namespace Oblanor.Storage.Index.Provider
 
         private class FunctionDocIdSetIterator : DocIdSetIterator
         {
-            private readonly IndexReader reader;
+            private readonly IBits liveDocs;
             private readonly int[] order;
             private readonly int[] next;
             private readonly int maxDoc;
@@ -213,7 +186,7 @@ namespace Oblanor.Storage.Index.Provider
 
             public FunctionDocIdSetIterator(IndexReader reader, int[] order, int[] next, int maxDoc, bool forAll, Func<int, bool> func)
             {
-                this.reader = reader;
+                this.liveDocs = MultiFields.GetLiveDocs(reader);
                 this.order = order;
                 this.next = next;
                 this.maxDoc = maxDoc;
@@ -228,9 +201,11 @@ namespace Oblanor.Storage.Index.Provider
                 return this.current;
             }
 
-            public override int DocID()
+            public override int DocID => this.current;
+
+            public override long GetCost()
             {
-                return this.current;
+                return this.maxDoc;
             }
 
             public override int NextDoc()
@@ -247,7 +222,7 @@ namespace Oblanor.Storage.Index.Provider
             {
                 for (; target >= 0 && target < this.maxDoc; target++)
                 {
-                    if (!this.reader.IsDeleted(target))
+                    if (this.liveDocs == null || this.liveDocs.Get(target))
                     {
                         int index = order[target];
                         bool success = this.func(index);

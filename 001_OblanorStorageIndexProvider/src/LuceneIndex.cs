@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Oblanor.Storage.Index.Api;
 using Lucene.Net.Analysis;
 using Lucene.Net.Analysis.Standard;
+using Lucene.Net.Analysis.Util;
 using Lucene.Net.Index;
 using Lucene.Net.Store;
 using System;
@@ -18,7 +19,7 @@ namespace Oblanor.Storage.Index.Provider
 		public const string USER_DATA_MODIFIED = "modified";
 		public const string USER_DATA_OPTIMIZED = "optimized";
 		public const string USER_DATA_CHANGE_TRACKING_VERSION = "change_tracking_version";
-		public const Lucene.Net.Util.Version LUCENE_VERSION = Lucene.Net.Util.Version.LUCENE_30;
+		public const Lucene.Net.Util.LuceneVersion LUCENE_VERSION = Lucene.Net.Util.LuceneVersion.LUCENE_48;
 
 		private readonly ConcurrentDictionary<string, int> fieldCacheAccessStatistics;
 		private readonly ConcurrentDictionary<string, CharArraySet> stopWordSets;
@@ -56,13 +57,13 @@ namespace Oblanor.Storage.Index.Provider
 			CharArraySet sorted = words as CharArraySet;
 			if (sorted == null)
 			{
-				sorted = new CharArraySet(words.Count, true);
-				sorted.AddAll(words);
+				sorted = new CharArraySet(LUCENE_VERSION, words.Count, true);
+				sorted.UnionWith(words);
 			}
 			// The stored set is read-only, so analyzers that share it cannot change it.
 			if (!sorted.IsReadOnly)
 			{
-				sorted = CharArraySet.UnmodifiableSet(sorted);
+				sorted = sorted.AsReadOnly();
 			}
 			this.stopWordSets[culture.Name] = sorted;
 		}
@@ -104,13 +105,13 @@ namespace Oblanor.Storage.Index.Provider
 				if (culture == CultureInfo.InvariantCulture) break;
 				culture = culture.Parent;
 			}
-			return CharArraySet.EMPTY_SET;
+			return CharArraySet.Empty;
 
 		}
 
 		public bool IndexExists
 		{
-			get { return IndexReader.IndexExists(this.Directory); }
+			get { return DirectoryReader.IndexExists(this.Directory); }
 		}
 
 		public bool IsLocked
@@ -280,9 +281,11 @@ namespace Oblanor.Storage.Index.Provider
 		private string ReadUserData(string key)
 		{
 			string value = null;
-			if (IndexReader.IndexExists(this.Directory))
+			if (DirectoryReader.IndexExists(this.Directory))
 			{
-				IDictionary<string, string> userData = IndexReader.GetCommitUserData(this.directory);
+				SegmentInfos segmentInfos = new SegmentInfos();
+				segmentInfos.Read(this.directory);
+				IDictionary<string, string> userData = segmentInfos.UserData;
 				if (userData != null)
 				{
 					userData.TryGetValue(key, out value);
@@ -339,17 +342,18 @@ namespace Oblanor.Storage.Index.Provider
 			CheckUnDisposed();
 			using (Analyzer analyser = CreateAnalyzer())
 			{
-				// The last argument false opens an existing index, so this fails when none exists
+				// The open mode APPEND opens an existing index, so this fails when none exists
 				// yet.
-				using (IndexWriter indexWriter = new IndexWriter(this.Directory, analyser, false, IndexWriter.MaxFieldLength.UNLIMITED))
+				using (IndexWriter indexWriter = new IndexWriter(this.Directory, new IndexWriterConfig(LUCENE_VERSION, analyser) { OpenMode = OpenMode.APPEND }))
 				{
 					// The existing commit data is carried over so that keys other than the
 					// optimisation time survive the new commit.
-					IDictionary<string, string> newUserData = IndexReader.GetCommitUserData(this.Directory) ?? new Dictionary<string, string>();
+					IDictionary<string, string> newUserData = new Dictionary<string, string>(indexWriter.CommitData);
 					string lastOptimized = CreateTimeStamp();
 					newUserData[USER_DATA_OPTIMIZED] = lastOptimized;
-					indexWriter.Optimize();
-					indexWriter.Commit(newUserData);
+					indexWriter.ForceMerge(1);
+					indexWriter.SetCommitData(newUserData);
+					indexWriter.Commit();
 				}
 			}
 		}

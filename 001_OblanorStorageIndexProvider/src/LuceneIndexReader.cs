@@ -9,6 +9,7 @@ using Lucene.Net.Analysis;
 using Lucene.Net.Index;
 using Lucene.Net.Search;
 using Lucene.Net.Store;
+using Lucene.Net.Util;
 using System;
 
 namespace Oblanor.Storage.Index.Provider
@@ -19,7 +20,8 @@ namespace Oblanor.Storage.Index.Provider
 
 		private readonly DateTime created;
 		private readonly LuceneIndex index;
-		private readonly IndexReader reader;
+		private readonly DirectoryReader directoryReader;
+		private readonly AtomicReader reader;
 		private readonly IndexSearcher searcher;
 		private readonly Analyzer analyzer;
 		private readonly LuceneQueryBuilder queryBuilder;
@@ -29,7 +31,10 @@ namespace Oblanor.Storage.Index.Provider
 		{
 			this.created = DateTime.UtcNow;
 			this.index = index;
-			this.reader = IndexReader.Open(index.Directory, true);
+			// One atomic view over all segments keeps document ids index-wide, as the field
+			// indexes, collectors and filters expect.
+			this.directoryReader = DirectoryReader.Open(index.Directory);
+			this.reader = SlowCompositeReaderWrapper.Wrap(this.directoryReader);
 			this.searcher = new IndexSearcher(this.reader);
 			this.analyzer = index.CreateAnalyzer();
 			this.queryBuilder = new LuceneQueryBuilder(this);
@@ -92,7 +97,7 @@ namespace Oblanor.Storage.Index.Provider
 			// Resources are released exactly once, when the last reference goes.
 			if (Interlocked.Decrement(ref this.referenceCounter) == 0)
 			{
-				this.searcher.Dispose();
+				// Disposing the wrapper also disposes the directory reader.
 				this.reader.Dispose();
 				this.analyzer.Dispose();
 			}
@@ -126,7 +131,7 @@ namespace Oblanor.Storage.Index.Provider
 			}
 			// A skip at or past the number of live documents returns an empty result without
 			// running a search.
-			if (parameters.Skip >= reader.NumDocs())
+			if (parameters.Skip >= reader.NumDocs)
 			{
 				return LuceneCollector.EMPTY;
 			}
@@ -150,7 +155,8 @@ namespace Oblanor.Storage.Index.Provider
 			{
 				// With no clause, every live document matches. For example, with 10 live
 				// documents, skip 3 and top 0, the first 3 are skipped and 7 are returned.
-				int amount = Math.Min(reader.NumDocs() - skip, top > 0 ? top : int.MaxValue);
+				int amount = Math.Min(reader.NumDocs - skip, top > 0 ? top : int.MaxValue);
+				IBits liveDocs = this.reader.LiveDocs;
 				int[] documents = new int[amount];
 				int skipCounter = 0;
 				int docIndex = 0;
@@ -158,7 +164,7 @@ namespace Oblanor.Storage.Index.Provider
 				{
 					// Deleted document ids are skipped, so docIndex can run past the count of live
 					// documents.
-					if (!this.reader.IsDeleted(docIndex))
+					if (liveDocs == null || liveDocs.Get(docIndex))
 					{
 						skipCounter++;
 						if (skipCounter > skip)
@@ -176,7 +182,7 @@ namespace Oblanor.Storage.Index.Provider
 				Query query = queryBuilder.Create(clause);
 				// The long cast keeps skip plus top from overflowing. The request is capped at the
 				// number of live documents.
-				int maxResults = (top <= 0) || ((skip + (long)top) > this.reader.NumDocs()) ? this.reader.NumDocs() : skip + top;
+				int maxResults = (top <= 0) || ((skip + (long)top) > this.reader.NumDocs) ? this.reader.NumDocs : skip + top;
 				LuceneCollector collector = LuceneCollector.Create(scoreOrder, maxResults);
 				this.searcher.Search(query, collector);
 				return collector.GetDocuments(skip);
@@ -195,8 +201,9 @@ namespace Oblanor.Storage.Index.Provider
 				SortByField sortByField;
 				if ((sortByField = option as SortByField) != null)
 				{
-					var culture = string.IsNullOrEmpty(sortByField.Culture) ? null : CultureInfo.GetCultureInfo(sortByField.Culture);
-					sortFields[i] = new SortField(sortByField.Name, culture, sortByField.Reverse);
+					// Lucene 4.8 sorts string terms by their UTF-8 bytes and has no culture-aware
+					// sort field, so the culture of the option is not applied.
+					sortFields[i] = new SortField(sortByField.Name, SortFieldType.STRING, sortByField.Reverse);
 				}
 				else if (option is SortByScore)
 				{
@@ -208,7 +215,7 @@ namespace Oblanor.Storage.Index.Provider
 				}
 			}
 			Sort sort = new Sort(sortFields);
-			int maxResults = (top <= 0) || ((skip + (long)top) > reader.NumDocs()) ? reader.NumDocs() : skip + top;
+			int maxResults = (top <= 0) || ((skip + (long)top) > reader.NumDocs) ? reader.NumDocs : skip + top;
 			TopFieldDocs topDocs = this.searcher.Search(query, null, maxResults, sort);
 			ScoreDoc[] scoreDocs = topDocs.ScoreDocs;
 			// This returns only the hits beyond skip, at most top of them. For example, with 12
@@ -224,12 +231,12 @@ namespace Oblanor.Storage.Index.Provider
 
 		public IReadOnlyDictionary<string, string> UserData
 		{
-			get { return new System.Collections.ObjectModel.ReadOnlyDictionary<string, string>(this.reader.CommitUserData); }
+			get { return new System.Collections.ObjectModel.ReadOnlyDictionary<string, string>(this.directoryReader.IndexCommit.UserData); }
 		}
 
 		public ICollection<string> GetFieldNames()
 		{
-			return reader.GetFieldNames(IndexReader.FieldOption.ALL);
+			return reader.FieldInfos.Select(f => f.Name).ToList();
 		}
 
 		public IReadOnlyList<ILuceneReaderDocument> QueryDocuments(QueryClause clause, QueryParameters parameters)
@@ -272,7 +279,7 @@ namespace Oblanor.Storage.Index.Provider
 		{
 			if (clause == null)
 			{
-				return reader.NumDocs();
+				return reader.NumDocs;
 			}
 			Query query = this.queryBuilder.Create(clause);
 			LuceneCounter counter = new LuceneCounter();
@@ -318,7 +325,7 @@ namespace Oblanor.Storage.Index.Provider
 
 		internal bool IsCurrent()
 		{
-			return this.reader.IsCurrent();
+			return this.directoryReader.IsCurrent();
 		}
 	}
 }

@@ -8,6 +8,8 @@ using System.Threading.Tasks;
 using Lucene.Net.Analysis;
 using Lucene.Net.Documents;
 using Lucene.Net.Index;
+using Lucene.Net.Search;
+using Lucene.Net.Util;
 using Oblanor.Storage.Index.Api;
 
 namespace Oblanor.Storage.Index.Provider
@@ -21,7 +23,7 @@ namespace Oblanor.Storage.Index.Provider
         private const int INITIAL_CACHE_SIZE = 1000;
 
         private readonly Dictionary<LuceneTerm, LuceneWriterDocument> changedDocs = new Dictionary<LuceneTerm, LuceneWriterDocument>();
-        private readonly ConcurrentDictionary<CultureInfo, Analyzer> analyzers = new ConcurrentDictionary<CultureInfo, Analyzer>();
+        private readonly List<Analyzer> analyzers = new List<Analyzer>();
         private readonly List<TokenStream> streams = new List<TokenStream>();
         private readonly HashSet<LuceneTerm> deletedDocs = new HashSet<LuceneTerm>();
 
@@ -34,7 +36,7 @@ namespace Oblanor.Storage.Index.Provider
         private readonly IDictionary<string, string> userData;
         private readonly SemaphoreSlim indexWriterLock;
         
-        private IndexReader reader;
+        private DirectoryReader reader;
         private bool hasChanges;
         private bool disposed;
 
@@ -44,17 +46,25 @@ namespace Oblanor.Storage.Index.Provider
         {
             this.index = index;
 
-            // If no index exists yet, the create flag makes the writer build a fresh one.
+            // If no index exists yet, the open mode CREATE makes the writer build a fresh one.
             // Otherwise it appends to the existing index rather than overwriting it.
             bool alreadyExisting = index.IndexExists;
 
-            this.writer = new IndexWriter(index.Directory, index.CreateAnalyzer(), !alreadyExisting, IndexWriter.MaxFieldLength.UNLIMITED);
-            this.reader = this.writer.GetReader();
+            IndexWriterConfig config = new IndexWriterConfig(LuceneIndex.LUCENE_VERSION, index.CreateAnalyzer());
+            config.OpenMode = alreadyExisting ? OpenMode.APPEND : OpenMode.CREATE;
+            this.writer = new IndexWriter(index.Directory, config);
+            if (!alreadyExisting)
+            {
+                // The new, empty index is committed at once, so that it exists on disk even when
+                // this writer is disposed without a commit.
+                this.writer.Commit();
+            }
+            this.reader = DirectoryReader.Open(this.writer, true);
 
             // Starts from the user data of the last commit so that its keys carry over into the
             // next commit. The "modified" stamp is taken once per writer instance, not once per
             // commit.
-            this.userData = IndexReader.GetCommitUserData(this.writer.Directory) ?? new Dictionary<string, string>();
+            this.userData = new Dictionary<string, string>(this.writer.CommitData);
             this.userData["modified"] = LuceneIndex.CreateTimeStamp();
 
             this.indexWriterLock = indexWriterLock;
@@ -82,18 +92,16 @@ namespace Oblanor.Storage.Index.Provider
         }
 
         /// <summary>
-        /// Culture-specific analyzers are cached per culture and disposed with the writer. Each
-        /// stream is tracked so it can be disposed once Flush has indexed the documents that may
-        /// read it.
+        /// Each stream gets an analyzer of its own, because an analyzer hands the same stream
+        /// back on its next call, which would take the text away from a field still waiting for
+        /// Flush. The analyzers are disposed with the writer. Each stream is tracked so it can be
+        /// disposed once Flush has indexed the documents that may read it.
         /// </summary>
         internal TokenStream CreateTokenStream(string fieldName, TextReader reader, CultureInfo culture)
         {
-            Analyzer analyzer = this.writer.Analyzer;
-            if (culture != null)
-            {
-                analyzer = this.analyzers.GetOrAdd(culture, c => this.index.CreateAnalyzer(c));
-            }
-            TokenStream stream = analyzer.TokenStream(fieldName, reader);
+            Analyzer analyzer = this.index.CreateAnalyzer(culture);
+            this.analyzers.Add(analyzer);
+            TokenStream stream = analyzer.GetTokenStream(fieldName, reader);
             this.streams.Add(stream);
             return stream;
         }
@@ -114,19 +122,51 @@ namespace Oblanor.Storage.Index.Provider
             Term term = CreateTerm(id);
             // Ids are expected to be unique. Finding a second match for the same id term throws
             // instead of picking one.
-            using (var docs = reader.TermDocs(term))
+            DocsEnum docs = MultiFields.GetTermDocsEnum(reader, MultiFields.GetLiveDocs(reader), term.Field, term.Bytes);
+            if (docs != null && docs.NextDoc() != DocIdSetIterator.NO_MORE_DOCS)
             {
-                if (docs.Next())
+                int docId = docs.DocID;
+                if (docs.NextDoc() != DocIdSetIterator.NO_MORE_DOCS)
                 {
-                    int docId = docs.Doc;
-                    if (docs.Next())
-                    {
-                        throw new Exception("More than one document with id=" + id);
-                    }
-                    return reader[docId];
+                    throw new Exception("More than one document with id=" + id);
                 }
+                return RestoreFields(docId, reader.Document(docId));
             }
             return null;
+        }
+
+        /// <summary>
+        /// A document read back from the index holds its stored fields typed as analysed text, so
+        /// saving it again would split the values of exact fields into words and their terms,
+        /// the update term among them, would no longer match. Each field is therefore added again
+        /// with the flags it was written with: a value that is itself a term of its field in this
+        /// document was indexed unanalysed, and the field infos tell indexing and norms.
+        /// </summary>
+        private Document RestoreFields(int docId, Document stored)
+        {
+            FieldInfos fieldInfos = MultiFields.GetMergedFieldInfos(this.reader);
+            IBits liveDocs = MultiFields.GetLiveDocs(this.reader);
+            Document doc = new Document();
+            foreach (IIndexableField field in stored.Fields)
+            {
+                string value = field.GetStringValue();
+                FieldInfo info = fieldInfos.FieldInfo(field.Name);
+                if (value == null || info == null)
+                {
+                    doc.Add(field);
+                    continue;
+                }
+                Field.Index index = Field.Index.NO;
+                if (info.IsIndexed)
+                {
+                    DocsEnum docs = MultiFields.GetTermDocsEnum(this.reader, liveDocs, field.Name, new BytesRef(value));
+                    bool exact = docs != null && docs.Advance(docId) == docId;
+                    index = exact ? (info.OmitsNorms ? Field.Index.NOT_ANALYZED_NO_NORMS : Field.Index.NOT_ANALYZED)
+                                  : (info.OmitsNorms ? Field.Index.ANALYZED_NO_NORMS : Field.Index.ANALYZED);
+                }
+                doc.Add(new Field(field.Name, value, Field.Store.YES, index, info.HasVectors ? Field.TermVector.YES : Field.TermVector.NO));
+            }
+            return doc;
         }
 
         public ILuceneWriterDocument CreateOrUpdate(LuceneTerm id)
@@ -188,10 +228,10 @@ namespace Oblanor.Storage.Index.Provider
             CheckUnDisposed();
 
             Term luceneTerm = CreateTerm(term);
-            TermDocs docs = reader.TermDocs(luceneTerm);
-            while (docs.Next())
+            DocsEnum docs = MultiFields.GetTermDocsEnum(reader, MultiFields.GetLiveDocs(reader), luceneTerm.Field, luceneTerm.Bytes);
+            while (docs != null && docs.NextDoc() != DocIdSetIterator.NO_MORE_DOCS)
             {
-                yield return new LuceneReaderDocument(this, docs.Doc);
+                yield return new LuceneReaderDocument(this, docs.DocID);
             }
         }
 
@@ -256,7 +296,7 @@ namespace Oblanor.Storage.Index.Provider
                 // Reopens the reader from the writer so that later SearchById and Search calls see
                 // what was just flushed.
                 this.reader.Dispose();
-                this.reader = this.writer.GetReader();
+                this.reader = DirectoryReader.Open(this.writer, true);
 
                 // Kept until Commit, so a commit still happens when an earlier Flush triggered by
                 // CacheSize did all the work.
@@ -284,7 +324,8 @@ namespace Oblanor.Storage.Index.Provider
                     {
                         this.userData["change_tracking_version"] = "";
                     }
-                    this.writer.Commit(this.userData);
+                    this.writer.SetCommitData(this.userData);
+                    this.writer.Commit();
                     this.hasChanges = false;
 
                     this.index.OnIndexModified();
@@ -347,7 +388,7 @@ namespace Oblanor.Storage.Index.Provider
                     }
                     this.streams.Clear();
 
-                    foreach (var analyzer in this.analyzers.Values)
+                    foreach (var analyzer in this.analyzers)
                     {
                         analyzer?.Dispose();
                     }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using Lucene.Net.Analysis;
 using Lucene.Net.Index;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using Oblanor.Storage.Index.Api;
 
@@ -132,10 +132,10 @@ namespace Oblanor.Storage.Index.Provider
             // built.
             using (Analyzer analyzer = reader.Index.CreateAnalyzer (culture))
             {
-                QueryParser parser = new QueryParser(Lucene.Net.Util.Version.LUCENE_30, clause.Field, analyzer);
+                QueryParser parser = new QueryParser(LuceneIndex.LUCENE_VERSION, clause.Field, analyzer);
                 // Allows patterns such as "*abc", which the parser rejects by default.
                 parser.AllowLeadingWildcard = true;
-                parser.DefaultOperator = clause.UseAndOperator ? QueryParser.Operator.AND : QueryParser.Operator.OR;
+                parser.DefaultOperator = clause.UseAndOperator ? Operator.AND : Operator.OR;
 
                 try
                 {
@@ -185,13 +185,13 @@ namespace Oblanor.Storage.Index.Provider
                     return new WildcardQuery(new Term(clause.Field, val));
                 case QueryCompareOperator.GE:
                     // A null bound leaves that end of the range open.
-                    return new TermRangeQuery(clause.Field, val, null, false, true);
+                    return TermRangeQuery.NewStringRange(clause.Field, val, null, true, true);
                 case QueryCompareOperator.GT:
-                    return new TermRangeQuery(clause.Field, val, null, true, true);
+                    return TermRangeQuery.NewStringRange(clause.Field, val, null, false, true);
                 case QueryCompareOperator.LE:
-                    return new TermRangeQuery(clause.Field, null, val, true, false);
+                    return TermRangeQuery.NewStringRange(clause.Field, null, val, true, true);
                 case QueryCompareOperator.LT:
-                    return new TermRangeQuery(clause.Field, null, val, true, true);
+                    return TermRangeQuery.NewStringRange(clause.Field, null, val, true, false);
                 default:
                     throw new QueryException("Compare operator not supported for strings: " + clause.Operator);
             }

@@ -57,20 +57,20 @@ namespace Oblanor.Storage.Index.Provider
             return this.document.GetFieldNames();
         }
 
-        private IFieldable CreateField(LuceneFieldFlags flags, string fieldName, string value)
+        private Field CreateField(LuceneFieldFlags flags, string fieldName, string value)
         {
             var store = flags.GetStore();
             var index = flags.GetIndex();
             var termVector = flags.GetTermVector();
             // Store, index and term vector settings all come from the flags.
-            return new Field(fieldName, true, value, store, index, termVector);
+            return new Field(fieldName, value, store, index, termVector);
         }
 
         /// <summary>
         /// Field built from a token stream; only the term vector flag applies, as stream fields are
         /// indexed but not stored.
         /// </summary>
-        private IFieldable CreateField(LuceneFieldFlags flags, string fieldName, TextReader reader, CultureInfo culture)
+        private Field CreateField(LuceneFieldFlags flags, string fieldName, TextReader reader, CultureInfo culture)
         {
             var termVector = flags.GetTermVector();
             TokenStream stream = writer.CreateTokenStream(fieldName, reader, culture);

@@ -6,6 +6,7 @@ namespace Oblanor.Storage.Index.Provider
 
     using Lucene.Net.Index;
     using Lucene.Net.Search;
+    using Lucene.Net.Util;
 
     /// <summary>
     /// Counts term frequencies restricted to the documents matching a query, for ranking
@@ -13,20 +14,20 @@ namespace Oblanor.Storage.Index.Provider
     /// </summary>
     internal sealed class SuggestionDocumentFilter : IDisposable
     {        
-        #region Fields (4)
+        #region Fields (3)
 
-        private readonly TermDocs termDocs;
+        private readonly IndexReader reader;
+        private readonly IBits liveDocs;
         private readonly BitArray documents;
-        private readonly int[] docs = new int[32];
-        private readonly int[] freqs = new int[32];
 
         #endregion Fields
 
         #region Constructors (1)
 
-        private SuggestionDocumentFilter(TermDocs termDocs, BitArray documents, int count)
+        private SuggestionDocumentFilter(IndexReader reader, BitArray documents, int count)
         {
-            this.termDocs = termDocs;
+            this.reader = reader;
+            this.liveDocs = MultiFields.GetLiveDocs(reader);
             this.documents = documents;
             this.Count = count;
         }
@@ -36,18 +37,16 @@ namespace Oblanor.Storage.Index.Provider
             if (query == null)
             {
                 // No query means every live document matches, so no bitset is kept.
-                return new SuggestionDocumentFilter(reader.TermDocs(), null, reader.NumDocs()); 
+                return new SuggestionDocumentFilter(reader, null, reader.NumDocs);
             }
             else
             {
-                using (var searcher = new IndexSearcher(reader))
-                {
-                    // Cancellation is checked while collecting hits, so a long search can stop
-                    // early.
-                    var collector = new SuggestionDocumentFilterCollector(reader.MaxDoc, token);
-                    searcher.Search(query, collector);
-                    return new SuggestionDocumentFilter(reader.TermDocs(), collector.Documents, collector.Count);
-                }
+                var searcher = new IndexSearcher(reader);
+                // Cancellation is checked while collecting hits, so a long search can stop
+                // early.
+                var collector = new SuggestionDocumentFilterCollector(reader.MaxDoc, token);
+                searcher.Search(query, collector);
+                return new SuggestionDocumentFilter(reader, collector.Documents, collector.Count);
             }
         }
 
@@ -71,35 +70,27 @@ namespace Oblanor.Storage.Index.Provider
 
         public int DocFreq(Term term)
         {
-            // Reads postings in blocks of 32 and counts only documents set in the bitset.
+            // Reads the live postings and counts only documents set in the bitset.
             int freq = 0;
 
-            termDocs.Seek(term);
-            int count;
-            while ((count = termDocs.Read(docs, freqs)) > 0)
+            DocsEnum termDocs = MultiFields.GetTermDocsEnum(this.reader, this.liveDocs, term.Field, term.Bytes);
+            int doc;
+            while (termDocs != null && (doc = termDocs.NextDoc()) != DocIdSetIterator.NO_MORE_DOCS)
             {
-                if (this.documents == null)
+                // Without a filter every document counts.
+                if (this.documents == null || this.documents.Get(doc))
                 {
-                    // Without a filter every document in the block counts.
-                    freq += count;
-                }
-                else
-                {
-                    for (int i = 0; i < count; i++)
-                    {
-                        if (this.documents.Get(docs[i]))
-                        {
-                            freq++;
-                        }
-                    }
+                    freq++;
                 }
             }
             return freq;
         }
 
+        /// <summary>
+        /// Nothing is held open: each DocFreq call reads its postings afresh.
+        /// </summary>
         public void Dispose()
         {
-            this.termDocs?.Dispose();
         }
 
         #endregion Methods

@@ -9,7 +9,7 @@ namespace Oblanor.Storage.Index.Provider
     /// <summary>
     /// Marks matching documents in a bitset sized to the reader's max doc, and counts them.
     /// </summary>
-    internal sealed class SuggestionDocumentFilterCollector : Collector
+    internal sealed class SuggestionDocumentFilterCollector : ICollector
     {
         private int docBase;
         private int count;
@@ -38,7 +38,7 @@ namespace Oblanor.Storage.Index.Provider
             }
         }
 
-        public sealed override bool AcceptsDocsOutOfOrder
+        public bool AcceptsDocsOutOfOrder
         {
             get
             {
@@ -47,7 +47,7 @@ namespace Oblanor.Storage.Index.Provider
             }
         }
 
-        public sealed override void Collect(int doc)
+        public void Collect(int doc)
         {
             // Checks cancellation once every 256 hits to keep the per-hit cost low.
             if ((this.count & 0xFF) == 0)
@@ -61,12 +61,12 @@ namespace Oblanor.Storage.Index.Provider
             this.documents.Set(doc, true);
         }
 
-        public sealed override void SetNextReader(IndexReader reader, int docBase)
+        public void SetNextReader(AtomicReaderContext context)
         {
-            this.docBase = docBase;
+            this.docBase = context.DocBase;
         }
 
-        public sealed override void SetScorer(Scorer scorer)
+        public void SetScorer(Scorer scorer)
         {
         }
     }

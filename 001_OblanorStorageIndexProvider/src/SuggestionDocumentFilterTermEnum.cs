@@ -1,62 +1,44 @@
 namespace Oblanor.Storage.Index.Provider
 {
     using Lucene.Net.Index;
+    using Lucene.Net.Util;
 
     /// <summary>
     /// Term enumerator that skips terms with no occurrences in the filtered documents and reports
     /// the filtered frequency.
     /// </summary>
-    internal class SuggestionDocumentFilterTermEnum : TermEnum
+    internal class SuggestionDocumentFilterTermEnum : FilteredTermsEnum
     {
         private readonly SuggestionDocumentFilter documents;
-        private readonly TermEnum termEnum;
+        private readonly string field;
 
         private int docFreq;
 
-        public SuggestionDocumentFilterTermEnum(SuggestionDocumentFilter documents, TermEnum termEnum)
+        /// <summary>
+        /// The terms enum holds the terms of the field and is read from its current position on.
+        /// </summary>
+        public SuggestionDocumentFilterTermEnum(SuggestionDocumentFilter documents, string field, TermsEnum termEnum) : base(termEnum, false)
         {
             this.documents = documents;
-            this.termEnum = termEnum;
-
-            // The frequency of the starting term is computed up front, as there may already be a
-            // current term before Next is called.
-            this.docFreq = termEnum.Term == null ? 0 : documents.DocFreq(termEnum.Term);
+            this.field = field;
         }
 
-        public override Term Term
+        #region Methods (2)
+
+        public override int DocFreq
         {
             get
             {
-                return this.termEnum.Term;
+                return this.docFreq;
             }
         }
 
-        #region Methods (3)
-
-        public override int DocFreq()
+        protected override AcceptStatus Accept(BytesRef term)
         {
-            return this.docFreq;
-        }
-
-        public override bool Next()
-        {
-            this.docFreq = 0;
-            bool next = false;
-            // Keeps advancing past terms with a filtered frequency of 0; returns false when the
-            // terms run out.
-            while (this.docFreq == 0 && (next = this.termEnum.Next()))
-            {
-                this.docFreq = this.documents.DocFreq(this.termEnum.Term);
-            }
-            return next;
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (this.termEnum != null)
-            {
-                this.termEnum.Dispose();
-            }
+            // Keeps advancing past terms with a filtered frequency of 0; the enumeration ends
+            // when the terms run out.
+            this.docFreq = this.documents.DocFreq(new Term(this.field, term));
+            return this.docFreq == 0 ? AcceptStatus.NO : AcceptStatus.YES;
         }
 
         #endregion Methods

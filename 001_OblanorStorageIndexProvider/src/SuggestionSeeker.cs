@@ -6,6 +6,7 @@ using System.Threading;
 using Lucene.Net.Documents;
 using Lucene.Net.Index;
 using Lucene.Net.Search;
+using Lucene.Net.Util;
 using Oblanor.Storage.Index.Api;
 using Oblanor.Storage.Index.Api.Query;
 
@@ -54,24 +55,23 @@ namespace Oblanor.Storage.Index.Provider
             return split;
         }
 
-        private FilteredTermEnum CreateTermEnum(string fieldName, string suffix)
+        private FilteredTermsEnum CreateTermEnum(string fieldName, string suffix)
         {
+            TermsEnum termsEnum = LuceneFieldIndex.GetTermsEnum(this.reader, fieldName);
             // An empty suffix enumerates every term of the field, because fuzzy matching against
             // nothing would have no meaning.
             if (String.IsNullOrEmpty(suffix))
             {
-                Term term = new Term(fieldName);
-                return new PrefixTermEnum(this.reader, term);
+                return new PrefixTermsEnum(termsEnum, new BytesRef(""));
             }
             else if (parameters.FuzzyMatch)
             {
                 Term term = new Term(fieldName, suffix);
-                return new FuzzyPrefixTermEnum(this.reader, term, parameters.FuzzyMinSimilarity, parameters.FuzzyPrefixLength);
+                return new FuzzyPrefixTermEnum(termsEnum, term, parameters.FuzzyMinSimilarity, parameters.FuzzyPrefixLength);
             }
             else
             {
-                Term term = new Term(fieldName, suffix);
-                return new PrefixTermEnum(this.reader, term);
+                return new PrefixTermsEnum(termsEnum, new BytesRef(suffix));
             }
         }
 
@@ -270,47 +270,40 @@ namespace Oblanor.Storage.Index.Provider
                     st.Restart();
 
                     int termCount = 0;
-                    using (var termEnum = CreateTermEnum(fieldName, suffix))
+                    var termEnum = CreateTermEnum(fieldName, suffix);
+                    while (termEnum.MoveNext())
                     {
-                        var term = termEnum.Term;
+                        token.ThrowIfCancellationRequested();
 
-                        if (term != null)
+                        termCount++;
+
+                        // fast filter on term count
+                        int count = termEnum.DocFreq;
+                        // The index-wide document frequency is never below the filtered
+                        // one, so a term failing here cannot pass the filtered check and
+                        // the costlier lookup is skipped.
+                        if (count <= minCount)
                         {
-                            do
-                            {
-                                token.ThrowIfCancellationRequested();
-
-                                termCount++;
-
-                                // fast filter on term count
-                                int count = termEnum.DocFreq();
-                                // The index-wide document frequency is never below the filtered
-                                // one, so a term failing here cannot pass the filtered check and
-                                // the costlier lookup is skipped.
-                                if (count <= minCount)
-                                {
-                                    continue;
-                                }
-
-                                // adapt the count to the document filter
-                                count = docFilter.DocFreq(termEnum.Term);
-                                if (count <= minCount)
-                                {
-                                    continue;
-                                }
-
-                                float ranking = termEnum.Difference();
-
-                                var so = new SuggestionOccurrence(termEnum.Term.Text, count, ranking);
-                                so = topOccurrences.InsertWithOverflow(so);
-                                // Once the queue is full, InsertWithOverflow returns the evicted
-                                // or rejected entry, and its count becomes the bar a later term
-                                // must beat; while there is room it returns null and the bar stays
-                                // at zero.
-                                minCount = (so == null) ? 0 : so.Count;
-                            }
-                            while (termEnum.Next());
+                            continue;
                         }
+
+                        // adapt the count to the document filter
+                        count = docFilter.DocFreq(new Term(fieldName, termEnum.Term));
+                        if (count <= minCount)
+                        {
+                            continue;
+                        }
+
+                        // A plain prefix match counts as no difference.
+                        float ranking = (termEnum as FuzzyPrefixTermEnum)?.Difference() ?? 1.0f;
+
+                        var so = new SuggestionOccurrence(termEnum.Term.Utf8ToString(), count, ranking);
+                        so = topOccurrences.InsertWithOverflow(so);
+                        // Once the queue is full, InsertWithOverflow returns the evicted
+                        // or rejected entry, and its count becomes the bar a later term
+                        // must beat; while there is room it returns null and the bar stays
+                        // at zero.
+                        minCount = (so == null) ? 0 : so.Count;
                     }
 
                     st.Stop();
@@ -319,7 +312,7 @@ namespace Oblanor.Storage.Index.Provider
 
             token.ThrowIfCancellationRequested();
 
-            var occurrences = new SuggestionOccurrence[topOccurrences.Size()];
+            var occurrences = new SuggestionOccurrence[topOccurrences.Count];
             for (int i = 0; i < occurrences.Length; i++)
             {
                 occurrences[i] = topOccurrences.Pop();

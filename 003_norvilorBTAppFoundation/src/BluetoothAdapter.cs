@@ -75,17 +75,17 @@ namespace norvilor.BTApp.Foundation
 
             return Task.Run(async () =>
             {
-                await DataTransfer.Instance.SendAsync(new BTData(BTCommand.SetConnectionData, BTDataType.ConnectionData, connectionData));
+                await DataTransfer.Instance.SendAsync(new BTData(BTCommand.SetData, BTDataType.All, connectionData));
                 // The wait starts only after the send completes, so an Ack arriving earlier than
                 // that is missed and the wait runs out its three seconds. A time-out here is
                 // neither reported nor surfaced to the caller.
-                await BtSignalTask.WaitForEventAsync<BTCommand>(onSubscribed: (EventHandler<BTCommand> handler) =>
+                await BtSignalTask.WaitForEventAsync<BTCommand>(addEventHandler: (EventHandler<BTCommand> handler) =>
                 {
                     DataTransfer.Instance.AckReceivedEvent += handler;
-                }, onUnsubscribed: (EventHandler<BTCommand> handler) =>
+                }, removeEventHandler: (EventHandler<BTCommand> handler) =>
                 {
                     DataTransfer.Instance.AckReceivedEvent -= handler;
-                }, breakWhen: (BTCommand e) =>
+                }, predicate: (BTCommand e) =>
                 {
                     return e == BTCommand.Ack;
                 }, BtSignalTask.GetTimeoutSecondsToken(3));
@@ -302,13 +302,13 @@ namespace norvilor.BTApp.Foundation
             Task.Run(async () =>
             {
                 await DataTransfer.Instance.SendAsync(new BTData(pinStatus, pin));
-                await BtSignalTask.WaitForEventAsync<BTCommand>(onSubscribed: (EventHandler<BTCommand> handler) =>
+                await BtSignalTask.WaitForEventAsync<BTCommand>(addEventHandler: (EventHandler<BTCommand> handler) =>
                 {
                     DataTransfer.Instance.AckReceivedEvent += handler;
-                }, onUnsubscribed: (EventHandler<BTCommand> handler) =>
+                }, removeEventHandler: (EventHandler<BTCommand> handler) =>
                 {
                     DataTransfer.Instance.AckReceivedEvent -= handler;
-                }, breakWhen: (BTCommand e) =>
+                }, predicate: (BTCommand e) =>
                 {
                     return e == BTCommand.Ack;
                 }, BtSignalTask.GetTimeoutSecondsToken(3));
@@ -326,14 +326,14 @@ namespace norvilor.BTApp.Foundation
                 // The short delay forces the send onto the continuation of a pool thread after the
                 // caller returns.
                 await Task.Delay(10);
-                await DataTransfer.Instance.SendAsync(new BTData(BTCommand.GetConnectionData, BTDataType.ConnectionData, null));
-                await BtSignalTask.WaitForEventAsync<BTCommand>(onSubscribed: (EventHandler<BTCommand> handler) =>
+                await DataTransfer.Instance.SendAsync(new BTData(BTCommand.GetData, BTDataType.All, null));
+                await BtSignalTask.WaitForEventAsync<BTCommand>(addEventHandler: (EventHandler<BTCommand> handler) =>
                 {
                     DataTransfer.Instance.AckReceivedEvent += handler;
-                }, onUnsubscribed: (EventHandler<BTCommand> handler) =>
+                }, removeEventHandler: (EventHandler<BTCommand> handler) =>
                 {
                     DataTransfer.Instance.AckReceivedEvent -= handler;
-                }, breakWhen: (BTCommand e) =>
+                }, predicate: (BTCommand e) =>
                 {
                     return e == BTCommand.Ack;
                 }, BtSignalTask.GetTimeoutSecondsToken(3));

@@ -128,7 +128,7 @@ namespace norvilor.BTApp.Foundation
           // A fresh connection immediately requests connection data from the current adapter.
           GetConnectionData();
         }
-        else if (connectionState == LubricatorConnectionState.Disconnected)
+        else if (connectionState == LubricatorConnectionState.NotConnected)
         {
           Logging.Instance.Log("Lubricator " + lubricator.Id + " is now disconnected!");
         }

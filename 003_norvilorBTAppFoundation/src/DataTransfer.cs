@@ -59,13 +59,13 @@ namespace norvilor.BTApp.Foundation
         #region internal methods
         public async Task SendAsync(BTData data)
         {
-            // Sending an Ack frees the slot taken by the previous request. SetConnectionData and
+            // Sending an Ack frees the slot taken by the previous request. SetData and
             // Pin skip the semaphore entirely, so they are never delayed by a pending request.
             if(data.Command == BTCommand.Ack)
             {
                 SafelyReleaseSemaphore(getDataSemaphore);
             }
-            else if (data.Command != BTCommand.SetConnectionData && data.Command != BTCommand.Pin)
+            else if (data.Command != BTCommand.SetData && data.Command != BTCommand.Pin)
             {
                 Logging.Instance.Log($"BTDATA: Requesting semaphore access for '{data.Command.ToString()}' ...", LogLevel.Trace);
                 // WaitAsync returns false after the four seconds and the send goes ahead anyway,

@@ -100,6 +100,10 @@ namespace norvilor.BTApp.Foundation {
       }
     }
 
+    public void Log(string message, [CallerMemberName] string name = "", [CallerFilePath] string path = "", [CallerLineNumber] int line = 0) {
+      Log(message, LogLevel.Info, name, path, line);
+    }
+
     public void LogException(Exception exception, [CallerMemberName] string name = "", [CallerFilePath] string path = "", [CallerLineNumber] int line = 0) {
       Log(exception.ToString(), LogLevel.Error, name, path, line);
     }

@@ -200,30 +200,30 @@ namespace norvilor.BTApp.Foundation
 		/// </summary>
 		public static System.Collections.Generic.Dictionary<LubricatorCanisterType, ushort> LcMaxLevel = new System.Collections.Generic.Dictionary<LubricatorCanisterType, ushort>()
 		{
-			{LubricatorCanisterType.LUB_250_ML, 500},
-			{LubricatorCanisterType.LUB_500_ML, 750},
-			{LubricatorCanisterType.LUB_1000_ML, 1000},
-			{LubricatorCanisterType.LUB_1500_ML, 1500},
-			{LubricatorCanisterType.LUB_2000_ML, 2000},
-			{LubricatorCanisterType.LUB_60_CM3, 60},
-			{LubricatorCanisterType.LUB_125_CM3, 120},
-			{LubricatorCanisterType.LUB_250_CM3, 250},
+			{LubricatorCanisterType.LC500, 500},
+			{LubricatorCanisterType.LC750, 750},
+			{LubricatorCanisterType.LC1000, 1000},
+			{LubricatorCanisterType.LC1500, 1500},
+			{LubricatorCanisterType.LC2000, 2000},
+			{LubricatorCanisterType.LC60, 60},
+			{LubricatorCanisterType.LC120, 120},
+			{LubricatorCanisterType.LC250, 250},
 			{LubricatorCanisterType.NO_LC, 0}
 		};
 
 		/// <summary>
-		/// Days per runtime unit. MINUTES maps to 0, so every period computed from minutes is 0.
+		/// Days per runtime unit. OFF maps to 0, so every period computed with OFF is 0.
 		/// </summary>
 		public static System.Collections.Generic.Dictionary<RunTimeBaseUnit?, double> RemDayBase = new System.Collections.Generic.Dictionary<RunTimeBaseUnit?, double>()
 		{
-			{RunTimeBaseUnit.MINUTES, 0.0},
-			{RunTimeBaseUnit.HOURS, 1.0},
+			{RunTimeBaseUnit.OFF, 0.0},
+			{RunTimeBaseUnit.DAYS, 1.0},
 			{RunTimeBaseUnit.WEEKS, 7.0},
 			{RunTimeBaseUnit.MONTHS, 30.4}
 		};
 
 		/// <summary>
-		/// Fill ratio times days per unit times runtime, rounded half up. Example: LUB_500_ML
+		/// Fill ratio times days per unit times runtime, rounded half up. Example: LC750
 		/// (750), level 375, MONTHS, 6 gives 0.5*30.4*6+0.5 = 91.7, returned as 91. Results below 1
 		/// become 0.
 		/// </summary>

@@ -1,5 +1,31 @@
+using System;
+
 namespace norvilor.BTApp.Foundation.ApiConnection
 {
+    /// <summary>
+    /// Counts of one completed sync run; Timestamp is the UTC time the run started.
+    /// </summary>
+    public class SynchronizationProcessSummary
+    {
+        public SynchronizationProcessSummary(int sentCount, int retrievedCount, DateTime timestamp)
+        {
+            SentCount = sentCount;
+            RetrievedCount = retrievedCount;
+            Timestamp = timestamp;
+        }
+
+        public int SentCount { get; }
+
+        public int RetrievedCount { get; }
+
+        public DateTime Timestamp { get; }
+
+        public override string ToString()
+        {
+            return $"Sent: {SentCount}, retrieved: {RetrievedCount}, started: {Timestamp:u}";
+        }
+    }
+
     /// <summary>
     /// Overall outcome of a sync run.
     /// </summary>

@@ -398,8 +398,8 @@ namespace norvilor.BTApp.Foundation.ApiConnection
 
 				var pagedResult = await context.Client.GetUserApplicationsByAccountIdAsync(
 					accountId: context.AreaId,
-					includeImages: context.IncludePictures,
-					includeDeactivated: true,
+					includeImage: context.IncludePictures,
+					bluetoothOnly: true,
 					modifiedSince: modifiedSince,
 					cancellationToken: cancellationToken);
 

@@ -54,9 +54,9 @@ namespace norvilor.BTApp.Foundation.ApiConnection
                         LastSendTimestamp = ChooseLater(current.LastSendTimestamp, commonSettings.LastSendTimestamp)
                     };
                 }
-                // With no entry for the area, the shared settings are returned as they are,
-                // without a copy.
-                return commonSettings;
+                // With no entry for the area, a copy of the shared settings is returned, so the
+                // caller's changes do not reach them.
+                return commonSettings.Clone();
             }
 
             return current ?? new SynchronizationSettings();

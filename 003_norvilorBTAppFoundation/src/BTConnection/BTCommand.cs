@@ -20,6 +20,7 @@ namespace norvilor.BTApp.Foundation.BTConnection
         Purge = 14,
         ClearError = 15,
         PurgeCancel = 16,
+        Negativ_acknowledge = 254,
         Ack = 255
     }
 }

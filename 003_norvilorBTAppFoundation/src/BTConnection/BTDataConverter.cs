@@ -76,7 +76,7 @@ namespace norvilor.BTApp.Foundation.BTConnection
                 }
                 else if (receivedBytes.Length - NumberOfBytesBeforePayload > payloadLength * 2)
                 {
-                    if (StartsAsPermaMessage(receivedBytes, completeCheck: false, receivedBytes.Length))
+                    if (StartsAsPermaMessage(receivedBytes, completeCheck: false, payloadLength * 2 + NumberOfBytesBeforePayload))
                     {
                         messageLength = payloadLength * 2 + NumberOfBytesBeforePayload;
                     }
@@ -165,18 +165,18 @@ namespace norvilor.BTApp.Foundation.BTConnection
             return fullpayload;
         }
 
-        internal static bool StartsAsPermaMessage(byte[] receivedBytes, bool completeCheck, int startIndex = 0)
+        internal static bool StartsAsPermaMessage(byte[] receivedBytes, bool completeCheck = false, int startIndex = 0)
         {
             try
             {
                 if (receivedBytes == null
-                    || (completeCheck && receivedBytes.Length + startIndex < DataPrefixEncoded.Length))
+                    || (completeCheck && receivedBytes.Length - startIndex < DataPrefixEncoded.Length))
                 {
                     return false;
                 }
                 for (int i = startIndex; i - startIndex < DataPrefixEncoded.Length && i < receivedBytes.Length; i++)
                 {
-                    if (receivedBytes[i] != DataPrefixEncoded[i])
+                    if (receivedBytes[i] != DataPrefixEncoded[i - startIndex])
                     {
                         return false;
                     }

@@ -30,6 +30,8 @@ namespace norvilor.BTApp.Foundation.BTConnection
         NumberPurges         = 23,
         PurgeStatus        = 24,
         PinTimeout = 25,
+        TotalVolume = 26,
+        Pct = 27,
     }
 }
 
@@ -43,7 +45,8 @@ namespace norvilor.BTApp.Foundation
         STAR   = 1,
         STARC  = 2,
         ULTRA  = 3,
-        UNCONF = 15
+        UNCONF = 15,
+        notDefined = 255
     }
 
     /// <summary>
@@ -59,7 +62,8 @@ namespace norvilor.BTApp.Foundation
         LC2000 = 5,
         LC60 = 6,
         LC120 = 7,
-        LC250 = 8
+        LC250 = 8,
+        notDefined = 255
     }
 
     public enum RunTimeBaseUnit : byte
@@ -67,7 +71,8 @@ namespace norvilor.BTApp.Foundation
         OFF       = 0,
         DAYS      = 1,
         WEEKS     = 2,
-        MONTHS    = 3
+        MONTHS    = 3,
+        notDefined = 255
     }
 
     /// <summary>

@@ -12,7 +12,7 @@ namespace norvilor.BTApp.Foundation.Configuration
         /// ApiUri and ForgetPasswordUri are static. The other links are instance members and need
         /// Instance.
         /// </summary>
-        public static string ApiUri => "https://zalvevel.vendor.example/api2.php";
+        public static string ApiUri => Environment.GetEnvironmentVariable("ZALVEVEL_API_URI") ?? "https://zalvevel.vendor.example/api2.php";
 
 
         /// <summary>

@@ -349,7 +349,7 @@ namespace norvilor.BTApp.Foundation.Models
 
                     // Records with an empty or missing customer area are visible to every user, in
                     // addition to the user's own area.
-                    userAreaClause.Clauses.Add(new QueryCompareClause("CustomerAreaId", QueryCompareOperator.Value, user.AreaId));
+                    userAreaClause.Clauses.Add(new QueryCompareClause("CustomerAreaId", QueryCompareOperator.Value, user.AreaId?.ToLowerInvariant()));
                     userAreaClause.Clauses.Add(new QueryCompareClause("CustomerAreaId", QueryCompareOperator.Value, string.Empty));
                     userAreaClause.Clauses.Add(new QueryCompareClause("CustomerAreaId", QueryCompareOperator.Value, null));
 
@@ -358,7 +358,7 @@ namespace norvilor.BTApp.Foundation.Models
 
                 if (withMacAddressOnly)
                 {
-                    var macAddressClause = new QueryGroupClause(QueryGroupOperator.Disjunction);
+                    var macAddressClause = new QueryGroupClause(QueryGroupOperator.Conjunction);
 
                     // Excludes records whose Id (the MAC address) is empty or absent.
                     macAddressClause.Clauses.Add(new QueryCompareClause("Id", QueryCompareOperator.InequalityMatch, ""));

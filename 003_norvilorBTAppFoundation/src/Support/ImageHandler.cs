@@ -38,7 +38,7 @@ namespace norvilor.BTApp.Foundation.Support
             var io = DependencyService.Get<IIO>();
             if (!io.DirectoryExists(path))
             {
-                io.CreateDirectory(path, recursive: true);
+                io.CreateDirectory(path, true);
             }
 
             basePath = path;

@@ -70,7 +70,7 @@ namespace norvilor.BTApp.Foundation.Support
         /// </summary>
         public static async BackgroundTasks.Task SetBroadcastDataConsistentToConnectionDataAsync(LubricatorConnectionData data)
         {
-            var lub = LubricatorAccess.Shared.Get(data.MacAddress);
+            var lub = Lubricator.Clone(LubricatorAccess.Shared.Get(data.MacAddress));
             lub.ConnectionData = data;
 
             lub.BroadcastData.Drive = lub.ConnectionData.LubricationSystem;

@@ -1,4 +1,3 @@
-using norvilor.BTApp.Foundation.ApiConnection.WebApi.Models.Update;
 using System;
 
 namespace norvilor.BTApp.Foundation.ApiConnection.WebApi
