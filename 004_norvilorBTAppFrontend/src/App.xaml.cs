@@ -6,7 +6,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using norvilor.BTApp.Foundation;
 using norvilor.BTApp.Frontend.Pages;
-using norvilor.BTApp.Foundation.Constants;
 using norvilor.BTApp.Frontend.Config;
 using norvilor.BTApp.Foundation.DataStorage;
 using norvilor.BTApp.Foundation.Support;
@@ -39,7 +38,7 @@ namespace norvilor.BTApp.Frontend {
 
             //Initialize Logging
             if (!Logging.IsInitialized) { 
-                Logging.Initialize($@"{Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)}/app.log");
+                Logging.Initialize(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments));
             }
 
             //Handle flag for database deletion
@@ -224,7 +223,7 @@ namespace norvilor.BTApp.Frontend {
 
             // Only changes to the latest record that did not come from the server trigger a sync.
             // Server data therefore does not start a new sync round.
-            if (e.ChangeType != LubricatorChangeType.New && e.Lubricator.IsLatest && e.Lubricator.Source != norvilor.BTApp.Foundation.Lubricator.DataSource.Server)
+            if (e.ChangeType != LubricatorChangeType.Insert && e.Lubricator.IsLatest && e.Lubricator.Source != norvilor.BTApp.Foundation.Lubricator.DataSource.ZALVEVEL)
             {
                 OnSynchronizeDebounced();
             }

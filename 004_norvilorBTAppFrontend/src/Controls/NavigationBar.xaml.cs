@@ -58,6 +58,18 @@ namespace norvilor.BTApp.Frontend.Controls
         /// </summary>
         public System.Windows.Input.ICommand InvokeSimulatorWindowCommand { get { return new Command(c => InvokeSimulatorWindowCommandAction()); } }
 
+        /// <summary>
+        /// The hidden gesture: a double tap on the logo opens the simulator, unless the bar is
+        /// disabled (as on the login page).
+        /// </summary>
+        private void imgPermaLogo_Tapped(object sender, System.EventArgs e)
+        {
+            if (IsEnabled)
+            {
+                imgPermaLogo.OpenSimulatorWindow();
+            }
+        }
+
         public void InvokeSimulatorWindowCommandAction()
         {
             // The push is not awaited, so the log line can run before the dialog is shown.

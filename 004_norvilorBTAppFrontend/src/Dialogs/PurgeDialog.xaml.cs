@@ -52,6 +52,7 @@ namespace norvilor.BTApp.Frontend.Dialogs
 
         public override void OnDialogDisappearing()
         {
+            this.dialogVM.OnDisappearing();
         }
 
         #endregion Public

@@ -70,15 +70,15 @@ namespace norvilor.BTApp.Frontend.ViewModel
 
             // A lubricator reported as On is offered a stop request; any other status, including
             // null, is offered a start request.
-            if (status == LubricatorStatus.On)
+            if (status == LubricatorStatus.Ok)
             {
                 this.Content = ResourceLoader.Instance["ConfirmOnOffDialog_ContentOFF"];
-                this.btData = new BTData(BTCommand.StopLubricator_REQ, BTDataType.TotalVolume, null);
+                this.btData = new BTData(BTCommand.Off, BTDataType.TotalVolume, null);
             }
             else
             {
                 this.Content = ResourceLoader.Instance["ConfirmOnOffDialog_ContentON"];
-                this.btData = new BTData(BTCommand.StartLubricator_REQ, BTDataType.TotalVolume, null);
+                this.btData = new BTData(BTCommand.On, BTDataType.TotalVolume, null);
             }
 
             this.CanExecuteTap = true;
@@ -96,7 +96,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
         {
             // A lost connection closes the dialog at once, since a confirm could no longer reach
             // the lubricator.
-            if (e == Foundation.Support.LubricatorConnectionState.Disconnected)
+            if (e == Foundation.Support.LubricatorConnectionState.NotConnected)
             {
                 DialogHandler.CloseDialog(this.view, this.navigation);
             }

@@ -165,9 +165,9 @@ namespace norvilor.BTApp.Frontend.ViewModel
                     LubricatorStatus val = this.DeviceState.GetValueOrDefault();
                     // Status is a flag set, so On may be combined with other flags; only the On
                     // flag is named here.
-                    if (val.HasFlag(LubricatorStatus.On))
+                    if (val.HasFlag(LubricatorStatus.Ok))
                     {
-                        return Enum.GetName(typeof(LubricatorStatus), LubricatorStatus.On);
+                        return Enum.GetName(typeof(LubricatorStatus), LubricatorStatus.Ok);
                     }
 
                     return string.Empty;
@@ -189,7 +189,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 // A value with several named flags gives several lines; a zero-valued member would
                 // always match. Throws if DeviceState is null.
                 return string.Join(Environment.NewLine, (System.Linq.Enumerable.Cast<byte>(Enum.GetValues(typeof(LubricatorStatus)))
-                                                                               .Where(f => f != (int)LubricatorStatus.On
+                                                                               .Where(f => f != (int)LubricatorStatus.Ok
                                                                                            && (f & (int)this.DeviceState) == f)
                                                                                .Select(o => Enum.GetName(typeof(LubricatorStatus), o))
                                                                                .ToList()));

@@ -123,7 +123,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
 
         private void ComAdapter_LubricatorConnectionChanged(object sender, LubricatorConnectionState e)
         {
-            if (e == LubricatorConnectionState.Disconnected)
+            if (e == LubricatorConnectionState.NotConnected)
             {
                 CommunicationManager.Instance.ComAdapter.LubricatorConnectionChanged -=
                     new System.EventHandler<LubricatorConnectionState>(
@@ -163,7 +163,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
         {
             // An empty value or no unit counts as invalid without a message, so a half-filled form
             // does not pop up an error.
-            if (!string.IsNullOrWhiteSpace(editNumericvalue) && selectedRuntimeBaseUnit!=(int)RunTimeBaseUnit.None)
+            if (!string.IsNullOrWhiteSpace(editNumericvalue) && selectedRuntimeBaseUnit!=(int)RunTimeBaseUnit.OFF)
             {
                 bool isInValidRange=false;
                 int value;
@@ -171,9 +171,9 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 {
                     // Weeks allow 1 to 26 and Months 1 to 12; an unparsable number or any other
                     // unit stays out of range.
-                    if (SelectedRuntimeBaseUnit==(int)RunTimeBaseUnit.Weeks) isInValidRange = (value>0 && value<=26);
+                    if (SelectedRuntimeBaseUnit==(int)RunTimeBaseUnit.WEEKS) isInValidRange = (value>0 && value<=26);
                     else
-                if (SelectedRuntimeBaseUnit==(int)RunTimeBaseUnit.Months) isInValidRange = (value >0 && value <= 12);
+                if (SelectedRuntimeBaseUnit==(int)RunTimeBaseUnit.MONTHS) isInValidRange = (value >0 && value <= 12);
                 }
                 if (isInValidRange)
                 {
@@ -290,7 +290,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
         /// on list identity.
         /// </summary>
         public List<RunTimeBaseUnit> BaseUnitULTRADevice => new List<RunTimeBaseUnit>()
-        { RunTimeBaseUnit.Weeks, RunTimeBaseUnit.Months };
+        { RunTimeBaseUnit.WEEKS, RunTimeBaseUnit.MONTHS };
 
         private string editNumericvalue;
 
@@ -365,20 +365,20 @@ namespace norvilor.BTApp.Frontend.ViewModel
             DataTransfer.Instance.Pin = newPinValue;
             IsOkEnabled = false;
             IsBusy = true;
-            SetPinDialogVM.PinDialogVM.Instance_PinStatusEvent(this,PinStatus.Failure);
+            SetPinDialogVM.PinDialogVM.Instance_PinStatusEvent(this,PinStatus.UserInput);
             bool responded = await SignalTaskCmd.WaitForEventAsync<BTCommand>(
                 handler => DataTransfer.Instance.AckReceivedEvent += handler,
                 handler => DataTransfer.Instance.AckReceivedEvent -= handler,
-                e => (e == BTCommand.Negativ_acknowledge),
+                e => (e == BTCommand.Ack),
                 SignalTaskCmd.GetTimeoutSecondsToken(2));
             if (!responded)
             {
-                SetPinDialogVM.PinDialogVM.Instance_PinStatusEvent(this, PinStatus.Failure);
+                SetPinDialogVM.PinDialogVM.Instance_PinStatusEvent(this, PinStatus.UserInput);
 
                 responded = await SignalTaskCmd.WaitForEventAsync<BTCommand>(
                     handler => DataTransfer.Instance.AckReceivedEvent += handler,
                     handler => DataTransfer.Instance.AckReceivedEvent -= handler,
-                    e => (e == BTCommand.Negativ_acknowledge),
+                    e => (e == BTCommand.Ack),
                     SignalTaskCmd.GetTimeoutSecondsToken(2));
             }
 
@@ -393,7 +393,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
             responded = await SignalTaskCmd.WaitForEventAsync<BTCommand>(
                 handler => DataTransfer.Instance.AckReceivedEvent += handler,
                 handler => DataTransfer.Instance.AckReceivedEvent -= handler,
-                e => (e == BTCommand.Negativ_acknowledge),
+                e => (e == BTCommand.Ack),
                 SignalTaskCmd.GetTimeoutSecondsToken(2));
             // A device with no customer area is assigned to the logged-in user's area and stored,
             // then the change event is awaited for up to 1 second.
@@ -413,7 +413,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
             responded = await SignalTaskCmd.WaitForEventAsync<BTCommand>(
                 handler => DataTransfer.Instance.AckReceivedEvent += handler,
                 handler => DataTransfer.Instance.AckReceivedEvent -= handler,
-                e => (e == BTCommand.Negativ_acknowledge),
+                e => (e == BTCommand.Ack),
                 SignalTaskCmd.GetTimeoutSecondsToken(3));
 
             if (responded)

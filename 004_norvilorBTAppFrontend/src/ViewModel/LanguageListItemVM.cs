@@ -41,7 +41,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
         /// <summary>
         /// Gibt den anzuzeigenden Namen des Eintrags zurück
         /// </summary>
-        public string LanguageDisplayName => ResourceLoader.Instance["Language_" + this.LanguageCulture.DisplayName];
+        public string LanguageDisplayName => ResourceLoader.Instance["Language_" + this.LanguageCulture.EnglishName];
 
         /// <summary>
         /// Initialisiert einen Eintrag im Dialog

@@ -6,11 +6,9 @@ using Xamarin.Forms;
 using Xamarin.Essentials;
 using norvilor.BTApp.Foundation;
 using norvilor.BTApp.Foundation.BTConnection;
-using norvilor.BTApp.Foundation.CommandImplementations;
 using norvilor.BTApp.Foundation.Extensions;
 using norvilor.BTApp.Foundation.Models;
 using norvilor.BTApp.Foundation.Models.DataAccess;
-using norvilor.BTApp.Foundation.Models.Repositories;
 using norvilor.BTApp.Foundation.Support;
 using norvilor.BTApp.Frontend.Dialogs;
 using norvilor.BTApp.Frontend.Helper;
@@ -237,7 +235,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 var state = ConnectionData.DeviceState;
                 // Ok and Empty have their own icons, so only other states get a text, looked up by
                 // enum name under LubricatorDeviceState_.
-                if (!string.IsNullOrWhiteSpace(state.ToString()) && state != LubricatorStatus.Empty && state != LubricatorStatus.Ok)
+                if (!string.IsNullOrWhiteSpace(state.ToString()) && state != LubricatorStatus.OFF && state != LubricatorStatus.Ok)
                 {
                     return ResourceLoader.Instance[$"LubricatorDeviceState_{state}"];
 
@@ -351,7 +349,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
             {
                 return new Command(() =>
                 {
-                    SendComandAsync(new BTData(BTCommand.LOC, BTDataType.Pct, null));
+                    SendComandAsync(new BTData(BTCommand.Identify, BTDataType.Pct, null));
                 });
             }
         }
@@ -734,7 +732,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
             HasReceived = lubricator.IsReceiving;
             if (Lubricator.ConnectionData != null)
             {
-                ConnectionData = Lubricator.ConnectionData;
+                ConnectionData = LubricatorConnectionData.Clone(Lubricator.ConnectionData);
                 // A stored record has its measured and edited values reset so the page does not
                 // show figures from an earlier session until the device sends fresh data.
                 ClearConnectionData(connectionData);
@@ -807,9 +805,9 @@ namespace norvilor.BTApp.Frontend.ViewModel
         {
             rssi = e;
             connectionData.ReceptionValueLubricator = rssi;
-            // nameof yields only "ReceptionValueLubricator", so the notification is raised for
-            // that name on this view model.
-            OnPropertyChanged(nameof(ConnectionData.ReceptionValueLubricator));
+            // Raised for ConnectionData, so bindings through ConnectionData.ReceptionValueLubricator
+            // read the new value.
+            OnPropertyChanged(nameof(ConnectionData));
         }
 
         private void ComAdapter_NewDataReceived(object sender, LubricatorConnectionData e)
@@ -827,14 +825,13 @@ namespace norvilor.BTApp.Frontend.ViewModel
             RefreshDeviceState();
 
             OnPropertyChanged(nameof(ConnectionData));
-            OnPropertyChanged(nameof(ConnectionData.DeviceStateList));
+            OnPropertyChanged(nameof(ConnectionData.NegativeDeviceStateList));
             OnPropertyChanged(nameof(ConnectionData.LastExchange));
             OnPropertyChanged(nameof(ConnectionData.NextExchange));
-            OnPropertyChanged(nameof(ConnectionData.RuntimeText));
-            OnPropertyChanged(nameof(ConnectionData.IsConnectionDataAvailable));
+            OnPropertyChanged(nameof(RuntimeText));
             // A LubConfig device is still unconfigured, so its setup dialog opens automatically on
             // data receipt unless another dialog is already shown.
-            if (connectionData.LubricationSystem == LubricatorType.LubConfig && !DialogHandler.IsPresenting())
+            if (connectionData.LubricationSystem == LubricatorType.UNCONF && !DialogHandler.IsPresenting())
             {
                 DialogHandler.PresentDialog(new InitLubConfigDialog(ConnectionData), navigation);
                 // The setup dialog path counts as PIN-cleared, so later saves read data back at
@@ -856,7 +853,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                         SelectedPoint = connectionData.Point;
                         // LubConfig devices go to the setup dialog instead, and only when a MAC
                         // address is known.
-                        if (ConnectionData.LubricationSystem == LubricatorType.LubConfig)
+                        if (ConnectionData.LubricationSystem == LubricatorType.UNCONF)
                         {
                             if (!string.IsNullOrEmpty(ConnectionData.MacAddress))
                             {
@@ -970,7 +967,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                    }
                    else if (SelectedValue == ResourceLoader.Instance["Lubricator_NextExchange"])
                    {
-                       
+                       TempConnectionData.NextExchange = NewDateValue;
                    }
                    else if (SelectedValue == ResourceLoader.Instance["Lubricator_MinTemperature"])
                    {
@@ -1075,7 +1072,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 OnPropertyChanged(nameof(ConnectionData));
                 OnPropertyChanged(nameof(ConnectionData.LastExchange));
                 OnPropertyChanged(nameof(ConnectionData.NextExchange));
-                OnPropertyChanged(nameof(ConnectionData.RuntimeText));
+                OnPropertyChanged(nameof(RuntimeText));
 
                 // Scanning stops while connected and restarts after disconnecting, so the adapter
                 // does not scan and hold a connection at the same time.
@@ -1086,7 +1083,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 CommunicationManager.Instance.ComAdapter.NewDataReceived -= ComAdapter_NewDataReceived;
                 CommunicationManager.Instance.ComAdapter.NewDataReceived += ComAdapter_NewDataReceived;
             }
-            else if (e == LubricatorConnectionState.Disconnected)
+            else if (e == LubricatorConnectionState.NotConnected)
             {
                 // The location editor is closed on disconnect because its save requires a
                 // connected device.
@@ -1294,7 +1291,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 var value = state.GetValueOrDefault();
                 if (value != LubricatorStatus.Ok)
                 {
-                    if (value == LubricatorStatus.Empty)
+                    if (value == LubricatorStatus.OFF)
                     {
                         return "OFF.png";
                     }
@@ -1310,13 +1307,13 @@ namespace norvilor.BTApp.Frontend.ViewModel
             {
                 // Hard, normal and soft purges all show the active icon; any other state shows the
                 // idle icon.
-                case LubricatorConnectionData.ePurgeState.Hard:
+                case LubricatorConnectionData.ePurgeState.Run1:
                     PurgeImage = "Purge_active.png";
                     break;
-                case LubricatorConnectionData.ePurgeState.Normal:
+                case LubricatorConnectionData.ePurgeState.Run2:
                     PurgeImage = "Purge_active.png";
                     break;
-                case LubricatorConnectionData.ePurgeState.Soft:
+                case LubricatorConnectionData.ePurgeState.Run3:
                     PurgeImage = "Purge_active.png";
                     break;
                 default:
@@ -1343,7 +1340,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 OnOffImage = "On_Off_red.png";
                 OnOffBtnEnabled = true;
             }
-            else if (ConnectionData.DeviceState == LubricatorStatus.Empty && IsConnected)
+            else if (ConnectionData.DeviceState == LubricatorStatus.OFF && IsConnected)
             {
                 OnOffImage = "On_Off_green.png";
                 OnOffBtnEnabled = true;
@@ -1427,6 +1424,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 if (SelectedValue == ResourceLoader.Instance["Lubricator_Volume"])
                 {
                     OldValue = ConnectionData.LcSize.ToString();
+                    SelectedLubricatorCanisterType = ConnectionData.LcSize;
                 }
                 else if (SelectedValue == ResourceLoader.Instance["Lubricator_Lubricant"])
                 {
@@ -1474,7 +1472,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
 
                 // LubConfig devices get the setup dialog instead of the field editor; otherwise a
                 // connect runs in the background while the user edits.
-                if (ConnectionData.LubricationSystem == LubricatorType.LubConfig)
+                if (ConnectionData.LubricationSystem == LubricatorType.UNCONF)
                 {
                     DialogHandler.PresentDialog(new InitLubConfigDialog(ConnectionData), navigation);
                     PinOk = true;

@@ -141,7 +141,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 {
                     // OK and Discharging already show through the state icon, so they get no text;
                     // any other state is looked up by name in the resources.
-                    if (deviceState != LubricatorStatus.Discharging && deviceState != LubricatorStatus.OK)
+                    if (deviceState != LubricatorStatus.OFF && deviceState != LubricatorStatus.Ok)
                     {
                         return ResourceLoader.Instance[$"LubricatorDeviceState_{deviceState}"];
                     }
@@ -192,9 +192,9 @@ namespace norvilor.BTApp.Frontend.ViewModel
             {
                 switch (deviceState)
                 {
-                    case LubricatorStatus.Discharging:
+                    case LubricatorStatus.OFF:
                         return "OFF.png";
-                    case LubricatorStatus.OK:
+                    case LubricatorStatus.Ok:
                         return "OK.png";
                 }
             }

@@ -24,7 +24,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
         /// The date is taken from the UTC value without converting it, while the time below is
         /// converted to local time, so the two can refer to different days around midnight.
         /// </summary>
-        public string LubricatorReceivedDate => Lubricator.TimeReceivedUtc.Date.ToString(CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern, CultureInfo.CurrentCulture);
+        public string LubricatorReceivedDate => Lubricator.TimeReceivedUtc.ToLocalTime().Date.ToString(CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern, CultureInfo.CurrentCulture);
         public string LubricatorReceivedTime => Lubricator.TimeReceivedUtc.ToLocalTime().ToLongTimeString();
         public string LubricatorCurrentStatus => CheckLubricatorCurrentStatus();
         public string LubricatorSource
@@ -36,10 +36,10 @@ namespace norvilor.BTApp.Frontend.ViewModel
                     case Lubricator.DataSource.Broadcast:
                         return ResourceLoader.Instance["DataSource_Broadcast"];
 
-                    case Lubricator.DataSource.App:
+                    case Lubricator.DataSource.Connection:
                         return ResourceLoader.Instance["DataSource_Connection"];
 
-                    case Lubricator.DataSource.OMP:
+                    case Lubricator.DataSource.ZALVEVEL:
                         return ResourceLoader.Instance["DataSource_ZALVEVEL"];
 
                     default:
@@ -64,11 +64,11 @@ namespace norvilor.BTApp.Frontend.ViewModel
             {
                 return "Synchronisation_failed.png";
             }
-            else if (deviceState == LubricatorStatus.OK)
+            else if (deviceState == LubricatorStatus.Ok)
             {
                 return "OK.png";
             }
-            else if (deviceState == LubricatorStatus.Discharging)
+            else if (deviceState == LubricatorStatus.OFF)
             {
                 return "OFF.png";
             }

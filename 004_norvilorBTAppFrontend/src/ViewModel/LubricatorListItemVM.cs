@@ -89,7 +89,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
         /// <summary>
         /// A broadcast whose drive is Custom counts as not configured.
         /// </summary>
-        public bool IsInitilized => LubricatorBroadcastData != null && LubricatorBroadcastData.Drive != LubricatorType.Custom ? true : false;
+        public bool IsInitilized => LubricatorBroadcastData != null && LubricatorBroadcastData.Drive != LubricatorType.UNCONF ? true : false;
 
         /// <summary>
         /// Throws when BroadcastData is null, and CheckSignalStrength and
@@ -170,11 +170,11 @@ namespace norvilor.BTApp.Frontend.ViewModel
             {
                 return "Synchronisation_failed.png";
             }
-            else if (LubricatorBroadcastData.Status == LubricatorStatus.OK)
+            else if (LubricatorBroadcastData.Status == LubricatorStatus.Ok)
             {
                 return "OK.png";
             }
-            else if (LubricatorBroadcastData.Status == LubricatorStatus.Discharging)
+            else if (LubricatorBroadcastData.Status == LubricatorStatus.OFF)
             {
                 return "OFF.png";
             }
@@ -228,7 +228,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
             {
                 // On deletion the row unsubscribes from all three events so that it stops
                 // reacting.
-                if (e.ChangeType == LubricatorChangeType.Deleted)
+                if (e.ChangeType == LubricatorChangeType.Delete)
                 {
                     CommunicationManager.Instance.LubricatorBroadcastReceived -= Instance_LubricatorDiscovered;
                     LubricatorAccess.Shared.LubricatorChanged -= Shared_LubricatorChanged;

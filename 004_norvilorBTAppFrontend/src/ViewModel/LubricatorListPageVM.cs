@@ -1,6 +1,5 @@
 using norvilor.BTApp.Foundation;
 using norvilor.BTApp.Frontend.ViewModel.Base;
-using norvilor.BTApp.Frontend.ViewModel.Base.Command;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,7 +17,6 @@ using norvilor.BTApp.Foundation.Models;
 using norvilor.BTApp.Frontend.Helper;
 using System.Timers;
 using norvilor.BTApp.Foundation.Interfaces;
-using norvilor.BTApp.Frontend.Dialogs.Base;
 using norvilor.BTApp.Foundation.Models.DataAccess;
 using Linq = System.Linq.Enumerable;
 
@@ -325,7 +323,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
         }
 
 
-        public bool ShouldShowStatusMessage => AdapterInfo != null && AdapterInfo.State != AdapterInfo.AdapterState.Ready;
+        public bool ShouldShowStatusMessage => AdapterInfo != null && AdapterInfo.State != AdapterInfo.AdapterState.Ok;
 
         public string FilterImg
         {
@@ -410,7 +408,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                     await MessageBox.ShowMessageBoxAsync("", ResourceLoader.Instance["SyncCancelled"], ResourceLoader.Instance["Ok"]);
                     UpdateList();
                     break;
-                case SynchronizationResultType.Error:
+                case SynchronizationResultType.Failed:
                     CheckException(syncResult.Exception);
                     UpdateList();
                     break;
@@ -554,9 +552,9 @@ namespace norvilor.BTApp.Frontend.ViewModel
             {
                 // The list is rebuilt only when the lubricator is not in conflict and the sort is
                 // by signal strength.
-                if (SortAndFilterDialogVM.Instance.SortBy != SortOption.None || SortAndFilterDialogVM.Instance.SecondaryFilterBy != FilterOption.None)
+                if (SortAndFilterDialogVM.Instance.SortBy != (int)SortCriteria.Id || SortAndFilterDialogVM.Instance.SecondaryFilterBy != (int)SecondayFilterOption.All)
                 {
-                    if (SortAndFilterDialogVM.Instance.SortBy.Equals(SortOption.SignalStrength))
+                    if (SortAndFilterDialogVM.Instance.SortBy.Equals((int)SortCriteria.LastTimeReceived))
                     {
                         // Could optimize this so that we only Update the list
                         // when the relevant list item changes.
@@ -589,7 +587,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 }
                 // A secondary filter may depend on the refreshed signal values, so the list is
                 // rebuilt even when nothing was hidden.
-                if (SortAndFilterDialogVM.Instance.SecondaryFilterBy != FilterOption.None || DeleteItemList.Count > 0)
+                if (SortAndFilterDialogVM.Instance.SecondaryFilterBy != (int)SecondayFilterOption.All || DeleteItemList.Count > 0)
                 {
                     // We DO NOT use the search terms when recreating the list, we recreate the whole list with all internal variables.
                     UpdateList();
@@ -654,7 +652,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 }
             }
             DeleteItemList.Clear();
-            if (SortAndFilterDialogVM.Instance.SecondaryFilterBy != FilterOption.None)
+            if (SortAndFilterDialogVM.Instance.SecondaryFilterBy != (int)SecondayFilterOption.All)
             {
                 lock (originalListLock)
                 {

@@ -1,6 +1,5 @@
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using static norvilor.BTApp.Frontend.Localization.AppResources;
 
 namespace norvilor.BTApp.Frontend.ViewModel
 {

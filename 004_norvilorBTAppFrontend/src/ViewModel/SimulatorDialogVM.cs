@@ -2,7 +2,9 @@ using norvilor.BTApp.Foundation;
 using norvilor.BTApp.Foundation.ApiConnection;
 using norvilor.BTApp.Foundation.Models;
 using norvilor.BTApp.Foundation.Models.DataAccess;
+using norvilor.BTApp.Frontend.Controls;
 using norvilor.BTApp.Frontend.Helper;
+using norvilor.BTApp.Frontend.Pages;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -263,6 +265,23 @@ namespace norvilor.BTApp.Frontend.ViewModel
                             await this.Navigation.PushModalAsync(new FakeLubricatorInfoDialog(lubricatorItem));
                         }
                         this.CanExecuteTap = true;
+                    }
+                });
+            }
+        }
+
+        /// <summary>
+        /// The log file tab opens the application log page.
+        /// </summary>
+        public ICommand TabChangedCommand
+        {
+            get
+            {
+                return new Xamarin.Forms.Command<TabChangedEventArgs>(async e =>
+                {
+                    if (e?.SelectedTab?.ClassId == "LogFile")
+                    {
+                        await this.Navigation.PushModalAsync(new NavigationPage(new ApplicationLog()));
                     }
                 });
             }

@@ -9,7 +9,7 @@ using Xamarin.Forms;
 using System.Collections.ObjectModel;
 using norvilor.BTApp.Foundation.Models;
 using norvilor.BTApp.Foundation.Models.DataAccess;
-using norvilor.BTApp.Foundation.Models.LubricatorAccess;
+using static norvilor.BTApp.Foundation.Models.LubricatorAccess;
 using norvilor.BTApp.Foundation.Support;
 using norvilor.BTApp.Frontend.Helper;
 
@@ -327,7 +327,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 canExecuteFilterAction = false;
                 // The plain filter icon shows only when every setting matches what Clear sets; any
                 // other choice shows the active icon.
-                if (ActivePrimaryFilter.Equals(PrimaryFilterOptions.All) && SortBy== (int)SortOptions.Alphabetically && SecondaryFilterBy == (int)SecondayFilterOption.All)
+                if (ActivePrimaryFilter.Equals(PrimaryFilterOptions.All) && SortBy== (int)SortCriteria.Id && SecondaryFilterBy == (int)SecondayFilterOption.All)
                 {
                     lubricatorListPageVM.FilterImg = "Filter.png";
                 }
@@ -368,7 +368,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 lubricatorListPageVM.FilterImg = "Filter.png";
                 OnPropertyChanged("FilterImg");
                 SecondaryFilterBy = (int)SecondayFilterOption.All;
-                SortBy = (int)SortOptions.Alphabetically;
+                SortBy = (int)SortCriteria.Id;
                 PrimaryFilterBy = 0;
                 RbAll = true;
                 RbArea = false;
@@ -451,24 +451,24 @@ namespace norvilor.BTApp.Frontend.ViewModel
             }
             switch (SecondaryFilterBy)
             {
-                case (int)SecondayFilterOption.Nonreceiving:
+                case (int)SecondayFilterOption.CurrentlyNotReceivable:
                     makePredicate = makePredicate.And(p => !p.IsReceiving);
                     break;
-                case (int)SecondayFilterOption.Receiving:
+                case (int)SecondayFilterOption.CurrentlyReceivable:
                     makePredicate = makePredicate.And(p => p.IsReceiving);
                     break;
-                  case (int)SecondayFilterOption.ReceivedOlderThan24Hrs:
+                  case (int)SecondayFilterOption.DuringLast24HoursNotReceived:
                     // DateTime.UtcNow is read on every evaluation, so the 24-hour and 7-day limits
                     // follow the current time while the list is filtered.
                     makePredicate = makePredicate.And(p => p.Lubricator.TimeReceivedUtc < DateTime.UtcNow.AddHours(-24));
                     break;
-                case (int)SecondayFilterOption.ReceivedLess24Hrs:
+                case (int)SecondayFilterOption.DuringLast24HoursReceived:
                     makePredicate = makePredicate.And(p => p.Lubricator.TimeReceivedUtc > DateTime.UtcNow.AddHours(-24));
                     break;
-                case (int)SecondayFilterOption.ReceivedOlderThan7Days:
+                case (int)SecondayFilterOption.DuringLast7DaysNotReceived:
                     makePredicate = makePredicate.And(p => p.Lubricator.TimeReceivedUtc < DateTime.UtcNow.AddDays(-7));
                     break;
-                case (int)SecondayFilterOption.ReceivedLess7Days:
+                case (int)SecondayFilterOption.DuringLast7DaysReceived:
                     makePredicate = makePredicate.And(p => p.Lubricator.TimeReceivedUtc > DateTime.UtcNow.AddDays(-7));
                     break;
                 case (int)SecondayFilterOption.All:
@@ -487,13 +487,13 @@ namespace norvilor.BTApp.Frontend.ViewModel
             // shows no items.
             switch (SortBy)
             {
-                case (int)SortOptions.Alphabetically:
+                case (int)SortCriteria.Id:
                     initializedPLubs = filteredInitList.OrderBy(x => x.Id).ToList();
                     partlyInitializedLubs = filteredPartlyinitList.OrderBy(x => x.Id).ToList();
                     sortedList = initializedPLubs.ToList<LubricatorListItemVM>();
                     sortedList.AddRange(partlyInitializedLubs);
                     break;
-                case (int)SortOptions.TimeLastSeen:
+                case (int)SortCriteria.LastTimeReceived:
                     // Newest first: items received most recently lead within each group.
                     initializedPLubs = filteredInitList.OrderByDescending(x => x.Lubricator.TimeReceivedUtc).ToList();
                     partlyInitializedLubs = filteredPartlyinitList.OrderByDescending(x => x.Lubricator.TimeReceivedUtc).ToList();

@@ -134,7 +134,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
         
         private async void SyncResult(SynchronizationResult result)
         {
-            if (result.ResultType.Equals(SynchronizationResultType.Success))
+            if (result.ResultType.Equals(SynchronizationResultType.Completed))
             {
                 DialogHandler.CloseDialog(syncView, Navigation);
                 SyncProgressStatus = 0.0;
