@@ -99,7 +99,6 @@ namespace Android.Bluetooth
         TimerExtended = 9,
         ChangeAccepted = 11,
         WrongPin = 12,
-        PinPolicyNotFulfilled = 13,
         UserInput = 14,
         MLInput = 15,
         ComputerInput = 16,

@@ -313,7 +313,7 @@ namespace Android.Bluetooth
         /// <summary>
         /// A right PIN unlocks changes for the rest of the connection and applies a change that
         /// waited for it; a wrong one is refused, and the last of MaxPinTries blocks PIN entry and
-        /// drops the waiting change.
+        /// drops the waiting change. A lubricator without a PIN takes the PIN as its own.
         /// </summary>
         private void CheckPin(string pin, LubricatorPeripheral from)
         {
@@ -326,7 +326,16 @@ namespace Android.Bluetooth
                 return;
             }
 
-            if (this.Pin == null || pin == this.Pin)
+            if (this.Pin == null)
+            {
+                // The first PIN an unconfigured lubricator is given becomes its PIN.
+                this.Pin = pin;
+                this.pinAccepted = true;
+                SendPin(from, PinCode.ChangeAccepted);
+                return;
+            }
+
+            if (pin == this.Pin)
             {
                 this.WrongPinEntries = 0;
                 this.pinAccepted = true;
@@ -359,18 +368,14 @@ namespace Android.Bluetooth
         }
 
         /// <summary>
-        /// A new PIN is taken while the lubricator has none or after the right PIN was given; "0000"
-        /// is no PIN.
+        /// A new PIN, e.g. the reset to "0000", is taken while the lubricator has none or after the
+        /// right PIN was given.
         /// </summary>
         private void ChangePin(string pin, LubricatorPeripheral from)
         {
             if (this.Pin != null && !this.pinAccepted)
             {
                 SendPin(from, PinCode.WrongPin);
-            }
-            else if (pin == "0000")
-            {
-                SendPin(from, PinCode.PinPolicyNotFulfilled);
             }
             else
             {
