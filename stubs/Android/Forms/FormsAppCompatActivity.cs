@@ -13,6 +13,8 @@ namespace Xamarin.Forms.Platform.Android
     {
         protected void LoadApplication(Application application)
         {
+            // The pages of an app loaded before leave the screen, as the former activity ends.
+            Screen.Application?.MainPage?.SendDisappearing();
             Screen.Application = application;
             application.NavigationProxy.Inner = new ModalNavigation();
             application.DescendantAdded += (sender, e) => Enable(e.Element);

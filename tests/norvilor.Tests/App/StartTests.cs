@@ -23,8 +23,8 @@ namespace norvilor.Tests.App
             Assert.IsType<SelectCustomerPage>(((NavigationPage)Application.Current.MainPage).RootPage);
 
             AppHost.StoreUser(loggedIn: true);
-            var page = AppHost.Start();
-            Assert.IsType<LubricatorListPage>(page);
+            AppHost.Start();
+            var page = AppHost.WaitFor<LubricatorListPage>();
             Assert.IsType<TabPage>(page.Parent.Parent);
         }
     }

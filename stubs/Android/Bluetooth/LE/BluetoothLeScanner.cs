@@ -8,7 +8,7 @@ namespace Android.Bluetooth.LE
 {
     /// <summary>
     /// Reports each advertising lubricator to every running scan at once when a scan starts and
-    /// then once per BluetoothDeviceStandIn.AdvertisingInterval, on a timer thread.
+    /// then once per BluetoothDeviceStandIn.AdvertisingInterval, on the main thread.
     /// </summary>
     public sealed class BluetoothLeScanner
     {
@@ -89,16 +89,8 @@ namespace Android.Bluetooth.LE
                         }
                     }
 
-                    try
-                    {
-                        receiver.OnScanResult(ScanCallbackType.AllMatches, result);
-                    }
-                    catch (Exception e)
-                    {
-                        // On Android an exception here ends the app; on the timer thread it would
-                        // end the process, so it is only printed.
-                        Console.Error.WriteLine(e);
-                    }
+                    // Android delivers scan results on the main thread.
+                    Xamarin.Forms.Platform.Android.Screen.Post(() => receiver.OnScanResult(ScanCallbackType.AllMatches, result));
                 }
             }
         }
