@@ -258,6 +258,8 @@ namespace norvilor.BTApp.Foundation
                 // In case of disconnection, we clean up the two flags to reset the sending mechanism.
                 receivedDataComplete.Clear();
                 SafelyReleaseSemaphore(getDataSemaphore);
+                // The next lubricator's data must not be read over this one's.
+                ConnectionData = new LubricatorConnectionData();
             }
         }
 

@@ -51,7 +51,7 @@ namespace norvilor.BTApp.Foundation.BTConnection
 
         private static byte[] Encode(BTDataType dataType, string valueData)
         {
-            return ConnectiondataConverter.Encode(dataType, Encoding.UTF8.GetBytes(valueData));
+            return ConnectiondataConverter.Encode(dataType, valueData == null ? null : Encoding.UTF8.GetBytes(valueData));
         }
 
         private static byte[] Encode(BTDataType dataType, byte valueData)

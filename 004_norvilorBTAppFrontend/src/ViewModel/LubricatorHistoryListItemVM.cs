@@ -21,8 +21,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
         }
 
         /// <summary>
-        /// The date is taken from the UTC value without converting it, while the time below is
-        /// converted to local time, so the two can refer to different days around midnight.
+        /// The date and the time below are both shown in local time.
         /// </summary>
         public string LubricatorReceivedDate => Lubricator.TimeReceivedUtc.ToLocalTime().Date.ToString(CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern, CultureInfo.CurrentCulture);
         public string LubricatorReceivedTime => Lubricator.TimeReceivedUtc.ToLocalTime().ToLongTimeString();
