@@ -38,7 +38,7 @@ namespace norvilor.BTApp.Frontend {
 
             //Initialize Logging
             if (!Logging.IsInitialized) { 
-                Logging.Initialize(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments));
+                Logging.Initialize($@"{Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)}/app.log");
             }
 
             //Handle flag for database deletion

@@ -652,7 +652,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 }
             }
             DeleteItemList.Clear();
-            if (SortAndFilterDialogVM.Instance.SecondaryFilterBy != (int)SecondayFilterOption.All)
+            if (SortAndFilterDialogVM.Instance.SecondaryFilterBy != (int)SecondayFilterOption.All || SortAndFilterDialogVM.Instance.ActivePrimaryFilter != PrimaryFilterOptions.All || SortAndFilterDialogVM.Instance.SortBy != (int)SortCriteria.Id)
             {
                 lock (originalListLock)
                 {

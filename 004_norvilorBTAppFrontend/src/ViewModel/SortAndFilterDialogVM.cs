@@ -435,13 +435,13 @@ namespace norvilor.BTApp.Frontend.ViewModel
                     // All.
                     if (!string.IsNullOrEmpty(SelectedPrimaryFilter))
                     {
-                        makePredicate = makePredicate.And(p => p.Area.Equals(SelectedPrimaryFilter));
+                        makePredicate = makePredicate.And(p => SelectedPrimaryFilter.Equals(p.Area));
                     }
                     break;
                 case PrimaryFilterOptions.Plant:
                     if (!string.IsNullOrEmpty(SelectedPrimaryFilter))
                     {
-                        makePredicate = makePredicate.And(p => p.Plant.Equals(SelectedPrimaryFilter));
+                        makePredicate = makePredicate.And(p => SelectedPrimaryFilter.Equals(p.Plant));
                     }
                     break;
                 case PrimaryFilterOptions.All:
