@@ -22,6 +22,7 @@ namespace norvilor.BTApp.Frontend {
         public string AppUICulture;
         private bool forceDelete;
         private bool synchronizationRequested;
+        private static App subscribedApp;
 
         public static App AppInstance
         { 
@@ -100,14 +101,15 @@ namespace norvilor.BTApp.Frontend {
 
             // These are shared events. Removing the handler first keeps a second App instance from
             // subscribing twice.
-            SynchronizationManager.ProcessCompleted -= OnSynchronizationProcessCompleted;
+            SynchronizationManager.ProcessCompleted -= (subscribedApp ?? this).OnSynchronizationProcessCompleted;
             SynchronizationManager.ProcessCompleted += OnSynchronizationProcessCompleted;
 
-            LubricatorAccess.Shared.LubricatorChanged -= OnLubricatorChanged;
+            LubricatorAccess.Shared.LubricatorChanged -= (subscribedApp ?? this).OnLubricatorChanged;
             LubricatorAccess.Shared.LubricatorChanged += OnLubricatorChanged;
 
-            Connectivity.ConnectivityChanged -= OnConnectivityChanged;
+            Connectivity.ConnectivityChanged -= (subscribedApp ?? this).OnConnectivityChanged;
             Connectivity.ConnectivityChanged += OnConnectivityChanged;
+            subscribedApp = this;
 
             Page page;
             norvilor.BTApp.Foundation.Models.User user = UserDataAccess.GetUser.UserModel;
@@ -233,6 +235,7 @@ namespace norvilor.BTApp.Frontend {
 
         private void OnSynchronize()
         {
+            if (UserDataAccess.GetUser.UserModel == null) return; //Logged out since the change
             if (Connectivity.NetworkAccess == NetworkAccess.Internet)
             {
                 synchronizationRequested = false;

@@ -168,8 +168,8 @@ namespace Zalvevel.Server
         /// <summary>
         /// Stores one record of PUT user/app: a new MAC address (any case) among the user's
         /// applications makes a new application, a known one is updated. A record whose updated_at
-        /// is older than the stored one is a conflict and changes nothing; updated_at moves only
-        /// when a field changed.
+        /// is older than the stored one is a conflict: its fields are not taken and the stored one
+        /// is marked has_conflict; updated_at moves only when something changed.
         /// </summary>
         public UpdateResult Save(SeedUser user, JsonElement record)
         {
@@ -206,6 +206,8 @@ namespace Zalvevel.Server
                 }
                 else if (sent.UpdatedAt < stored.UpdatedAt)
                 {
+                    stored.HasConflict = true;
+                    stored.UpdatedAt = now;
                     return new UpdateResult { Saved = stored.Copy(false), Conflict = "UPDATED" };
                 }
                 else if (SentFields.Any(field => !Equals(field.GetValue(sent), field.GetValue(stored))))

@@ -5,13 +5,14 @@ using System.Threading;
 using System.Threading.Tasks;
 using norvilor.BTApp.Foundation.ApiConnection.WebApi;
 using norvilor.BTApp.Foundation.Models;
+using Xamarin.Forms;
 
 namespace norvilor.BTApp.Foundation.ApiConnection
 {
     /// <summary>
     /// Joins the web client, the repository, the settings provider, the synchronization and the
     /// merge service, and runs one synchronization at a time in the background. Progress and the
-    /// result are raised from the background thread.
+    /// result are raised on the main thread.
     /// </summary>
     public static class SynchronizationManager
     {
@@ -155,7 +156,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection
         {
             var startedAt = DateTime.UtcNow;
             var progress = new NonSynchronizedProgress<SynchronizationProgressReport>(
-                report => ProgressReported?.Invoke(null, new SynchronizationProgressReportedEventArgs(report)));
+                report => Device.BeginInvokeOnMainThread(() => ProgressReported?.Invoke(null, new SynchronizationProgressReportedEventArgs(report))));
 
             SynchronizationResult result;
             try
@@ -179,8 +180,11 @@ namespace norvilor.BTApp.Foundation.ApiConnection
                 IsRunning = false;
             }
 
-            callback?.Invoke(result);
-            ProcessCompleted?.Invoke(null, new SynchronizationProcessCompletedEventArgs(result));
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                callback?.Invoke(result);
+                ProcessCompleted?.Invoke(null, new SynchronizationProcessCompletedEventArgs(result));
+            });
         }
 
         private static void CheckInitialized()

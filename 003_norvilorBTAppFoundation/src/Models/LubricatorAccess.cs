@@ -391,8 +391,9 @@ namespace norvilor.BTApp.Foundation.Models
         }
 
         /// <summary>
-        /// Latest records that came from the central data source and carry an ZalvevelAppId and a
-        /// complete plant/area/point location. These results are not written into the cache.
+        /// Latest records without an Id (MAC address) that came from the central data source and
+        /// carry an ZalvevelAppId and a complete plant/area/point location. These results are not
+        /// written into the cache.
         /// </summary>
         public Lubricator[] GetAllUnlinkedLubricators()
         {
@@ -403,6 +404,10 @@ namespace norvilor.BTApp.Foundation.Models
                 var query = new QueryGroupClause(QueryGroupOperator.Conjunction);
 
                 query.Clauses.Add(new QueryCompareClause("_Source", QueryCompareOperator.Value, Lubricator.DataSource.ZALVEVEL.ToString().ToLower()));
+                var unlinkedClause = new QueryGroupClause(QueryGroupOperator.Disjunction);
+                unlinkedClause.Clauses.Add(new QueryCompareClause("Id", QueryCompareOperator.Value, string.Empty));
+                unlinkedClause.Clauses.Add(new QueryCompareClause("Id", QueryCompareOperator.Value, null));
+                query.Clauses.Add(unlinkedClause);
                 query.Clauses.Add(new QueryCompareClause("ZalvevelAppId", QueryCompareOperator.InequalityMatch, string.Empty));
                 query.Clauses.Add(new QueryCompareClause("Plant", QueryCompareOperator.InequalityMatch, string.Empty));
                 query.Clauses.Add(new QueryCompareClause("Area", QueryCompareOperator.InequalityMatch, string.Empty));

@@ -224,7 +224,8 @@ namespace norvilor.BTApp.Frontend.ViewModel
 
         private void Shared_LubricatorChanged(object sender, LubricatorChangedEventArgs e)
         {
-            if (string.Equals(Id, e.Lubricator.Id))
+            // Unlinked rows (no Id) cannot be told apart by Id nor reloaded by it.
+            if (!string.IsNullOrEmpty(Id) && string.Equals(Id, e.Lubricator.Id))
             {
                 // On deletion the row unsubscribes from all three events so that it stops
                 // reacting.
