@@ -86,7 +86,8 @@ namespace norvilor.BTApp.Foundation.ApiConnection
                 SoftwareVersion = connectionData?.SwVersion,
                 OverallDispense = (decimal?)connectionData?.OverallDispenserValue,
                 PurgeCount = connectionData?.NumberPurges,
-                FillLevel = (decimal?)connectionData?.RemainingVolume ?? broadcastData.LcLevel
+                FillLevel = (decimal?)connectionData?.RemainingVolume ?? broadcastData.LcLevel,
+                LastConnection = lubricator.TimeReceivedUtc
             };
         }
 
@@ -146,7 +147,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection
             lubricator.Source = Lubricator.DataSource.ZALVEVEL;
             lubricator.InConflict = app.HasConflict ?? false;
             lubricator.IsLatest = true;
-            lubricator.TimeReceivedUtc = DateTime.UtcNow;
+            lubricator.TimeReceivedUtc = app.LastConnection ?? DateTime.UtcNow;
 
             return lubricator;
         }

@@ -1,3 +1,4 @@
+using System;
 using norvilor.BTApp.Foundation;
 using norvilor.BTApp.Foundation.ApiConnection;
 using norvilor.BTApp.Foundation.ApiConnection.WebApi.Models;
@@ -27,6 +28,7 @@ namespace norvilor.Tests.Foundation
         {
             Id = "AB-12-CD-34-EF-56",
             CustomerAreaId = "7",
+            TimeReceivedUtc = new DateTime(2026, 3, 1, 8, 0, 0, DateTimeKind.Utc),
             BroadcastData = new LubricatorBroadcastData
             {
                 Drive = LubricatorType.STAR,
@@ -52,7 +54,8 @@ namespace norvilor.Tests.Foundation
                 DriveUnitId = app.DriveUnitId,
                 PeriodId = app.PeriodId,
                 VolumeId = app.VolumeId,
-                Point = app.Point
+                Point = app.Point,
+                LastConnection = app.LastConnection
             }, null, MasterData);
 
             Assert.Equal((1, 11, 21, 31, "7"), (app.ProductFamilyId, app.DriveUnitId, app.PeriodId, app.VolumeId, app.AccountId));
@@ -64,6 +67,8 @@ namespace norvilor.Tests.Foundation
             Assert.Equal(6, lubricator.BroadcastData.RunTimeValue);
             Assert.Equal("Pump 3", lubricator.Point);
             Assert.Equal(Lubricator.DataSource.ZALVEVEL, lubricator.Source);
+            // The time last seen travels as connect_ts; a retrieved record is not new to send back.
+            Assert.Equal(new DateTime(2026, 3, 1, 8, 0, 0), lubricator.TimeReceivedUtc);
         }
 
         [Fact]
