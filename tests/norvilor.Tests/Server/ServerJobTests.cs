@@ -271,6 +271,8 @@ namespace norvilor.Tests.Server
             SaveOnServer(mac, "Web point");
             StartInArea("12");
             Assert.NotNull(LubricatorAccess.Shared.Get(mac));
+            // no synchronization left to retrieve the web change before the local one is sent
+            WaitForAutomaticSync();
             // changed on the web a second later (the server stamps to the second)
             Thread.Sleep(1100);
             SaveOnServer(mac, "Changed on the web");
