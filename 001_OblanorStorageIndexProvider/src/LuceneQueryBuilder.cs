@@ -70,9 +70,10 @@ namespace Oblanor.Storage.Index.Provider
                 {
                     throw new QueryException("Query clause error: more than a single clause with NOT");
                 }
-                // NOT accepts exactly one clause and yields a BooleanQuery whose only clause is
-                // MUST_NOT.
+                // NOT accepts exactly one clause and yields a BooleanQuery that matches all
+                // documents but those of its MUST_NOT clause.
                 BooleanQuery result = new BooleanQuery();
+                result.Add(new MatchAllDocsQuery(), Occur.MUST);
                 query = Create(clause.Clauses[0]);
                 result.Add(query, Occur.MUST_NOT);
                 return result;

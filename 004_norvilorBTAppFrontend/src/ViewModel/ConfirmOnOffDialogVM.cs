@@ -68,7 +68,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
             this.signalTaskCmd = new MultiSignalTask();
             this.IsBusy = false;
 
-            // A lubricator reported as On is offered a stop request; any other status, including
+            // A lubricator reported as Ok is offered a stop request; any other status, including
             // null, is offered a start request.
             if (status == LubricatorStatus.Ok)
             {

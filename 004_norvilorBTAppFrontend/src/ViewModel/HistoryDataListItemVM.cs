@@ -163,7 +163,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 if (this.DeviceState.HasValue)
                 {
                     LubricatorStatus val = this.DeviceState.GetValueOrDefault();
-                    // Status is a flag set, so On may be combined with other flags; only the On
+                    // Status is a flag set, so Ok may be combined with other flags; only the Ok
                     // flag is named here.
                     if (val.HasFlag(LubricatorStatus.Ok))
                     {
@@ -185,7 +185,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
         {
             get
             {
-                // Lists every defined flag other than On that is set in DeviceState, one per line.
+                // Lists every defined flag other than Ok that is set in DeviceState, one per line.
                 // A value with several named flags gives several lines; a zero-valued member would
                 // always match. Throws if DeviceState is null.
                 return string.Join(Environment.NewLine, (System.Linq.Enumerable.Cast<byte>(Enum.GetValues(typeof(LubricatorStatus)))

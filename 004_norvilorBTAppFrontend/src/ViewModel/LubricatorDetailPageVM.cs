@@ -233,7 +233,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
             get
             {
                 var state = ConnectionData.DeviceState;
-                // Ok and Empty have their own icons, so only other states get a text, looked up by
+                // Ok and OFF have their own icons, so only other states get a text, looked up by
                 // enum name under LubricatorDeviceState_.
                 if (!string.IsNullOrWhiteSpace(state.ToString()) && state != LubricatorStatus.OFF && state != LubricatorStatus.Ok)
                 {
@@ -1305,7 +1305,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
         {
             switch (purgeState)
             {
-                // Hard, normal and soft purges all show the active icon; any other state shows the
+                // Purge runs 1, 2 and 3 all show the active icon; any other state shows the
                 // idle icon.
                 case LubricatorConnectionData.ePurgeState.Run1:
                     PurgeImage = "Purge_active.png";

@@ -139,7 +139,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 // An enum's ToString is never blank, so this check only rules out a null state.
                 if (!string.IsNullOrWhiteSpace(deviceState.ToString()))
                 {
-                    // OK and Discharging already show through the state icon, so they get no text;
+                    // Ok and OFF already show through the state icon, so they get no text;
                     // any other state is looked up by name in the resources.
                     if (deviceState != LubricatorStatus.OFF && deviceState != LubricatorStatus.Ok)
                     {

@@ -87,7 +87,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
         public double ImageWidthRequest => CalculateLubriatorImageWidth();
 
         /// <summary>
-        /// A broadcast whose drive is Custom counts as not configured.
+        /// A broadcast whose drive is UNCONF counts as not configured.
         /// </summary>
         public bool IsInitilized => LubricatorBroadcastData != null && LubricatorBroadcastData.Drive != LubricatorType.UNCONF ? true : false;
 

@@ -145,6 +145,12 @@ namespace norvilor.Tests.Storage
                 or.Clauses.Add(new QueryCompareClause("Id", QueryCompareOperator.WildcardMatch, "*01"));
                 Assert.Equal(new[] { "01", "03" }, Ids(index, or));
 
+                var not = new QueryGroupClause(QueryGroupOperator.Not);
+                not.Clauses.Add(new QueryCompareClause("Plant", QueryCompareOperator.Value, "north"));
+                Assert.Equal(new[] { "03", "04" }, Ids(index, not));
+                and.Clauses[0] = not;
+                Assert.Equal(new[] { "03", "04" }, Ids(index, and));
+
                 Assert.Equal(new[] { "01", "04" }, Ids(index, new QueryExpressionClause { Field = "Text", Value = "Red Pump", UseAndOperator = true }));
                 Assert.Equal(new[] { "01", "02", "03", "04" }, Ids(index, new QueryExpressionClause { Field = "Text", Value = "red pump" }));
                 Assert.Equal(4, Count(index, new QueryGroupClause()));
