@@ -215,6 +215,7 @@ namespace norvilor.BTApp.Foundation.Models
                     if (lubricatorCache.ContainsKey(lubricator.Id))
                     {
                         lubricator.NativeBleDevice = lubricatorCache[lubricator.Id].NativeBleDevice;
+                        lubricator.TimeReceivedUtc = lubricatorCache[lubricator.Id].TimeReceivedUtc;
                         lubricatorCache[lubricator.Id] = lubricator;
                     }
                 }

@@ -12,7 +12,7 @@ namespace norvilor.BTApp.Frontend.Controls
         /// <summary>
         /// Defaults to an empty title.
         /// </summary>
-        public static readonly BindableProperty PageTitleProperty = BindableProperty.Create("PageTitle", typeof(string), typeof(LubricatorDetailsPageTitleView), "", propertyChanged: PageTitlePropertyChanged);
+        public static readonly BindableProperty PageTitleProperty = BindableProperty.Create("PageTitle", typeof(string), typeof(LubricatorDetailsPageTitleView), "", propertyChanged: PageTitlePropertyChanged, defaultBindingMode: BindingMode.TwoWay);
 
         public LubricatorDetailsPageTitleView()
         {

@@ -16,7 +16,8 @@ namespace norvilor.BTApp.Frontend.Controls
             typeof(string),
             typeof(LubricatorListPageTitleView),
             "",
-            propertyChanged: PageTitlePropertyChanged
+            propertyChanged: PageTitlePropertyChanged,
+            defaultBindingMode: BindingMode.TwoWay
         );
 
         public LubricatorListPageTitleView()

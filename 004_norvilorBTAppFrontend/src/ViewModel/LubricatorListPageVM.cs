@@ -543,15 +543,15 @@ namespace norvilor.BTApp.Frontend.ViewModel
         {
             Lubricator lubricator = LubricatorAccess.Shared.Get(e.LubricatorId);
             // Adds an item only when none with the same id is in the list, so repeated broadcasts
-            // do not duplicate rows.
-            if (LubricatorsOriginalList.Any(item => item.Id == lubricator.Id) == false)
+            // do not duplicate rows, and only while no search is set, so the search's rows stay.
+            if (LubricatorsOriginalList.Any(item => item.Id == lubricator.Id) == false && string.IsNullOrWhiteSpace(SearchTerm))
             {
                 _lubricatorsOriginalList.Add(new LubricatorListItemVM(lubricator));
             }
             if (lubricator.InConflict == false)
             {
                 // The list is rebuilt only when the lubricator is not in conflict and the sort is
-                // by signal strength.
+                // by time received.
                 if (SortAndFilterDialogVM.Instance.SortBy != (int)SortCriteria.Id || SortAndFilterDialogVM.Instance.SecondaryFilterBy != (int)SecondayFilterOption.All)
                 {
                     if (SortAndFilterDialogVM.Instance.SortBy.Equals((int)SortCriteria.LastTimeReceived))

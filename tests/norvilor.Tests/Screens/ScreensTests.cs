@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Android.Bluetooth;
 using norvilor.BTApp.Droid;
 using norvilor.BTApp.Foundation;
 using norvilor.BTApp.Foundation.ApiConnection;
@@ -9,6 +10,7 @@ using norvilor.BTApp.Foundation.Configuration;
 using norvilor.BTApp.Foundation.DataStorage;
 using norvilor.BTApp.Foundation.Interfaces;
 using norvilor.BTApp.Foundation.Models;
+using norvilor.BTApp.Foundation.Models.DataAccess;
 using norvilor.BTApp.Frontend;
 using norvilor.BTApp.Frontend.Controls;
 using norvilor.BTApp.Frontend.Dialogs;
@@ -160,6 +162,53 @@ namespace norvilor.Tests.Screens
         }
 
         [Fact]
+        public void SearchSortAndFilterHoldWhileLubricatorsBroadcast()
+        {
+            var list = StartOnList();
+            var vm = (LubricatorListPageVM)list.BindingContext;
+            var played = BluetoothDeviceStandIn.Lubricators.Select(l => l.Address).ToList();
+            Func<List<string>> shown = () => vm.Lubricators.Select(l => l.Id?.Replace('-', ':').ToUpperInvariant()).ToList();
+            Assert.True(Screen.RunUntil(() => played.All(shown().Contains), AppHost.Timeout));
+            var heard = DateTime.UtcNow;
+
+            vm.SearchCommand.Execute(null);
+            list.FindByName<SearchBar>("searchBar").Text = "zzz";
+            Assert.True(Screen.RunUntil(() => vm.Lubricators.Count == 0, AppHost.Timeout));
+            // Each lubricator broadcasts again within a second: none comes back.
+            Assert.False(Screen.RunUntil(() => vm.Lubricators.Count > 0, TimeSpan.FromSeconds(3)));
+            vm.CancelSearchOperationCommand.Execute(null);
+
+            // Longer than a lubricator counts as received since its last stored broadcast.
+            Screen.RunUntil(() => DateTime.UtcNow - heard > TimeSpan.FromSeconds(13), AppHost.Timeout);
+            try
+            {
+                vm.SortCommand.Execute(null);
+                var sortDialog = Find<SortDialog>(AppHost.WaitFor<DialogContentPage>(), d => true);
+                Find<Picker>(sortDialog, p => true).SelectedIndex = (int)SortOptions.Plant;
+                Tap(Find<norvilor.BTApp.Frontend.Controls.RadioButton>(sortDialog, r => r.Title == ResourceLoader.Instance["SortDialog_Asc"]));
+                ((SortDialogVM)sortDialog.BindingContext).SortButtonCommand.Execute(null);
+                AppHost.WaitFor<LubricatorListPage>();
+                Screen.Drain(AppHost.Timeout);
+                var rows = shown();
+                Assert.Subset(rows.ToHashSet(), played.ToHashSet());
+                var stored = LubricatorAccess.Shared.GetAll(DataFetchModelAccess.Current, UserDataAccess.GetUser.UserModel).Select(l => l.Id?.Replace('-', ':').ToUpperInvariant());
+                Assert.Equal(stored.Where(rows.Contains), rows);
+                Assert.False(Screen.RunUntil(() => !shown().SequenceEqual(rows), TimeSpan.FromSeconds(3)));
+
+                SortAndFilter(list, "SortFilterDialog_FilterByAllDescription", null, SecondayFilterOption.CurrentlyReceivable);
+                Assert.Subset(shown().ToHashSet(), played.ToHashSet());
+                SortAndFilter(list, null, null, SecondayFilterOption.All, clear: true);
+                Screen.Drain(AppHost.Timeout);
+                Assert.Equal(rows.OrderBy(r => r), shown().OrderBy(r => r));
+            }
+            finally
+            {
+                DataFetchModelAccess.Current.SortModel = new Sort();
+                DataFetchModelAccess.Save();
+            }
+        }
+
+        [Fact]
         public void SortDialogOrderIsKeptAcrossRestart()
         {
             var list = StartOnList();
@@ -226,7 +275,10 @@ namespace norvilor.Tests.Screens
                 vm.LanguageSelectedCommand.Execute(new ItemTappedEventArgs(null, vm.SupportedLanguages.Single(l => l.LanguageCulture.Name == "de"), 1));
                 AppHost.WaitForText("Einstellungen");
                 Assert.Contains("Deutsch", Screen.VisibleTexts(settings));
-                Assert.Equal(new[] { "Übersicht", "Mehr" }, ((TabPage)Application.Current.MainPage).Children.Select(c => c.Title));
+                var tabs = (TabPage)Application.Current.MainPage;
+                Assert.Equal(new[] { "Übersicht", "Mehr" }, tabs.Children.Select(c => c.Title));
+                // the overview's own heading follows too
+                Assert.Contains("Übersicht", Screen.VisibleTexts(((NavigationPage)tabs.Children[0]).CurrentPage));
 
                 Application.Current.SendSleep();
                 AppHost.Start();
