@@ -43,11 +43,14 @@ namespace norvilor.BTApp.Foundation.ApiConnection
                 throw new IncompatibleLubricatorException($"Discharge period {broadcastData.RunTimeValue} {broadcastData.RunTimeBase} of lubricator \"{lubricator.Id}\" is invalid.", IncompatibliltyReason.InvalidPeriod);
             }
 
-            var period = masterData.Periods.FirstOrDefault(item => item.Days == broadcastData.DischargePeriod
+            // The server's period in days, as the device counts its runtime: a week of 7 days, a
+            // month of exactly 30.
+            var days = broadcastData.RunTimeValue * (broadcastData.RunTimeBase == RunTimeBaseUnit.MONTHS ? 30 : 7);
+            var period = masterData.Periods.FirstOrDefault(item => item.Days == days
                 && masterData.ProductFamilyPeriodRelations.Any(relation => relation.PmProductFamilyId == productFamily.Id && relation.PmPeriodId == item.Id));
             if (period == null)
             {
-                throw new IncompatibleLubricatorException($"No period of {broadcastData.DischargePeriod} days found for product family {productFamily.AbasNum}.", IncompatibliltyReason.NoMatchingPeriod);
+                throw new IncompatibleLubricatorException($"No period of {days} days found for product family {productFamily.AbasNum}.", IncompatibliltyReason.NoMatchingPeriod);
             }
 
             // An ULTRA takes the family's volume whatever the canister says; the canister size
@@ -68,7 +71,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection
                 DriveUnitId = driveUnitRelation.PmDriveUnitId,
                 PeriodId = period.Id,
                 VolumeId = volume.Id,
-                DispenseTime = broadcastData.DischargePeriod,
+                DispenseTime = days,
                 Amount = 1,
                 MacAddress = lubricator.Id,
                 UpdatedAt = lubricator.ZalvevelUpdatedAt,
@@ -153,8 +156,9 @@ namespace norvilor.BTApp.Foundation.ApiConnection
         }
 
         /// <summary>
-        /// Months where the days are a whole number of months (as ModelHelper counts them), else
-        /// weeks where they are a whole number of weeks, else days; 0 days gives no runtime.
+        /// Months where the days are whole months of exactly 30, else weeks where they are whole
+        /// weeks, else days; each value must fit the runtime's 6 bits (under 64). Days that none
+        /// of these encode, and 0 days, give no runtime.
         /// </summary>
         private static (RunTimeBaseUnit? unit, int value) ToRunTime(int days)
         {
@@ -163,18 +167,17 @@ namespace norvilor.BTApp.Foundation.ApiConnection
                 return (null, 0);
             }
 
-            var months = (int)Math.Round(days / 30.4);
-            if (months > 0 && ModelHelper.CalculateDischargePeriod(RunTimeBaseUnit.MONTHS, months) == days)
+            if (days % 30 == 0 && days / 30 < 64)
             {
-                return (RunTimeBaseUnit.MONTHS, months);
+                return (RunTimeBaseUnit.MONTHS, days / 30);
             }
 
-            if (days % 7 == 0)
+            if (days % 7 == 0 && days / 7 < 64)
             {
                 return (RunTimeBaseUnit.WEEKS, days / 7);
             }
 
-            return (RunTimeBaseUnit.DAYS, days);
+            return days < 64 ? (RunTimeBaseUnit.DAYS, days) : ((RunTimeBaseUnit?)null, 0);
         }
     }
 }

@@ -399,7 +399,6 @@ namespace norvilor.BTApp.Foundation.ApiConnection
 				var pagedResult = await context.Client.GetUserApplicationsByAccountIdAsync(
 					accountId: context.AreaId,
 					includeImage: context.IncludePictures,
-					bluetoothOnly: true,
 					modifiedSince: modifiedSince,
 					cancellationToken: cancellationToken);
 
@@ -551,11 +550,6 @@ namespace norvilor.BTApp.Foundation.ApiConnection
 			if (!string.IsNullOrEmpty(userApplication.CustomType))
 			{
 				return false; // type should not be set
-			}
-
-			if (string.IsNullOrEmpty(userApplication.MacAddress))
-			{
-				return false; // required by fields
 			}
 
 			return true;

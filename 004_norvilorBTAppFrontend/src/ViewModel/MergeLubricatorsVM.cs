@@ -83,6 +83,8 @@ namespace norvilor.BTApp.Frontend.ViewModel
 
                     if (result.Succeeded)
                     {
+                        // The detail page shows the lubricator as the merge stored it.
+                        LubricatorDetailPageVM.Instance.UpdateLubricatorDetailPage(LubricatorDetailPageVM.Instance.LubricatorVM, navigation);
                         await navigation.PopAsync();
                     }
                     else

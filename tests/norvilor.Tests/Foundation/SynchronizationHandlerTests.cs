@@ -13,12 +13,12 @@ namespace norvilor.Tests.Foundation
     /// </summary>
     public class SynchronizationHandlerTests
     {
-        // product family STAR (abas 4001) with drive unit 11, periods of 182 and 91 days and a
+        // product family STAR (abas 4001) with drive unit 11, periods of 180 and 91 days and a
         // 250 cm3 volume
         private static readonly ZalvevelMasterData MasterData = new ZalvevelMasterData(
             new[] { new PmProductFamily { Id = 1, AbasNum = 4001 } },
             new[] { new PmDriveUnit { Id = 11 } },
-            new[] { new PmPeriod { Id = 21, Days = 182 }, new PmPeriod { Id = 22, Days = 91 } },
+            new[] { new PmPeriod { Id = 21, Days = 180 }, new PmPeriod { Id = 22, Days = 91 } },
             new[] { new PmVolume { Id = 31, Volume = 250 } },
             new[] { new PmProductFamilyDriveUnitRelation { PmProductFamilyId = 1, PmDriveUnitId = 11 } },
             new[] { new PmProductFamilyPeriodRelation { PmProductFamilyId = 1, PmPeriodId = 21 }, new PmProductFamilyPeriodRelation { PmProductFamilyId = 1, PmPeriodId = 22 } },

@@ -32,19 +32,20 @@ namespace norvilor.Tests.Server
             AppHost.Server.Store.UserApplications.FirstOrDefault(a => string.Equals(a.MacAddress, mac, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>
-        /// A user application entered on the web (account 12, a STAR with 250 ml and 84 days).
+        /// A user application entered on the web (account 12, a STAR with 250 ml and by default
+        /// 84 days).
         /// </summary>
-        private static void SaveOnServer(string mac, string point)
+        private static void SaveOnServer(string mac, string point, int periodId = 14, int days = 84)
         {
-            var record = JsonDocument.Parse($"{{\"account_id\":\"12\",\"productfamily_id\":1,\"driveunit_id\":1,\"volume_id\":3,\"period_id\":14,\"dispense_time\":84,\"amount\":1,\"plant\":\"Web plant\",\"area\":\"Web area\",\"point\":\"{point}\",\"mac_addr\":\"{mac}\"}}");
+            var record = JsonDocument.Parse($"{{\"account_id\":\"12\",\"productfamily_id\":1,\"driveunit_id\":1,\"volume_id\":3,\"period_id\":{periodId},\"dispense_time\":{days},\"amount\":1,\"plant\":\"Web plant\",\"area\":\"Web area\",\"point\":\"{point}\",\"mac_addr\":\"{mac}\"}}");
             Assert.NotNull(AppHost.Server.Store.Save(Demo, record.RootElement).Saved);
         }
 
         /// <summary>
         /// A configured STAR stored as the Bluetooth path stores it after reading its connection
-        /// data, last received a minute ago.
+        /// data, last received a minute ago; by default with 12 weeks.
         /// </summary>
-        private static void StoreLocally(string mac, string area, string point)
+        private static void StoreLocally(string mac, string area, string point, RunTimeBaseUnit unit = RunTimeBaseUnit.WEEKS, int value = 12)
         {
             LubricatorAccess.Shared.InsertOrReplace(new Lubricator
             {
@@ -53,7 +54,7 @@ namespace norvilor.Tests.Server
                 CustomerAreaId = area,
                 Source = Lubricator.DataSource.Connection,
                 TimeReceivedUtc = DateTime.UtcNow.AddMinutes(-1),
-                BroadcastData = new LubricatorBroadcastData { LubricatorId = mac, Drive = LubricatorType.STAR, CanisterSize = LubricatorCanisterType.LC250, RunTimeBase = RunTimeBaseUnit.WEEKS, RunTimeValue = 12 },
+                BroadcastData = new LubricatorBroadcastData { LubricatorId = mac, Drive = LubricatorType.STAR, CanisterSize = LubricatorCanisterType.LC250, RunTimeBase = unit, RunTimeValue = value },
                 ConnectionData = new LubricatorConnectionData { MacAddress = mac, Plant = "Plant", Area = "Area", Point = point }
             });
         }
@@ -200,16 +201,19 @@ namespace norvilor.Tests.Server
         public void Synchronize_FromSyncDialog_SendsChangedAndRetrievesChangedWithPictures()
         {
             string local = NewMac(), web = NewMac();
-            SaveOnServer(web, "Web point");
+            // 90 days on the web, 4 months on the device: a month counts 30 days both ways
+            SaveOnServer(web, "Web point", 15, 90);
             var list = StartInArea("12", () =>
             {
-                StoreLocally(local, "12", "Local point");
+                StoreLocally(local, "12", "Local point", RunTimeBaseUnit.MONTHS, 4);
                 ImageHandler.DeleteImage(ImageHandler.GetProductFamilyImageId(4001));
             });
 
             Assert.True(Screen.Dialogs.Count == 0, string.Join(" | ", Screen.Dialogs.Select(d => d.Message)));
-            Assert.Equal("Local point", OnServer(local)?.Point);
+            Assert.Equal(("Local point", 21, 120), (OnServer(local)?.Point, OnServer(local)?.PeriodId, OnServer(local)?.DispenseTime));
+            Assert.NotNull(LubricatorAccess.Shared.Get(local));
             Assert.Equal(Lubricator.DataSource.ZALVEVEL, LubricatorAccess.Shared.Get(web)?.Source);
+            Assert.Equal(((RunTimeBaseUnit?)RunTimeBaseUnit.MONTHS, 3), (LubricatorAccess.Shared.Get(web).BroadcastData.RunTimeBase, LubricatorAccess.Shared.Get(web).BroadcastData.RunTimeValue));
             var item = ((LubricatorListPageVM)list.BindingContext).Lubricators.First(l => l.Id == web);
             Assert.EndsWith("PF-4001", item.ImageSource);
             Assert.Contains("Web point", Screen.VisibleTexts(list));
@@ -290,20 +294,9 @@ namespace norvilor.Tests.Server
         {
             string mac = NewMac();
             var unlinked = AppHost.Server.Store.UserApplications.First(a => a.Id == 2);
-            var list = StartInArea("11", () =>
-            {
-                StoreLocally(mac, "11", "Field point");
-                // the unlinked entry as the server has it
-                LubricatorAccess.Shared.InsertOrReplace(new Lubricator
-                {
-                    UId = Guid.NewGuid().ToString(),
-                    CustomerAreaId = "11",
-                    ZalvevelAppId = unlinked.Id,
-                    Source = Lubricator.DataSource.ZALVEVEL,
-                    BroadcastData = new LubricatorBroadcastData(),
-                    ConnectionData = new LubricatorConnectionData { Plant = unlinked.Plant, Area = unlinked.Area, Point = unlinked.Point }
-                });
-            }, synchronizedJustNow: true);
+            // the start's synchronization retrieves the area's entries, the unlinked one too
+            var list = StartInArea("11", () => StoreLocally(mac, "11", "Field point"));
+            Assert.Contains(LubricatorAccess.Shared.GetAllUnlinkedLubricators(), l => l.ZalvevelAppId == unlinked.Id);
 
             var listVm = (LubricatorListPageVM)list.BindingContext;
             listVm.LubricatorTappedCommand.Execute(new ItemTappedEventArgs(null, listVm.Lubricators.First(l => l.Id == mac), 0));
@@ -318,6 +311,8 @@ namespace norvilor.Tests.Server
             mergeVm.LubricatorTappedCommand.Execute(new ItemTappedEventArgs(null, mergeVm.Lubricators.Single(l => l.ZalvevelAppId == unlinked.Id), 0));
 
             AppHost.WaitFor<LubricatorDetailPage>();
+            AppHost.WaitForText(unlinked.Point);
+            Assert.Equal(unlinked.Point, listVm.Lubricators.First(l => l.Id == mac).Point);
             Assert.Equal(2, OnServer(mac)?.Id);
             Assert.Equal(2, LubricatorAccess.Shared.Get(mac).ZalvevelAppId);
             Assert.DoesNotContain(LubricatorAccess.Shared.GetAllUnlinkedLubricators(), l => l.ZalvevelAppId == unlinked.Id);
