@@ -1,4 +1,5 @@
-// Stand-in for Xamarin.Essentials' DeviceInfo and DeviceDisplay: the values of an Android phone.
+// Stand-in for Xamarin.Essentials' DeviceInfo and DeviceDisplay: the values of an Android phone, or
+// of a tablet where the environment variable ANDROID_IDIOM is Tablet (as in the Android stand-in).
 using System;
 
 namespace Xamarin.Essentials
@@ -35,6 +36,8 @@ namespace Xamarin.Essentials
 
         public static DeviceIdiom Phone { get; } = new DeviceIdiom("Phone");
 
+        public static DeviceIdiom Tablet { get; } = new DeviceIdiom("Tablet");
+
         public override string ToString() => name ?? string.Empty;
     }
 
@@ -48,9 +51,11 @@ namespace Xamarin.Essentials
 
         public static DevicePlatform Platform => DevicePlatform.Android;
 
-        public static DeviceIdiom Idiom => DeviceIdiom.Phone;
+        public static DeviceIdiom Idiom => IsTablet ? DeviceIdiom.Tablet : DeviceIdiom.Phone;
 
         public static DeviceType DeviceType => DeviceType.Physical;
+
+        internal static bool IsTablet => string.Equals(Environment.GetEnvironmentVariable("ANDROID_IDIOM"), "Tablet", StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
@@ -75,8 +80,9 @@ namespace Xamarin.Essentials
     public static class DeviceDisplay
     {
         /// <summary>
-        /// A 720 x 1280 pixel portrait screen at density 2, the same as the Android stand-in's.
+        /// A 720 x 1280 pixel portrait screen, or a tablet's 2560 x 1600 landscape one, at density 2,
+        /// the same as the Android stand-in's.
         /// </summary>
-        public static DisplayInfo MainDisplayInfo => new DisplayInfo(720, 1280, 2);
+        public static DisplayInfo MainDisplayInfo => DeviceInfo.IsTablet ? new DisplayInfo(2560, 1600, 2) : new DisplayInfo(720, 1280, 2);
     }
 }

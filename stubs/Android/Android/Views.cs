@@ -8,7 +8,7 @@ using Android.Graphics;
 
 namespace Android.Views
 {
-    public class View
+    public partial class View
     {
         public View(Context context)
         {

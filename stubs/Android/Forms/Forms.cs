@@ -1,6 +1,7 @@
 // Stand-in for Xamarin.Forms.Platform.Android's Forms.Init: installs a platform with no display.
 // Work for the UI thread goes to a queue that the one driving the app runs (see Screen); animations
-// finish at once; dialogs are answered through Screen.
+// finish at once; dialogs are answered through Screen. The device is a phone, or a tablet where the
+// environment variable ANDROID_IDIOM is Tablet.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,7 +23,9 @@ namespace Xamarin.Forms
         {
             Screen.Start(activity);
             Device.PlatformServices = new PlatformServices();
-            Device.SetIdiom(TargetIdiom.Phone);
+            var tablet = string.Equals(Environment.GetEnvironmentVariable("ANDROID_IDIOM"), "Tablet", StringComparison.OrdinalIgnoreCase);
+            Device.SetIdiom(tablet ? TargetIdiom.Tablet : TargetIdiom.Phone);
+            Device.Info = new ScreenInfo(tablet);
             DependencyService.RegisterSingleton<ISystemResourcesProvider>(new SystemResourcesProvider());
             DependencyService.RegisterSingleton<IDeserializer>(new PropertyStore());
             Registrar.RegisterAll(new[] { typeof(ExportRendererAttribute) });
@@ -84,6 +87,25 @@ namespace Xamarin.Forms
             public void OpenUriAction(Uri uri) => throw new NotSupportedException();
 
             public void QuitApplication() => throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// The screen in device-independent units: a phone of 360 x 640 held upright, or a tablet
+        /// of 1280 x 800 held across, both at density 2.
+        /// </summary>
+        class ScreenInfo : DeviceInfo
+        {
+            public ScreenInfo(bool tablet)
+            {
+                ScaledScreenSize = tablet ? new Size(1280, 800) : new Size(360, 640);
+                CurrentOrientation = tablet ? DeviceOrientation.Landscape : DeviceOrientation.Portrait;
+            }
+
+            public override Size PixelScreenSize => new Size(ScaledScreenSize.Width * ScalingFactor, ScaledScreenSize.Height * ScalingFactor);
+
+            public override Size ScaledScreenSize { get; }
+
+            public override double ScalingFactor => 2;
         }
 
         /// <summary>

@@ -4,8 +4,11 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Platform.Android.AppCompat;
@@ -123,8 +126,8 @@ namespace Xamarin.Forms.Platform.Android
 
         /// <summary>
         /// The texts a user sees on the page: its title in a navigation bar, labels, buttons, entries
-        /// and search bars (or their placeholders), pickers and the items of its lists, in tree
-        /// order.
+        /// and search bars (or their placeholders), pickers, the items of its lists and the text of
+        /// the pages its web views load, in tree order.
         /// </summary>
         public static List<string> VisibleTexts(Page page)
         {
@@ -265,6 +268,12 @@ namespace Xamarin.Forms.Platform.Android
                 case Picker picker:
                     Add(texts, picker.SelectedIndex >= 0 ? picker.Items[picker.SelectedIndex] : picker.Title);
                     break;
+                case WebView webView when webView.Source is UrlWebViewSource source:
+                    foreach (var line in WebPageText(source.Url).Split('\n'))
+                    {
+                        Add(texts, line.Trim());
+                    }
+                    break;
                 case ListView list:
                     foreach (Cell cell in list.TemplatedItems)
                     {
@@ -288,6 +297,23 @@ namespace Xamarin.Forms.Platform.Android
             {
                 Collect(child, texts);
             }
+        }
+
+        /// <summary>
+        /// What a web view shows for the address, as text: an app's asset (file:///android_asset/,
+        /// the Assets folder beside the app) without its markup, else Android's error page.
+        /// </summary>
+        static string WebPageText(string url)
+        {
+            const string assets = "file:///android_asset/";
+            var path = url != null && url.StartsWith(assets) ? Path.Combine(AppContext.BaseDirectory, "Assets", url.Substring(assets.Length)) : null;
+            if (path == null || !File.Exists(path))
+            {
+                return "Webpage not available";
+            }
+            // One line a block: the source's line breaks are spaces, each tag ends a line.
+            var body = Regex.Replace(File.ReadAllText(path), "<head>.*</head>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            return WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(body, "\\s+", " "), "<[^>]*>", "\n"));
         }
 
         static void Add(List<string> texts, string text)

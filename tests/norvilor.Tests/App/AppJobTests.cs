@@ -83,6 +83,8 @@ namespace norvilor.Tests.App
                 .Where(i => expected.Any(e => e.Item1 == i.Item1)).OrderBy(i => i.Item1).ToArray();
 
             Assert.True(Screen.RunUntil(() => shown().SequenceEqual(expected), AppHost.Timeout), string.Join(" | ", shown()));
+            // the scan needs the location permission, which the start asked the user for
+            Assert.Contains(Android.Manifest.Permission.AccessFineLocation, Android.App.Activity.RequestedPermissions);
         }
 
         [Fact]

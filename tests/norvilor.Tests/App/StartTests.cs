@@ -1,6 +1,10 @@
+using System;
+using norvilor.BTApp.Frontend;
 using norvilor.BTApp.Frontend.Dialogs;
 using norvilor.BTApp.Frontend.Pages;
+using norvilor.BTApp.Frontend.ViewModel;
 using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace norvilor.Tests.App
@@ -26,6 +30,27 @@ namespace norvilor.Tests.App
             AppHost.Start();
             var page = AppHost.WaitFor<LubricatorListPage>();
             Assert.IsType<TabPage>(page.Parent.Parent);
+        }
+
+        [Fact]
+        public void TabletStartShowsMenuBesideOverview()
+        {
+            AppHost.Start();
+            AppHost.StoreUser(loggedIn: true);
+            Environment.SetEnvironmentVariable("ANDROID_IDIOM", "Tablet");
+            try
+            {
+                AppHost.Start();
+                // under the synchronization dialog a start may show
+                var main = Assert.IsType<MainPage>(Application.Current.MainPage);
+                Assert.Contains(ResourceLoader.Instance["MenuPageList_Settings"], Screen.VisibleTexts(main));
+                ((MenuPageVM)main.Flyout.BindingContext).SettingsTappedCommand.Execute(null);
+                Assert.True(Screen.RunUntil(() => ((NavigationPage)main.Detail).CurrentPage is SettingsPage, AppHost.Timeout));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ANDROID_IDIOM", null);
+            }
         }
     }
 }

@@ -313,6 +313,7 @@ namespace norvilor.Tests.Screens
             AppHost.WaitFor<SettingsPage>();
             Tap(more.FindByName<Label>("lblFaq"));
             var faq = AppHost.WaitFor<FAQPage>();
+            AppHost.WaitForText("How do I connect to a lubricator?");
             Assert.Equal(DependencyService.Get<IBaseUrl>().GetFaq(), ((UrlWebViewSource)Find<WebView>(faq, w => true).Source).Url);
 
             var options = Find<MenuOptions>(more, o => true);

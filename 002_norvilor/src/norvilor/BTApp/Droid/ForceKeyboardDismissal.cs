@@ -1,3 +1,5 @@
+using Android.Content;
+using Android.Views.InputMethods;
 using norvilor.BTApp.Foundation.Interfaces;
 using Xamarin.Forms;
 
@@ -6,12 +8,15 @@ using Xamarin.Forms;
 namespace norvilor.BTApp.Droid
 {
     /// <summary>
-    /// Nothing to do: this head shows no soft keyboard.
+    /// Hides the soft keyboard of the activity's window through the input method manager.
     /// </summary>
     public class ForceKeyboardDismissal : IForceKeyboardDismissal
     {
         public void DismissKeyboard()
         {
+            var activity = MainActivity.Instance;
+            var inputMethodManager = activity.GetSystemService(Context.InputMethodService) as InputMethodManager;
+            inputMethodManager?.HideSoftInputFromWindow(activity.Window.DecorView.WindowToken, HideSoftInputFlags.None);
         }
     }
 }

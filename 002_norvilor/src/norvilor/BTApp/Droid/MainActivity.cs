@@ -10,8 +10,14 @@ namespace norvilor.BTApp.Droid
     /// </summary>
     public class MainActivity : FormsAppCompatActivity
     {
+        /// <summary>
+        /// The activity last created, through which the platform services reach Android.
+        /// </summary>
+        internal static MainActivity Instance { get; private set; }
+
         protected override void OnCreate(Bundle savedInstanceState)
         {
+            Instance = this;
             base.OnCreate(savedInstanceState);
             global::Xamarin.Forms.Forms.Init(this, savedInstanceState);
             LoadApplication(new App());

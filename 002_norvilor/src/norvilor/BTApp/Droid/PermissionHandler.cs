@@ -1,3 +1,5 @@
+using Android;
+using Android.Content.PM;
 using norvilor.BTApp.Foundation.Interfaces;
 using Xamarin.Forms;
 
@@ -6,14 +8,21 @@ using Xamarin.Forms;
 namespace norvilor.BTApp.Droid
 {
     /// <summary>
-    /// Every permission counts as granted, so there is nothing to request.
+    /// Checks and requests permissions through the activity. Bluetooth itself is granted at
+    /// install; at run time Android asks only for the location, without which a Bluetooth LE scan
+    /// finds nothing.
     /// </summary>
     public class PermissionHandler : IPermissionHandler
     {
-        public bool HasPermission(PermissionRequestCodes code) => true;
+        public bool HasPermission(PermissionRequestCodes code) =>
+            MainActivity.Instance.CheckSelfPermission(Manifest.Permission.AccessFineLocation) == Permission.Granted;
 
         public void CheckPermission(PermissionRequestCodes code)
         {
+            if (!HasPermission(code))
+            {
+                MainActivity.Instance.RequestPermissions(new[] { Manifest.Permission.AccessFineLocation }, (int)code);
+            }
         }
     }
 }
