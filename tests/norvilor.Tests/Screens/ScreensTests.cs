@@ -69,6 +69,9 @@ namespace norvilor.Tests.Screens
             // Dialogs that earlier tests left open belong to apps no longer shown; they would keep
             // the sort dialog from opening.
             ((System.Collections.IDictionary)typeof(DialogHandler).GetField("presentedDialogs", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+            // So do the list pages of those apps still refetch on every sort, which blocks the UI
+            // queue for seconds; on a phone one app runs, so only the one started next listens.
+            typeof(DataFetchHandler).GetField("FetchData", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(DataFetchHandler.Instance, null);
             AppHost.Start();
             return AppHost.WaitFor<LubricatorListPage>();
         }
@@ -103,6 +106,20 @@ namespace norvilor.Tests.Screens
             var tabs = (TabPage)Application.Current.MainPage;
             tabs.CurrentPage = tabs.Children[1];
             return AppHost.WaitFor<MorePage>();
+        }
+
+        /// <summary>
+        /// Opens the sort dialog from the title view, picks the option and the direction (the
+        /// resource key of its radio button) and sorts; returns the overview shown again.
+        /// </summary>
+        static LubricatorListPage SortWithDialog(LubricatorListPage list, SortOptions option, string directionKey)
+        {
+            ((LubricatorListPageVM)list.BindingContext).SortCommand.Execute(null);
+            var sortDialog = Find<SortDialog>(AppHost.WaitFor<DialogContentPage>(), d => true);
+            Find<Picker>(sortDialog, p => true).SelectedIndex = (int)option;
+            Tap(Find<norvilor.BTApp.Frontend.Controls.RadioButton>(sortDialog, r => r.Title == ResourceLoader.Instance[directionKey]));
+            ((SortDialogVM)sortDialog.BindingContext).SortButtonCommand.Execute(null);
+            return AppHost.WaitFor<LubricatorListPage>();
         }
 
         /// <summary>
@@ -180,14 +197,12 @@ namespace norvilor.Tests.Screens
 
             // Longer than a lubricator counts as received since its last stored broadcast.
             Screen.RunUntil(() => DateTime.UtcNow - heard > TimeSpan.FromSeconds(13), AppHost.Timeout);
+            // and each was heard within the last 3 s: the scan runs and the UI queue has caught up
+            // with the broadcasts
+            Assert.True(Screen.RunUntil(() => played.All(id => vm.Lubricators.Any(l => l.Id?.Replace('-', ':').ToUpperInvariant() == id && DateTime.UtcNow - l.Lubricator.TimeReceivedUtc < TimeSpan.FromSeconds(3))), AppHost.Timeout));
             try
             {
-                vm.SortCommand.Execute(null);
-                var sortDialog = Find<SortDialog>(AppHost.WaitFor<DialogContentPage>(), d => true);
-                Find<Picker>(sortDialog, p => true).SelectedIndex = (int)SortOptions.Plant;
-                Tap(Find<norvilor.BTApp.Frontend.Controls.RadioButton>(sortDialog, r => r.Title == ResourceLoader.Instance["SortDialog_Asc"]));
-                ((SortDialogVM)sortDialog.BindingContext).SortButtonCommand.Execute(null);
-                AppHost.WaitFor<LubricatorListPage>();
+                SortWithDialog(list, SortOptions.Plant, "SortDialog_Asc");
                 Screen.Drain(AppHost.Timeout);
                 var rows = shown();
                 Assert.Subset(rows.ToHashSet(), played.ToHashSet());
@@ -214,13 +229,7 @@ namespace norvilor.Tests.Screens
             var list = StartOnList();
             try
             {
-                ((LubricatorListPageVM)list.BindingContext).SortCommand.Execute(null);
-                var sortDialog = Find<SortDialog>(AppHost.WaitFor<DialogContentPage>(), d => true);
-                var vm = (SortDialogVM)sortDialog.BindingContext;
-                Find<Picker>(sortDialog, p => true).SelectedIndex = (int)SortOptions.Plant;
-                Tap(Find<norvilor.BTApp.Frontend.Controls.RadioButton>(sortDialog, r => r.Title == ResourceLoader.Instance["SortDialog_Desc"]));
-                vm.SortButtonCommand.Execute(null);
-                list = AppHost.WaitFor<LubricatorListPage>();
+                list = SortWithDialog(list, SortOptions.Plant, "SortDialog_Desc");
                 Assert.Equal(new[] { "ScrPlantC", "ScrPlantB", "ScrPlantA" }, Listed(list));
 
                 // A new process reads the fetch model from storage again.
