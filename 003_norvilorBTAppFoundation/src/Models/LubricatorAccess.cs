@@ -216,6 +216,7 @@ namespace norvilor.BTApp.Foundation.Models
                     {
                         lubricator.NativeBleDevice = lubricatorCache[lubricator.Id].NativeBleDevice;
                         lubricator.TimeReceivedUtc = lubricatorCache[lubricator.Id].TimeReceivedUtc;
+                        lubricator.ConnectionState = lubricatorCache[lubricator.Id].ConnectionState;
                         lubricatorCache[lubricator.Id] = lubricator;
                     }
                 }
