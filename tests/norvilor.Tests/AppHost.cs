@@ -1,8 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using norvilor.BTApp.Droid;
+using norvilor.BTApp.Foundation;
+using norvilor.BTApp.Foundation.ApiConnection;
 using norvilor.BTApp.Foundation.Models.DataAccess;
+using norvilor.BTApp.Frontend.Helper;
+using norvilor.BTApp.Frontend.ViewModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
@@ -35,9 +40,43 @@ namespace norvilor.Tests
         /// </summary>
         public static Page Start()
         {
+            // Dialogs that earlier starts left open belong to apps no longer shown; they would keep
+            // the next dialog from opening.
+            ((System.Collections.IDictionary)typeof(DialogHandler).GetField("presentedDialogs", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+            DetachListPages();
+            // Nor does the app of the earlier start run its pending automatic synchronization,
+            // which would run with the user this start finds.
+            if (Application.Current is norvilor.BTApp.Frontend.App app)
+            {
+                var debounced = (Action)typeof(norvilor.BTApp.Frontend.App).GetProperty("OnSynchronizeDebounced", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app);
+                var timer = debounced.Target.GetType().GetFields().Select(f => f.GetValue(debounced.Target)).OfType<System.Threading.Timer>().Single();
+                timer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+            }
             new MainActivity().PerformCreate(null);
             Screen.Drain(Timeout);
             return Screen.CurrentPage;
+        }
+
+        /// <summary>
+        /// The list pages of earlier starts stay subscribed to the shared events and refetch on
+        /// broadcasts and sorts, which blocks the UI queue for seconds; on a phone one app runs,
+        /// so only the one started next listens.
+        /// </summary>
+        static void DetachListPages()
+        {
+            foreach (var (type, owner) in new (Type, object)[] { (typeof(CommunicationManager), CommunicationManager.Instance), (typeof(DataFetchHandler), DataFetchHandler.Instance), (typeof(SynchronizationManager), null) })
+            {
+                foreach (var field in type.GetFields(BindingFlags.NonPublic | (owner == null ? BindingFlags.Static : BindingFlags.Instance)).Where(f => typeof(Delegate).IsAssignableFrom(f.FieldType)))
+                {
+                    var handler = (Delegate)field.GetValue(owner);
+                    foreach (var listPage in handler?.GetInvocationList().Where(d => d.Target is LubricatorListPageVM) ?? Enumerable.Empty<Delegate>())
+                    {
+                        typeof(LubricatorListPageVM).GetMethod("OnDisappearing", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(listPage.Target, null);
+                        handler = Delegate.Remove(handler, listPage);
+                    }
+                    field.SetValue(owner, handler);
+                }
+            }
         }
 
         /// <summary>

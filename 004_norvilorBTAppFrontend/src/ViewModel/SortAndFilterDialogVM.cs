@@ -398,16 +398,18 @@ namespace norvilor.BTApp.Frontend.ViewModel
         #endregion
 
        /// <summary>
-       /// The filtering runs on a worker thread, and only the assignment to the bound list goes
+       /// The filtering runs on a worker thread over a copy, as the list page refills its list on
+       /// the main thread when it appears again; only the assignment to the bound list goes
        /// through the main thread.
        /// </summary>
        public async void SortAndFilterAction()
         {
             IsBusy = true;
             OnPropertyChanged(nameof(IsBusy));
+            var lubricators = new ObservableCollection<LubricatorListItemVM>(Lubricators);
             await Task.Run(() =>
             {
-                var temp = SortAndFilter(Lubricators);
+                var temp = SortAndFilter(lubricators);
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     lubricatorListPageVM.Lubricators = new ObservableCollection<LubricatorListItemVM>(temp);

@@ -66,12 +66,6 @@ namespace norvilor.Tests.Screens
                     });
                 }
             }
-            // Dialogs that earlier tests left open belong to apps no longer shown; they would keep
-            // the sort dialog from opening.
-            ((System.Collections.IDictionary)typeof(DialogHandler).GetField("presentedDialogs", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
-            // So do the list pages of those apps still refetch on every sort, which blocks the UI
-            // queue for seconds; on a phone one app runs, so only the one started next listens.
-            typeof(DataFetchHandler).GetField("FetchData", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(DataFetchHandler.Instance, null);
             AppHost.Start();
             return AppHost.WaitFor<LubricatorListPage>();
         }
