@@ -32,12 +32,12 @@ namespace Oblanor.Storage.Index.Provider
 
         /// <summary>
         /// Returns 1 minus the distance over the longer length. Example: "kitten" against "sitting"
-        /// has distance 3, so 1 - 3/7 ≈ 0.57.
+        /// has distance 3, so 1 - 3/7 ≈ 0.57. Two empty texts are equal, with similarity 1.
         /// </summary>
         public float GetSimilarity(ReadOnlySpan<char> other)
         {
             int distance = GetDistance(other);
-            return 1.0f - (float)distance / Math.Max(other.Length, n);
+            return 1.0f - (float)distance / Math.Max(Math.Max(other.Length, n), 1);
         }
 
         public int GetDistance(ReadOnlySpan<char> other)

@@ -209,6 +209,8 @@ namespace norvilor.Tests.Storage
                 parameters.FuzzyMinSimilarity = 0.5f;
                 parameters.FuzzyPrefixLength = 1;
                 Assert.Equal("pump:3", Suggest("pimp"));
+                // A word no longer than the prefix matches by its prefix alone.
+                Assert.Equal("pump:3", Suggest("p"));
                 parameters.FuzzyMatch = false;
                 Assert.Equal("blue pump:1", Suggest("blue "));
                 parameters.SortByValue = true;
