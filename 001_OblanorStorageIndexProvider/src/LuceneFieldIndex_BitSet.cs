@@ -138,11 +138,13 @@ namespace Oblanor.Storage.Index.Provider
         /// <summary>
         /// Known values add their bits, and an unknown value sets only HIGH_BIT. A list that is
         /// empty or holds only nulls leaves the mask at 0, which selects documents with no value
-        /// (isIn true) or with any value (isIn false).
+        /// (isIn true) or with any value (isIn false). A null beside other values adds documents
+        /// with no value to those the mask selects.
         /// </summary>
         public DocIdSetIterator CreateDocIdSetIterator(IndexReader reader, bool isIn, IList<string> values)
         {
             int lookup = 0;
+            bool noValue = false;
             for (int i = 0; i < values.Count; i++)
             {
                 int index = this.BinarySearchLookup(values[i]);
@@ -154,8 +156,12 @@ namespace Oblanor.Storage.Index.Provider
                 {
                     lookup |= HIGH_BIT;
                 }
+                else
+                {
+                    noValue = true;
+                }
             }
-            return new BitsDocIdSetIterator(reader, this.bitSet, isIn, lookup);
+            return new BitsDocIdSetIterator(reader, this.bitSet, isIn, lookup, noValue);
         }
 
         private class BitsDocIdSetIterator : DocIdSetIterator
@@ -166,15 +172,17 @@ namespace Oblanor.Storage.Index.Provider
 
             private readonly bool equals;
             private readonly int lookup;
+            private readonly bool noValue;
             private int current = -1;
 
-            public BitsDocIdSetIterator(IndexReader reader, IDocumentBitSet bitSet, bool equals, int lookup)
+            public BitsDocIdSetIterator(IndexReader reader, IDocumentBitSet bitSet, bool equals, int lookup, bool noValue = false)
             {
                 this.liveDocs = MultiFields.GetLiveDocs(reader);
                 this.bitSet = bitSet;
                 this.maxDoc = bitSet.MaxDocs;
                 this.equals = equals;
                 this.lookup = lookup;
+                this.noValue = noValue;
             }
 
             public override int Advance(int target)
@@ -209,7 +217,8 @@ namespace Oblanor.Storage.Index.Provider
                         int bits = bitSet.GetBits(target);
 
                         // A zero mask tests "has no value"; otherwise any shared bit counts as a
-                        // match. Equals false inverts the result.
+                        // match, and so does no value at all when noValue is set. Equals false
+                        // inverts the result.
                         if (this.lookup == 0)
                         {
                             if ((bits == 0) == this.equals)
@@ -219,7 +228,7 @@ namespace Oblanor.Storage.Index.Provider
                         }
                         else
                         {
-                            if (((bits & this.lookup) > 0) == this.equals)
+                            if ((((bits & this.lookup) > 0) || (this.noValue && bits == 0)) == this.equals)
                             {
                                 return target;
                             }

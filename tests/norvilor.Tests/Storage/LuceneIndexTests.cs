@@ -134,6 +134,9 @@ namespace norvilor.Tests.Storage
             {
                 Assert.Equal(new[] { "03" }, Ids(index, new QuerySetClause { Field = "Plant", Values = new[] { "south" } }));
                 Assert.Equal(new[] { "01", "02", "04" }, Ids(index, new QuerySetClause { Field = "Plant", Values = new[] { "south" }, IsNotIn = true }));
+                // Null stands for documents without the field, also beside other values.
+                Assert.Equal(new[] { "03", "04" }, Ids(index, new QuerySetClause { Field = "Plant", Values = new[] { null, "south" } }));
+                Assert.Equal(new[] { "01", "02" }, Ids(index, new QuerySetClause { Field = "Plant", Values = new[] { null, "south" }, IsNotIn = true }));
 
                 var and = new QueryGroupClause();
                 and.Clauses.Add(new QueryCompareClause("Plant", QueryCompareOperator.Value, "north"));
