@@ -185,12 +185,19 @@ namespace Oblanor.Storage.Index.Provider
                 }
 
                 LuceneWriterDocument changed = null;
+                // An id deleted within the same batch is created anew: its delete and any change
+                // before it are dropped, so the update replaces the stored document.
+                bool deleted = deletedDocs.Remove(id);
+                if (deleted)
+                {
+                    changedDocs.Remove(id);
+                }
                 // A repeated id within the same batch returns the same cached document, so edits
                 // accumulate on one object. Otherwise the document starts from its stored fields
                 // when it is found, or from a new document holding only the id field.
                 if (!changedDocs.TryGetValue(id, out changed))
                 {
-                    Document oldDoc = SearchById(id);
+                    Document oldDoc = deleted ? null : SearchById(id);
                     bool newDoc = oldDoc != null;
                     if (!newDoc)
                     {

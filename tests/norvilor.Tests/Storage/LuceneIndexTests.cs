@@ -103,6 +103,18 @@ namespace norvilor.Tests.Storage
                 Assert.Equal(new[] { "Lubricator|AA:02" }, deleted);
                 Assert.Equal(0, Count(index, exact));
                 Assert.Equal(3, Count(index, null));
+
+                // Deleted and created again in one batch: the new document is kept, without the old fields.
+                using (var writer = index.CreateIndexWriter())
+                {
+                    writer.DeleteDocument(new LuceneTerm("uid", "Lubricator|AA:03"));
+                    var doc = writer.CreateOrUpdate(new LuceneTerm("uid", "Lubricator|AA:03"));
+                    Assert.False(doc.IsExisting);
+                    doc.SetValue(LuceneFieldFlags.IndexAndStore, "Id", "Lubricator|AA:03");
+                    writer.Commit();
+                }
+                Assert.Equal(1, Count(index, new QueryCompareClause("Id", QueryCompareOperator.Equal, "Lubricator|AA:03")));
+                Assert.Equal(0, Count(index, new QueryCompareClause("Plant", QueryCompareOperator.Equal, "south")));
             }
         }
 
