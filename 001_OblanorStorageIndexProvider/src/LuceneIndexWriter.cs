@@ -372,6 +372,7 @@ namespace Oblanor.Storage.Index.Provider
         {
             // The disposed flag makes sure the semaphore is released exactly once, on both the
             // Dispose and the finalizer path. Managed resources are only touched when disposing.
+            // A writer whose constructor failed never got the semaphore; its creator released it.
             if (!this.disposed)
             {
                 this.disposed = true;
@@ -401,7 +402,7 @@ namespace Oblanor.Storage.Index.Provider
                     }
                     this.analyzers.Clear();
                 }
-                this.indexWriterLock.Release();
+                this.indexWriterLock?.Release();
             }
         }
     }

@@ -335,9 +335,18 @@ namespace norvilor.Tests.Storage
                     }
                 }
                 using (var index = Factory.CreateDirectoryIndex(path))
+                using (var other = Factory.CreateDirectoryIndex(path))
                 {
                     Assert.False(index.IsLocked);
                     Assert.Equal(1, Count(index, new QueryCompareClause("uid", QueryCompareOperator.Equal, "UserData|default")));
+                    using (index.CreateIndexWriter())
+                    {
+                        // The index on disk is locked by the first writer; the failed writer is finalized harmlessly.
+                        Assert.ThrowsAny<IOException>(() => other.CreateIndexWriter());
+                        GC.Collect();
+                        GC.WaitForPendingFinalizers();
+                    }
+                    other.CreateIndexWriter().Dispose();
                 }
             }
             finally
