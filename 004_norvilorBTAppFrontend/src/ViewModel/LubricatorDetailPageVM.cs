@@ -971,14 +971,28 @@ namespace norvilor.BTApp.Frontend.ViewModel
                    }
                    else if (SelectedValue == ResourceLoader.Instance["Lubricator_MinTemperature"])
                    {
-                       // Convert.ToSByte limits temperatures to -128..127 and throws on larger or
-                       // non-numeric input; an empty entry falls back to the previous value in
-                       // OldValue.
-                       TempConnectionData.MinTemperature = string.IsNullOrWhiteSpace(trimmedValue) ? Convert.ToSByte(OldValue) : Convert.ToSByte(trimmedValue);
+                       // Temperatures are limited to -128..127; larger or non-numeric input shows
+                       // the out-of-range message and keeps the editor open, and an empty entry
+                       // falls back to the previous value in OldValue.
+                       if (!sbyte.TryParse(string.IsNullOrWhiteSpace(trimmedValue) ? OldValue : trimmedValue, out sbyte minTemperature))
+                       {
+                           await MessageBox.ShowMessageBoxAsync(ResourceLoader.Instance["Info"],
+                                                                ResourceLoader.Instance["LubricatorDeviceState_Info4"],
+                                                                ResourceLoader.Instance["Ok"]);
+                           return;
+                       }
+                       TempConnectionData.MinTemperature = minTemperature;
                    }
                    else if (SelectedValue == ResourceLoader.Instance["Lubricator_MaxTemperature"])
                    {
-                       TempConnectionData.MaxTemperature = string.IsNullOrWhiteSpace(trimmedValue) ? Convert.ToSByte(OldValue) : Convert.ToSByte(trimmedValue);
+                       if (!sbyte.TryParse(string.IsNullOrWhiteSpace(trimmedValue) ? OldValue : trimmedValue, out sbyte maxTemperature))
+                       {
+                           await MessageBox.ShowMessageBoxAsync(ResourceLoader.Instance["Info"],
+                                                                ResourceLoader.Instance["LubricatorDeviceState_Info4"],
+                                                                ResourceLoader.Instance["Ok"]);
+                           return;
+                       }
+                       TempConnectionData.MaxTemperature = maxTemperature;
                    }
                    else if (SelectedValue == ResourceLoader.Instance["Lubricator_NumberPurge"])
                    {

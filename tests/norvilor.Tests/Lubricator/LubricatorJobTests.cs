@@ -263,6 +263,17 @@ namespace norvilor.Tests.LubricatorJobs
                 EditLubricant(vm, "Simulated oil");
                 Until(() => FakeLubricatorAccess.Shared.GetAll().Single(f => f.Id == fake.Id).ConnectionData.Lubricant == "Simulated oil", "not stored");
                 AppHost.WaitForText("Simulated oil");
+
+                // A temperature beyond the device's range is refused with the app's notice, and the
+                // editor stays open for another value.
+                vm.EditDialogActionCommand.Execute(ResourceLoader.Instance["Lubricator_MaxTemperature"]);
+                WaitForDialog<norvilor.BTApp.Frontend.Dialogs.Editor>();
+                vm.EditNumericvalue = "200";
+                vm.SaveDialogActionCommand.Execute(null);
+                Until(() => Screen.Dialogs.Any(d => d.Message == ResourceLoader.Instance["LubricatorDeviceState_Info4"]), "no range notice");
+                vm.EditNumericvalue = "70";
+                vm.SaveDialogActionCommand.Execute(null);
+                Until(() => FakeLubricatorAccess.Shared.GetAll().Single(f => f.Id == fake.Id).ConnectionData.MaxTemperature == 70, "temperature not stored");
                 Screen.CurrentPage.Navigation.PopAsync();
                 Until(() => fake.ConnectionState == LubricatorConnectionState.NotConnected, "still connected");
             }
