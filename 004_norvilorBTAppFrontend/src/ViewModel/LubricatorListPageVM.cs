@@ -369,15 +369,15 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 {
                     if (Xamarin.Essentials.Connectivity.NetworkAccess == Xamarin.Essentials.NetworkAccess.Internet)
                     {
-                        // If a sync is already running, nothing is started here and IsRefreshing
-                        // is not reset on this path.
+                        // If a sync is already running, nothing is started here; IsRefreshing is
+                        // reset when that sync completes.
                         if (SynchronizationManager.IsRunning == false)
                         {
                             try
                             {
                                 // SyncResult resets IsRefreshing when the sync ends. An
-                                // InvalidOperationException from starting is swallowed and leaves
-                                // IsRefreshing unchanged.
+                                // InvalidOperationException from starting means another sync
+                                // started meanwhile, whose completion resets IsRefreshing.
                                 SynchronizationManager.StartSynchronization(UserDataAccess.GetUser.UserModel, false, SyncResult);
                             }
                             catch (InvalidOperationException)
@@ -489,6 +489,8 @@ namespace norvilor.BTApp.Frontend.ViewModel
 
         private void SynchronizationManager_ProcessCompleted(object sender, SynchronizationProcessCompletedEventArgs e)
         {
+            // Any sync that ends also ends a pull to refresh that found it running.
+            IsRefreshing = false;
             if (e.Result.Summary.RetrievedCount > 0 || e.Result.Summary.SentCount > 0)
             {
                 UpdateList();

@@ -236,6 +236,11 @@ namespace norvilor.Tests.Server
 
                 Assert.True(Screen.RunUntil(() => !listView.IsRefreshing, AppHost.Timeout));
                 AppHost.WaitForText("Pulled point");
+
+                // Pulled while an automatic synchronization runs: the spinner stops with it.
+                SynchronizationManager.StartSynchronization(UserDataAccess.GetUser.UserModel);
+                listView.BeginRefresh();
+                Assert.True(Screen.RunUntil(() => !listView.IsRefreshing, AppHost.Timeout), "still refreshing");
             }
             finally
             {
