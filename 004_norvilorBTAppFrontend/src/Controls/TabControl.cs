@@ -20,7 +20,7 @@ namespace norvilor.BTApp.Frontend.Controls
         /// <summary>
         /// First throws if no TabButtonCollection child exists.
         /// </summary>
-        private List<TabButton> TabButtons => ((TabButtonCollection)Children.First(c => c.GetType() == typeof(TabButtonCollection))).Children.Select(c => (TabButton)c).Where(c => c.GetType() == typeof(TabButton)).ToList();
+        private List<TabButton> TabButtons => ((TabButtonCollection)Children.First(c => c.GetType() == typeof(TabButtonCollection))).Children.Where(c => c.GetType() == typeof(TabButton)).Select(c => (TabButton)c).ToList();
         private List<Tab> Tabs => Children.Where(c => c.GetType() == typeof(Tab)).Select(c => (Tab)c).ToList();
 
         private int selectedTabIndex;
@@ -61,20 +61,20 @@ namespace norvilor.BTApp.Frontend.Controls
             foreach (var tab in Tabs)
                 tab.IsVisible = false;
 
-            if (SelectedTab != null)
+            if (SelectedTab != null && SelectedTabButton.IsVisible)
             {
                 SelectedTab.IsVisible = true;
-                // Raised on every redraw, including the first one from OnParentSet, so the command
-                // also runs on initial display.
+                // Raised on every redraw whose selected button is shown, including the first one
+                // from OnParentSet, so the command also runs on initial display.
                 TabChanged?.Invoke(this, new TabChangedEventArgs(SelectedTab));
             }
 
             foreach (var tabButton in TabButtons)
                 tabButton.TextColor = UnselectedColor;
 
-            // If the selected button is hidden, selection moves to the first visible button; that
-            // assignment re-enters UpdateUI through SelectedTabIndex.
-            if (!SelectedTabButton.IsVisible)
+            // If the selected button is hidden, or none is selected, selection moves to the first
+            // visible button; that assignment re-enters UpdateUI through SelectedTabIndex.
+            if (SelectedTabButton?.IsVisible != true)
             {
                 int i = 0;
                 for (; i < TabButtons.Count; i++)
@@ -90,12 +90,16 @@ namespace norvilor.BTApp.Frontend.Controls
                     selectedTabIndex = -1;
             }
 
-            SelectedTabButton.TextColor = Color.Black;
+            if (SelectedTabButton != null)
+                SelectedTabButton.TextColor = Color.Black;
         }
 
+        /// <summary>
+        /// Null while no button is selected, as when every button is hidden.
+        /// </summary>
         public TabButton SelectedTabButton
         {
-            get => TabButtons[selectedTabIndex];
+            get => selectedTabIndex < 0 ? null : TabButtons[selectedTabIndex];
             set
             {
                 int newIndex = TabButtons.FindIndex(t => t == value);

@@ -127,7 +127,8 @@ namespace norvilor.BTApp.Frontend.ViewModel
         }
 
         /// <summary>
-        /// Each read goes back to the saved user, so edits below change and save that stored model.
+        /// Each read goes back to the saved user, so edits below change and save that stored model,
+        /// or a new one while no user is saved.
         /// </summary>
         private static User User
         {
@@ -149,7 +150,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 if (this.userName != value)
                 {
                     this.userName = value;
-                    var user = User;
+                    var user = User ?? new User();
                     user.Login = this.userName;
                     this.UpdateUser(user);
                 }
@@ -168,7 +169,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 if (this.password != value)
                 {
                     this.password = value;
-                    var user = User;
+                    var user = User ?? new User();
                     user.Password = this.password;
                     this.UpdateUser(user);
                 }
@@ -202,7 +203,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 if (value != this.zalvevelApiKey)
                 {
                     this.zalvevelApiKey = value;
-                    var user = User;
+                    var user = User ?? new User();
                     user.ApiKey = this.zalvevelApiKey;
                     this.UpdateUser(user);
                     OnPropertyChanged("ZalvevelApiKey");

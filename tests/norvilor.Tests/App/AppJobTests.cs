@@ -62,6 +62,28 @@ namespace norvilor.Tests.App
             Assert.Contains(changed.Id, texts);
             Assert.DoesNotContain(deleted.Id, texts);
             Assert.DoesNotContain(FakeLubricatorAccess.Shared.GetAll(), f => f.Id == deleted.Id);
+
+            // Every tab button hidden, the log's first, then a spacer beside them: a button shown
+            // again still opens its tab.
+            simulator = (SimulatorDialog)Screen.CurrentPage;
+            var tabButtons = Descendants(simulator).OfType<TabButton>().ToList();
+            Enumerable.Reverse(tabButtons).ToList().ForEach(b => b.IsVisible = false);
+            ((TabButtonCollection)tabButtons[0].Parent).Children.Add(new BoxView());
+            tabButtons[2].IsVisible = true;
+            tabButtons[2].GestureRecognizers.OfType<TapGestureRecognizer>().Single().SendTapped(tabButtons[2]);
+            Assert.True(simulator.FindByName<View>("ZALVEVEL").IsVisible);
+
+            // Logged out meanwhile: the user name typed there is kept as a new stored user.
+            UserDataAccess.DeleteUser();
+            try
+            {
+                Descendants(simulator).OfType<Entry>().Single(e => e.Placeholder == ResourceLoader.Instance["SimulatorWindow_Txt_Username"]).Text = "service";
+                Assert.Equal("service", UserDataAccess.GetUser.UserModel?.Login);
+            }
+            finally
+            {
+                AppHost.StoreUser(loggedIn: true);
+            }
         }
 
         [Fact]
