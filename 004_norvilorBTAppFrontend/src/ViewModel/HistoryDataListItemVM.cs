@@ -187,9 +187,10 @@ namespace norvilor.BTApp.Frontend.ViewModel
             {
                 // Lists every defined flag other than Ok that is set in DeviceState, one per line.
                 // A value with several named flags gives several lines; a zero-valued member would
-                // always match. Throws if DeviceState is null.
+                // always match. Empty if DeviceState is null.
                 return string.Join(Environment.NewLine, (System.Linq.Enumerable.Cast<byte>(Enum.GetValues(typeof(LubricatorStatus)))
                                                                                .Where(f => f != (int)LubricatorStatus.Ok
+                                                                                           && this.DeviceState.HasValue
                                                                                            && (f & (int)this.DeviceState) == f)
                                                                                .Select(o => Enum.GetName(typeof(LubricatorStatus), o))
                                                                                .ToList()));
@@ -204,8 +205,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
         {
             this.Area = data.Area;
             this.BatteryLevel = data.BatteryLevel;
-            // Value throws when the connection data has no device state.
-            this.DeviceState = data.DeviceState.Value;
+            this.DeviceState = data.DeviceState;
             this.DispenserValue = data.DispenserValue;
             // A missing last exchange is shown as the fixed text "invalid" rather than a date.
             this.LastExchange = data.LastExchange.HasValue ? data.LastExchange.Value.ToString("dd.MM.yyyy") : "invalid";
