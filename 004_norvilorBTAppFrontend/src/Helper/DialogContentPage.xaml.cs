@@ -25,8 +25,9 @@ namespace norvilor.BTApp.Frontend.Helper
             {
                 var size = dialogView.DialogSize;
                 var mainDisplayInfo = DeviceDisplay.MainDisplayInfo;
-                var mainDisplayWidth = mainDisplayInfo.Width;
-                var mainDisplayHeight = mainDisplayInfo.Height;
+                // The display gives pixels; requests are in device-independent units.
+                var mainDisplayWidth = mainDisplayInfo.Width / mainDisplayInfo.Density;
+                var mainDisplayHeight = mainDisplayInfo.Height / mainDisplayInfo.Density;
                 if (mainDisplayWidth < size.Width)
                 {
                     dialogView.WidthRequest = CalculatePercentage(90, mainDisplayWidth);
