@@ -115,8 +115,11 @@ namespace norvilor.BTApp.Frontend.ViewModel
             }
             InitPoint = "";
             IsBusy = false;
-            // Subscribed on every call and removed only on disconnect or after OK; a new delegate
-            // for the same method on this instance compares equal, so the later -= removes it.
+            // Subscribed on every call and removed on disconnect or after OK; a new delegate for
+            // the same method on this instance compares equal, so removing it first keeps a
+            // dialog closed without OK from leaving a second subscription.
+            CommunicationManager.Instance.ComAdapter.LubricatorConnectionChanged -=
+                new System.EventHandler<LubricatorConnectionState>(this.ComAdapter_LubricatorConnectionChanged);
             CommunicationManager.Instance.ComAdapter.LubricatorConnectionChanged +=
                 new System.EventHandler<LubricatorConnectionState>(this.ComAdapter_LubricatorConnectionChanged);
         }

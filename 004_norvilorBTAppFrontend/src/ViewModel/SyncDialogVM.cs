@@ -95,15 +95,17 @@ namespace norvilor.BTApp.Frontend.ViewModel
         }
 
         /// <summary>
-        /// Handlers are added on every call and never removed, so each further sync adds another
-        /// set of progress handlers.
+        /// Handlers are removed before they are added, so each sync has one set of handlers on
+        /// the shared instance.
         /// </summary>
         public void StartSync(INavigation navigation, SyncDialog view, bool isFullSync)
 
         {
             Navigation = navigation;
             syncView = view;
+            SynchronizationManager.ProgressReported -= SynchronizationManager_ProgressReported;
             SynchronizationManager.ProgressReported += SynchronizationManager_ProgressReported;
+            SynchronizationManager.ProcessCompleted -= SynchronizationManager_ProcessCompleted;
             SynchronizationManager.ProcessCompleted += SynchronizationManager_ProcessCompleted;
             DialogHandler.PresentDialog(syncView, Navigation);
             // Started only after the dialog is shown, so the first progress reports have something
