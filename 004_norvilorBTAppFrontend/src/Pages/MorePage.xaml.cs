@@ -16,6 +16,9 @@ namespace norvilor.BTApp.Frontend.Pages
         {
             this.BindingContext = menuPageVM;
 
+            finalColor = (Color)Xamarin.Forms.Application.Current.Resources["BottomTabUnSelectedItemBackgroundColor"];
+            initialColor = (Color)Xamarin.Forms.Application.Current.Resources["BottomTabHighlightedBackground"];
+
             InitializeComponent();
 
         }
