@@ -212,7 +212,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
             this.LcSize = data.LcSize;
             this.LubricationSystem = data.LubricationSystem;
             this.MacAddress = data.MacAddress;
-            // The casts throw if either temperature is null and drop any fraction.
+            // The temperatures are whole degrees (sbyte), so the casts only widen them.
             this.MaxTemperature = (int)data.MaxTemperature;
             this.MinTemperature = (int)data.MinTemperature;
             this.NextExchange = data.NextExchange.ToString("dd.MM.yyyy");
