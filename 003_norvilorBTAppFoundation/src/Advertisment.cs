@@ -36,11 +36,14 @@ namespace norvilor.BTApp.Foundation
       // IManufacturerSpecificData, Mac, Lubricator Level, Lubricator Status
       // IName, Local Name
       // ITx Power Level, Tx Pwr
-      for (int i = 0; i < 3; i++)
+      for (int i = 0; i < 3 && pos < advertisment.Length; i++)
       {
         // The length byte counts the type byte and the payload but not itself. This is why pos
         // advances by fieldLength + 1.
         int fieldLength = Convert.ToInt32(advertisment[pos]);
+        // An empty field ends the record; one running past the end belongs to no lubricator.
+        if (fieldLength == 0 || pos + 1 + fieldLength > advertisment.Length)
+          break;
         byte[] bytes = new byte[fieldLength];
         Array.Copy(advertisment, pos + 1, bytes, 0, fieldLength);
 
@@ -60,6 +63,8 @@ namespace norvilor.BTApp.Foundation
 
           case AdvertismentType.ManufacturerSpecificData:
             manufacturerSpecificData = DecodeManufacturerSpecificData(bytes);
+            if (manufacturerSpecificData == null)
+              break;
             // Any field that maps to an undefined enum value leaves testData false.
             if (manufacturerSpecificData.LCSize.Equals(LubricatorCanisterType.notDefined))
               break;
@@ -73,6 +78,10 @@ namespace norvilor.BTApp.Foundation
 
         pos += (fieldLength + 1);
       }
+
+      // Another device's advertisement carries no lubricator data.
+      if (manufacturerSpecificData == null)
+        return null;
 
       data.LubricatorId = manufacturerSpecificData.Mac;
       data.RunTimeBase = manufacturerSpecificData.RunTimeUnit;
@@ -128,9 +137,9 @@ namespace norvilor.BTApp.Foundation
     /// </summary>
     private static ManufacturerSpecificData DecodeManufacturerSpecificData(byte[] manufacturerSpecificData)
     {
-      if (manufacturerSpecificData[0] != 0xFF)
+      if (manufacturerSpecificData[0] != 0xFF || manufacturerSpecificData.Length < 13)
       {
-        // not the Manufacturer Specific field
+        // not the Manufacturer Specific field, or too short for a lubricator's
         return null;
       }
 

@@ -164,6 +164,9 @@ namespace norvilor.BTApp.Foundation
       try
       {
         LubricatorBroadcastData advertismentData = Advertisment.GetBroadcastData(result.data);
+        // Advertisements of other devices decode to null.
+        if (advertismentData == null)
+          return;
 
         Lubricator lubricatorLocalDB = LubricatorAccess.Shared.Get(advertismentData.LubricatorId);
         if (lubricatorLocalDB != null)

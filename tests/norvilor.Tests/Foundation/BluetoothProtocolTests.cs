@@ -71,6 +71,17 @@ namespace norvilor.Tests.Foundation
         }
 
         [Fact]
+        public void Advertisement_OfAnotherDevice_IsNotDecoded()
+        {
+            // flags and a name, zero padded to 31 bytes as scanned, then the RSSI byte
+            var flagsAndName = new byte[] { 2, 0x01, 0x06, 5, 0x09, (byte)'T', (byte)'a', (byte)'g', (byte)'1' };
+            Assert.Null(Advertisment.GetBroadcastData(flagsAndName.Concat(new byte[31 - flagsAndName.Length]).Concat(new byte[] { 0xC4 }).ToArray()));
+            // a short manufacturer field, and a field longer than the record
+            Assert.Null(Advertisment.GetBroadcastData(new byte[] { 2, 0x01, 0x06, 5, 0xFF, 0x4C, 0x00, 0x10, 0x02, 0xC4 }));
+            Assert.Null(Advertisment.GetBroadcastData(new byte[] { 2, 0x01, 0x06, 26, 0xFF, 0x4C, 0x00, 0x02, 0x15, 0xC4 }));
+        }
+
+        [Fact]
         public void SetDataFrame_IsParsedBack()
         {
             var connectionData = new LubricatorConnectionData
