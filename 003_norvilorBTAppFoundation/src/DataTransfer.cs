@@ -91,7 +91,10 @@ namespace norvilor.BTApp.Foundation
                 Logging.Instance.LogException(e);
 
                 // In case of an error, we clean up the two flags to reset the sending mechanism.
-                receivedDataComplete.Clear();
+                lock (receivedDataCompleteLock)
+                {
+                    receivedDataComplete.Clear();
+                }
                 SafelyReleaseSemaphore(getDataSemaphore);
                 CommunicationError?.Invoke(this, e);
             }
@@ -256,10 +259,14 @@ namespace norvilor.BTApp.Foundation
                 Logging.Instance.Log("BTDATA: Resetting data transfer due to connection loss.", LogLevel.Info);
 
                 // In case of disconnection, we clean up the two flags to reset the sending mechanism.
-                receivedDataComplete.Clear();
-                SafelyReleaseSemaphore(getDataSemaphore);
-                // The next lubricator's data must not be read over this one's.
-                ConnectionData = new LubricatorConnectionData();
+                // The lock keeps a message being framed from landing after the reset.
+                lock (receivedDataCompleteLock)
+                {
+                    receivedDataComplete.Clear();
+                    SafelyReleaseSemaphore(getDataSemaphore);
+                    // The next lubricator's data must not be read over this one's.
+                    ConnectionData = new LubricatorConnectionData();
+                }
             }
         }
 

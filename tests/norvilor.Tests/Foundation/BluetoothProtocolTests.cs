@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using norvilor.BTApp.Foundation;
 using norvilor.BTApp.Foundation.BTConnection;
 using norvilor.BTApp.Foundation.Models;
@@ -152,6 +153,43 @@ namespace norvilor.Tests.Foundation
             }
 
             Assert.IsType<InvalidOperationException>(Assert.Single(errors));
+        }
+
+        [Fact]
+        public void FailedSend_WhileAFrameIsRead_ResetsTheTransferAfterIt()
+        {
+            // No lubricator is connected, so the send fails and resets the transfer; it must wait
+            // until the frames in hand are read, or the frame begun among them outlives the reset.
+            Task send = null;
+            EventHandler<BTCommand> handler = (sender, command) =>
+            {
+                send = send ?? Task.Run(() => DataTransfer.Instance.SendAsync(new BTData(BTCommand.Ack)));
+                send.Wait(1000);
+            };
+            DataTransfer.Instance.AckReceivedEvent += handler;
+            try
+            {
+                DataTransfer.Instance.HandleIncomingData(Ascii("HellopermaFF000000" + "Hellope"));
+            }
+            finally
+            {
+                DataTransfer.Instance.AckReceivedEvent -= handler;
+            }
+            Assert.True(send.Wait(TimeSpan.FromSeconds(30)));
+
+            var errors = new List<Exception>();
+            EventHandler<Exception> onError = (sender, error) => errors.Add(error);
+            DataTransfer.Instance.CommunicationError += onError;
+            try
+            {
+                DataTransfer.Instance.HandleIncomingData(Ascii("HellopermaFF000000"));
+            }
+            finally
+            {
+                DataTransfer.Instance.CommunicationError -= onError;
+            }
+
+            Assert.Empty(errors);
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Text;
 using Android.Bluetooth;
 using norvilor.BTApp.Foundation;
 using norvilor.BTApp.Foundation.ApiConnection;
+using norvilor.BTApp.Foundation.BTConnection;
 using norvilor.BTApp.Foundation.Models;
 using norvilor.BTApp.Foundation.Models.DataAccess;
 using norvilor.BTApp.Foundation.Support;
@@ -138,6 +139,56 @@ namespace norvilor.Tests.LubricatorJobs
             {
                 BluetoothDeviceStandIn.PurgeStepInterval = step;
             }
+        }
+
+        [Fact]
+        public void ConnectionLoss_WhileFramesAreRead_LeavesNoFrameBegunForTheNextConnection()
+        {
+            Item(Start(), i => i.Id == Linked && i.IsReceiving);
+            var adapter = CommunicationManager.Instance.ComAdapter;
+            adapter.ConnectToLubricator(Linked);
+            Until(() => DataTransfer.Instance.ConnectionData.SwVersion == "1.4", "connection data not read");
+            System.Threading.Thread.Sleep(1000);
+
+            var lost = new System.Threading.ManualResetEventSlim();
+            EventHandler<LubricatorConnectionState> connectionChanged = (sender, state) =>
+            {
+                if (state == LubricatorConnectionState.NotConnected)
+                {
+                    lost.Set();
+                }
+            };
+            // The connection ends while an Ack is handled; a frame begun after it in the same
+            // packet belongs to the connection lost.
+            EventHandler<BTCommand> ackReceived = (sender, command) =>
+            {
+                if (!lost.IsSet)
+                {
+                    adapter.DisconnectLubricator();
+                    lost.Wait(TimeSpan.FromSeconds(2));
+                }
+            };
+            var errors = new List<Exception>();
+            EventHandler<Exception> communicationError = (sender, error) => errors.Add(error);
+            CommunicationManager.Instance.ConnectionChanged += connectionChanged;
+            DataTransfer.Instance.AckReceivedEvent += ackReceived;
+            try
+            {
+                DataTransfer.Instance.HandleIncomingData(Encoding.ASCII.GetBytes("HellopermaFF000000" + "Hellope"));
+                Assert.True(lost.Wait(Timeout), "connection not lost");
+
+                DataTransfer.Instance.CommunicationError += communicationError;
+                DataTransfer.Instance.HandleIncomingData(Encoding.ASCII.GetBytes("HellopermaFF000000"));
+            }
+            finally
+            {
+                CommunicationManager.Instance.ConnectionChanged -= connectionChanged;
+                DataTransfer.Instance.AckReceivedEvent -= ackReceived;
+                DataTransfer.Instance.CommunicationError -= communicationError;
+            }
+
+            Assert.Empty(errors);
+            Until(() => !Played(Linked).IsConnected, "still connected");
         }
 
         [Fact]
