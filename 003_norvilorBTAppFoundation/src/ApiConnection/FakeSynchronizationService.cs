@@ -41,10 +41,15 @@ namespace norvilor.BTApp.Foundation.ApiConnection
             }
 
             // Create a TCS that will complete when the operation is no longer suspended.
-            var tcs = new TaskCompletionSource<object>(TaskCreationOptions.LongRunning);
+            var tcs = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
 
-            // Set up a callback so that when cancellation is requested we cancel this TCS.
-            var dispose = cancellationToken.Register(() => tcs.TrySetCanceled());
+            // Set up a callback so that when cancellation is requested we cancel this TCS and stop
+            // watching for the resume.
+            var dispose = cancellationToken.Register(() =>
+            {
+                tcs.TrySetCanceled();
+                applicationLifetime.IsSuspendedChanged -= IsSuspendedChanged;
+            });
 
             // Also need a handler that watches for the application lifetime to become unsuspended.
             void IsSuspendedChanged(object sender, EventArgs e)

@@ -1,4 +1,6 @@
 using System;
+using System.Threading;
+using System.Threading.Tasks;
 using norvilor.BTApp.Foundation;
 using norvilor.BTApp.Foundation.ApiConnection;
 using norvilor.BTApp.Foundation.ApiConnection.WebApi.Models;
@@ -78,6 +80,39 @@ namespace norvilor.Tests.Foundation
                 () => new SynchronizationHandler().BuildUserApplication(StarLubricator(LubricatorCanisterType.LC500), MasterData));
 
             Assert.Equal(IncompatibliltyReason.NoMatchingVolume, exception.Reason);
+        }
+
+        [Fact]
+        public void SimulatedSynchronization_PausesWhileSuspended_AndGoesOnWhenResumed()
+        {
+            // In the foreground at the start (an earlier test may have left the app asleep), then
+            // sent to the background after the first item is sent.
+            SynchronizationManager.OnResumeApp();
+            int reports = 0;
+            var progress = new NonSynchronizedProgress<SynchronizationProgressReport>(report =>
+            {
+                if (Interlocked.Increment(ref reports) == 3)
+                {
+                    SynchronizationManager.OnSuspendApp();
+                }
+            });
+            try
+            {
+                var run = new FakeSynchronizationService(SynchronizationManager.ApplicationLifetime).PerformSychronizationAsync(null, false, progress);
+                Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref reports) >= 3, 5000));
+                Thread.Sleep(500);
+                Assert.False(run.IsCompleted);
+                Assert.Equal(3, Volatile.Read(ref reports));
+
+                SynchronizationManager.OnResumeApp();
+
+                Assert.True(run.Wait(TimeSpan.FromSeconds(30)));
+                Assert.Equal((79, 100), (run.Result.SentCount, run.Result.RetrievedCount));
+            }
+            finally
+            {
+                SynchronizationManager.OnResumeApp();
+            }
         }
     }
 }
