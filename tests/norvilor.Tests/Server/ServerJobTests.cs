@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Threading;
@@ -248,6 +249,28 @@ namespace norvilor.Tests.Server
             }
             // the page is changed from the result on the main thread
             Assert.False(offMainThread);
+        }
+
+        [Fact]
+        public void Synchronize_UnderACalendarOtherThanGregorian_RetrievesTheChangesSinceTheLastOne()
+        {
+            var list = StartInArea("12");
+            string web = NewMac();
+            SaveOnServer(web, "Thai point");
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                // the Thai Buddhist calendar counts 543 years more
+                CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+                var listView = list.FindByName<ListView>("LubricatorListView");
+                listView.BeginRefresh();
+                Assert.True(Screen.RunUntil(() => !listView.IsRefreshing, AppHost.Timeout));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            AppHost.WaitForText("Thai point");
         }
 
         [Fact]

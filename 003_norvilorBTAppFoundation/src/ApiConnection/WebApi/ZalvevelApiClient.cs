@@ -81,9 +81,10 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi {
             }
 
             if (modifiedSince.HasValue) {
-                // The quoted separators keep the text the same under every culture. The DateTime
-                // is formatted as given, with no time-zone conversion.
-                queryParameters.Add(new KeyValuePair<string, string>("updated", modifiedSince.Value.ToString("yyyy'-'MM'-'dd' 'HH':'mm':'ss")));
+                // The invariant culture keeps the Gregorian calendar and the quoted separators
+                // under every culture. The DateTime is formatted as given, with no time-zone
+                // conversion.
+                queryParameters.Add(new KeyValuePair<string, string>("updated", modifiedSince.Value.ToString("yyyy'-'MM'-'dd' 'HH':'mm':'ss", CultureInfo.InvariantCulture)));
             }
 
             // A null value omits the filter, so the server applies no Bluetooth restriction.
