@@ -98,7 +98,8 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi {
                 additionalHeaders: null,
                 routeValues: null,
                 content: null,
-                queryParameters: queryParameters);
+                queryParameters: queryParameters,
+                cancellationToken: cancellationToken);
             
             return HandlePagedResult(response);
         }
@@ -118,7 +119,8 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi {
                 content: null,
                 queryParameters: new[] {
                     new KeyValuePair<string, string>("app_id", applicationId.ToString(CultureInfo.InvariantCulture))
-                });
+                },
+                cancellationToken: cancellationToken);
 
             CheckResponse(results);
 
@@ -148,7 +150,8 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi {
                 content: null,
                 queryParameters: new[] {
                     new KeyValuePair<string, string>("mac_addr", macAddress)
-                });
+                },
+                cancellationToken: cancellationToken);
 
             CheckResponse(results);
 
@@ -191,7 +194,8 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi {
                     ZalvevelApiLocation.UserApplication,
                     additionalHeaders: null,
                     routeValues: null,
-                    content: content);
+                    content: content,
+                    cancellationToken: cancellationToken);
 
             // The result array has the same length and order as the input, so callers can match
             // results to requests by position.
@@ -241,7 +245,8 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi {
                     ZalvevelApiLocation.UserApplicationMerge,
                     additionalHeaders: null,
                     routeValues: null,
-                    content: content);
+                    content: content,
+                    cancellationToken: cancellationToken);
 
             return ProcessUpdateResult(new UserApplication(), response.Data);
         }
@@ -284,7 +289,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi {
         /// Returns the deserialized body as-is. No response check is made here.
         /// </summary>
         public virtual async Task<UserServerTime> GetUserServerTimeAsync(CancellationToken cancellationToken = default(CancellationToken)) {
-            return await SendAsync<UserServerTime>(HttpMethod.Get, ZalvevelApiLocation.UserServerTime);
+            return await SendAsync<UserServerTime>(HttpMethod.Get, ZalvevelApiLocation.UserServerTime, cancellationToken: cancellationToken);
         }
 
         /// <summary>
@@ -316,7 +321,8 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi {
                 additionalHeaders: null,
                 routeValues: null,
                 content: null,
-                queryParameters: queryParameters);
+                queryParameters: queryParameters,
+                cancellationToken: cancellationToken);
 
             return HandlePagedResult(response);
         }
@@ -338,7 +344,8 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi {
                 content: null,
                 queryParameters: new[] {
                     new KeyValuePair<string, string>("id", productFamilyId.ToString(CultureInfo.InvariantCulture))
-                });
+                },
+                cancellationToken: cancellationToken);
 
             return response?.Data?.FirstOrDefault();
         }
@@ -365,7 +372,8 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi {
                 additionalHeaders: null,
                 routeValues: null,
                 content: null,
-                queryParameters: queryParameters);
+                queryParameters: queryParameters,
+                cancellationToken: cancellationToken);
 
             return HandlePagedResult(response);
         }
@@ -390,7 +398,8 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi {
                 additionalHeaders: null,
                 routeValues: null,
                 content: null,
-                queryParameters: queryParameters);
+                queryParameters: queryParameters,
+                cancellationToken: cancellationToken);
 
             return HandlePagedResult(response);
         }
@@ -415,7 +424,8 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi {
                 additionalHeaders: null,
                 routeValues: null,
                 content: null,
-                queryParameters: queryParameters);
+                queryParameters: queryParameters,
+                cancellationToken: cancellationToken);
 
             return HandlePagedResult(response);
         }
@@ -440,7 +450,8 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi {
                 additionalHeaders: null,
                 routeValues: null,
                 content: null,
-                queryParameters: queryParameters);
+                queryParameters: queryParameters,
+                cancellationToken: cancellationToken);
 
             return HandlePagedResult(response);
         }
@@ -465,7 +476,8 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi {
                 additionalHeaders: null,
                 routeValues: null,
                 content: null,
-                queryParameters: queryParameters);
+                queryParameters: queryParameters,
+                cancellationToken: cancellationToken);
 
             return HandlePagedResult(response);
         }
@@ -490,7 +502,8 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi {
                 additionalHeaders: null,
                 routeValues: null,
                 content: null,
-                queryParameters: queryParameters);
+                queryParameters: queryParameters,
+                cancellationToken: cancellationToken);
 
             return HandlePagedResult(response);
         }
@@ -515,7 +528,8 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi {
                 additionalHeaders: null,
                 routeValues: null,
                 content: null,
-                queryParameters: queryParameters);
+                queryParameters: queryParameters,
+                cancellationToken: cancellationToken);
 
             return HandlePagedResult(response);
         }
