@@ -2,10 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.Json;
 using System.Threading;
+using System.Threading.Tasks;
 using norvilor.BTApp.Foundation;
 using norvilor.BTApp.Foundation.ApiConnection;
+using norvilor.BTApp.Foundation.ApiConnection.WebApi;
 using norvilor.BTApp.Foundation.Models;
 using norvilor.BTApp.Foundation.Models.DataAccess;
 using norvilor.BTApp.Foundation.Support;
@@ -359,6 +364,64 @@ namespace norvilor.Tests.Server
             Assert.Null(UserDataAccess.GetUser.UserModel);
             Assert.DoesNotContain(apiKey, AppHost.Server.Store.ApiKeys);
         }
+
+        #region failed replies with a JSON body
+
+        private sealed class NoApiKey : IZalvevelApiKeyProvider
+        {
+            public string CurrentApiKey => null;
+
+            public Task<string> AuthenticateAsync(CancellationToken cancellationToken) => Task.FromResult<string>(null);
+        }
+
+        /// <summary>
+        /// What the web client throws for a 400 reply with the JSON body, from a server on
+        /// 127.0.0.1 that answers one request so.
+        /// </summary>
+        private static Exception FailedReply(string body)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+            probe.Stop();
+            using (var listener = new HttpListener())
+            using (var client = new ZalvevelApiClient(SynchronizationManager.CultureInfoProvider, new Uri(url), new NoApiKey()))
+            {
+                listener.Prefixes.Add(url);
+                listener.Start();
+                listener.GetContextAsync().ContinueWith(request =>
+                {
+                    var response = request.Result.Response;
+                    var bytes = Encoding.UTF8.GetBytes(body);
+                    response.StatusCode = 400;
+                    response.ContentType = "application/json";
+                    response.ContentLength64 = bytes.Length;
+                    response.OutputStream.Write(bytes, 0, bytes.Length);
+                    response.Close();
+                });
+                return Record.Exception(() => client.GetUserServerTimeAsync().GetAwaiter().GetResult());
+            }
+        }
+
+        [Fact]
+        public void FailedReply_WithJsonOfAnotherShape_ReportsStatusAndReason()
+        {
+            foreach (var body in new[] { "{\"error\":\"Invalid input\"}", "Invalid input" })
+            {
+                var error = Assert.IsType<ZalvevelApiResponseException>(FailedReply(body));
+                Assert.Equal((HttpStatusCode.BadRequest, "Bad Request"), (error.HttpStatusCode, error.Message));
+            }
+        }
+
+        [Fact]
+        public void FailedReply_WithFieldMessagesOnly_ReportsTheFirstOne()
+        {
+            var error = FailedReply("{\"Response\":{\"GeneralMessages\":[],\"FieldMessages\":[{\"ModelState\":{\"mac_addr\":[{\"Text\":\"MAC address is taken\",\"MsgId\":\"E17\"}]}}]}}");
+
+            Assert.StartsWith("MAC address is taken-E17", error.Message);
+        }
+
+        #endregion
 
         [Fact]
         public void Synchronize_WhenServerRefusesStoredLogin_ReturnsToLogin()

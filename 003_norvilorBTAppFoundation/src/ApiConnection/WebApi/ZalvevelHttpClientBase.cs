@@ -85,8 +85,17 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi
             var response = await _client.SendAsync(message, cancellationToken).ConfigureAwait(false);
 
             // Failed replies throw here, before the caller sees them, so a response returned from
-            // this method always passed ShouldThrowError.
-            await HandleResponseAsync(response, cancellationToken).ConfigureAwait(false);
+            // this method always passed ShouldThrowError. A failed reply is disposed here, as no
+            // caller gets it.
+            try
+            {
+                await HandleResponseAsync(response, cancellationToken).ConfigureAwait(false);
+            }
+            catch
+            {
+                response.Dispose();
+                throw;
+            }
 
             return response;
         }
@@ -178,9 +187,24 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi
             // it is used.
             string str = await content.ReadAsStringAsync();
 
-            if(JsonConvert.DeserializeObject<DefaultET>(str) != null)
+            DefaultET errorResult;
+            try
             {
-                DefaultET errorResult = JsonConvert.DeserializeObject<DefaultET>(str);
+                errorResult = JsonConvert.DeserializeObject<DefaultET>(str);
+            }
+            catch (JsonException)
+            {
+                // Without an error body that parses, the status and reason phrase tell the error.
+                return null;
+            }
+
+            if(errorResult != null)
+            {
+                // So they do for a body of another shape, without the lists of messages.
+                if (errorResult.Response?.GeneralMessages == null || errorResult.Response.FieldMessages == null)
+                {
+                    return null;
+                }
 
                 foreach (var t in errorResult.Response.GeneralMessages)
                 {
@@ -193,9 +217,15 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi
                         y.Value[0].MsgId += "Fieldmessage:MsgId: " + y.Value[0].MsgId + " ;";
                     }
                 }
-                // The first general message becomes the exception text, so the error body must
-                // hold at least one general message.
-                return new Exception(errorResult.Response.GeneralMessages[0].Text+"-"+ errorResult.Response.GeneralMessages[0].MsgId);
+                // The first general message becomes the exception text; without one, the first
+                // field message does.
+                var message = errorResult.Response.GeneralMessages.FirstOrDefault()
+                    ?? errorResult.Response.FieldMessages.SelectMany(t => t.ModelState.Values).Select(y => y[0]).FirstOrDefault();
+                if (message == null)
+                {
+                    return null;
+                }
+                return new Exception(message.Text+"-"+ message.MsgId);
             }
             else
             {
