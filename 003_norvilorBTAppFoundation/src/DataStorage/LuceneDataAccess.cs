@@ -80,7 +80,7 @@ namespace norvilor.BTApp.Foundation.DataStorage
                 // prefix-coded string.
                 foreach (var lucSynonym in item_lucSynonym.Attributes.Where(pI => pI.PropertyValue == null || string.Equals(pI.PropertyValue, propertyValue)))
                 {
-                    document.SetValue(LuceneFieldFlags.IndexAndStore, C_fieldIdSynonyms, string.Join("", lucSynonym.Synonyms.Select(s => s.ToLowerInvariant())));
+                    document.SetValue(LuceneFieldFlags.IndexAndStore, C_fieldIdSynonyms, string.Join("|", lucSynonym.Synonyms.Select(s => s.ToLowerInvariant())));
                 }
             }
 

@@ -131,9 +131,13 @@ namespace norvilor.BTApp.Foundation.Support
             var filename = GetImagePath(imageId);
             using (var source = io.OpenRead(filename))
             {
-                // The buffer is sized to the whole file.
+                // The buffer is sized to the whole file; a read may return fewer bytes than asked.
                 var buf = new byte[source.Length];
-                source.Read(buf, 0, (int)source.Length);
+                int read = 0, count;
+                while (read < buf.Length && (count = source.Read(buf, read, buf.Length - read)) > 0)
+                {
+                    read += count;
+                }
                 return buf;
             }
         }

@@ -102,8 +102,18 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi.Headers
 				var n = name.Captures [i].Value;
 				var v = val.Captures [i].Value;
 
-				// A quoted value keeps its quotes, so rel="next" is stored with the quote marks.
-				value.Parameters.Add (new NameValueHeaderValue (n, v));
+				// A quoted value keeps its quotes, so rel="next" is stored with the quote marks. A
+				// space before the equals sign is dropped; a value that is neither a token nor
+				// quoted rejects the header.
+				try
+				{
+					value.Parameters.Add (new NameValueHeaderValue (n.TrimEnd (), v));
+				}
+				catch (FormatException)
+				{
+					value = null;
+					return false;
+				}
 			}
 
 			return true;
