@@ -404,18 +404,14 @@ namespace norvilor.Tests.Server
         }
 
         [Fact]
-        public void FailedReply_WithJsonOfAnotherShape_ReportsStatusAndReason()
+        public void FailedReply_ReportsStatusAndReason_OrTheFirstFieldMessage()
         {
             foreach (var body in new[] { "{\"error\":\"Invalid input\"}", "Invalid input" })
             {
-                var error = Assert.IsType<ZalvevelApiResponseException>(FailedReply(body));
-                Assert.Equal((HttpStatusCode.BadRequest, "Bad Request"), (error.HttpStatusCode, error.Message));
+                var failed = Assert.IsType<ZalvevelApiResponseException>(FailedReply(body));
+                Assert.Equal((HttpStatusCode.BadRequest, "Bad Request"), (failed.HttpStatusCode, failed.Message));
             }
-        }
 
-        [Fact]
-        public void FailedReply_WithFieldMessagesOnly_ReportsTheFirstOne()
-        {
             var error = FailedReply("{\"Response\":{\"GeneralMessages\":[],\"FieldMessages\":[{\"ModelState\":{\"mac_addr\":[{\"Text\":\"MAC address is taken\",\"MsgId\":\"E17\"}]}}]}}");
 
             Assert.StartsWith("MAC address is taken-E17", error.Message);
