@@ -166,9 +166,9 @@ namespace norvilor.BTApp.Foundation
         private void ConnectionTimeout_Elapsed(object sender, ElapsedEventArgs e)
         {
             ConnectionTimeout?.Invoke(this, true);
-            // On the first time-out it waits 10 s, disconnects and reconnects, which re-arms
-            // canConnectAgain and the watchdog. On a second time-out the retry flag has already
-            // been cleared, so it gives up.
+            // On the first time-out it waits 10 s, disconnects and reconnects, which re-arms the
+            // watchdog. The retry clears canConnectAgain once its connect is under way, so on a
+            // second time-out it gives up.
             ConnectAgain(canConnectAgain);
         }
 
@@ -207,6 +207,8 @@ namespace norvilor.BTApp.Foundation
                     await Task.Delay(TimeSpan.FromSeconds(10));
                     await DisconnectLubricator();
                     await ConnectToLubricator(lubricatorToConnect.Id);
+                    // The connect armed the flag again, as for a request of the user's.
+                    canConnectAgain = false;
                 });
             }
             else

@@ -82,8 +82,8 @@ namespace norvilor.BTApp.Foundation {
           // A second call while already connecting skips the state change and the new timer but
           // still calls ConnectTo.
           if (lubricatorToConnect.ConnectionState != LubricatorConnectionState.Connecting) {
-            // Allows exactly one automatic retry when the timeout fires; ConnectAgain resets it to
-            // false.
+            // Allows exactly one automatic retry when the timeout fires; ConnectAgain and the retry
+            // reset it to false.
             canConnectAgain = true;
 
             lubricatorToConnect.ConnectionState = LubricatorConnectionState.Connecting;
@@ -162,6 +162,8 @@ namespace norvilor.BTApp.Foundation {
           await Task.Delay(TimeSpan.FromSeconds(10));
           await DisconnectLubricator();
           await ConnectToLubricator(lubricator.Id);
+          // The connect armed the flag again, as for a request of the user's.
+          canConnectAgain = false;
         });
       } else {
         StopTimeoutMonitoring();

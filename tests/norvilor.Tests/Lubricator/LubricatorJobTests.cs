@@ -297,6 +297,43 @@ namespace norvilor.Tests.LubricatorJobs
         }
 
         [Fact]
+        public void Connection_ThatIsNeverAnswered_IsRetriedOnceAndThenGivenUp()
+        {
+            var played = new PlayedLubricator { Address = "C4:7F:51:0A:10:7D", Type = LubricatorDrive.STAR, Canister = LubricatorCanister.LC250, Pin = "1234", Answers = false };
+            BluetoothDeviceStandIn.Lubricators.Add(played);
+            // Time-outs (true) and the states reported, as they come.
+            var reported = new List<(DateTime At, object What)>();
+            EventHandler<bool> timedOut = (s, e) => { if (e) lock (reported) reported.Add((DateTime.UtcNow, e)); };
+            EventHandler<LubricatorConnectionState> changed = (s, e) => { lock (reported) reported.Add((DateTime.UtcNow, e)); };
+            try
+            {
+                // The adapter the app started with, as the detail page connects through it.
+                Start(() => Store("C4-7F-51-0A-10-7D", "Quiet point", c => { }));
+                CommunicationManager.Instance.ConnectionTimeout += timedOut;
+                CommunicationManager.Instance.ConnectionChanged += changed;
+                CommunicationManager.Instance.ComAdapter.ConnectToLubricator("C4-7F-51-0A-10-7D");
+
+                // The watchdog runs out after 20 s, the retry starts 10 s later and runs out
+                // after 20 s more; then the lubricator is reported not connected at once.
+                Func<List<(DateTime At, object What)>> afterSecondTimeout = () =>
+                {
+                    lock (reported)
+                        return reported.SkipWhile(r => !(r.What is true)).Skip(1).SkipWhile(r => !(r.What is true)).ToList();
+                };
+                Assert.True(Screen.RunUntil(() => afterSecondTimeout().Any(r => r.What is LubricatorConnectionState.NotConnected), TimeSpan.FromSeconds(75)), "not given up");
+                var given = afterSecondTimeout();
+                Assert.True(given.First(r => r.What is LubricatorConnectionState.NotConnected).At - given[0].At < TimeSpan.FromSeconds(5), "retried again");
+                Assert.Equal(LubricatorConnectionState.NotConnected, LubricatorAccess.Shared.Get("C4-7F-51-0A-10-7D").ConnectionState);
+            }
+            finally
+            {
+                CommunicationManager.Instance.ConnectionTimeout -= timedOut;
+                CommunicationManager.Instance.ConnectionChanged -= changed;
+                BluetoothDeviceStandIn.Lubricators.Remove(played);
+            }
+        }
+
+        [Fact]
         public void SimulatedLubricator_DetailsAreShownAndEdited()
         {
             var listVM = Start();
