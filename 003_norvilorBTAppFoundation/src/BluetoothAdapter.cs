@@ -176,8 +176,9 @@ namespace norvilor.BTApp.Foundation
         {
             ConnectionTimeout?.Invoke(this, false);
 
-            // A new timer is created on every connect attempt. StopTimeoutMonitoring only disposes
-            // the one currently referenced.
+            // A new timer is created on every connect attempt, so the one of an attempt still
+            // under way is stopped first.
+            StopTimeoutMonitoring();
             connectingTimeout = new System.Timers.Timer();
 
             connectingTimeout.Interval = 20000;

@@ -113,6 +113,8 @@ namespace norvilor.BTApp.Foundation {
     private void StartTimeoutMonitoring() {
       // Raising false first tells listeners that a fresh timeout window has started.
       ConnectionTimeout?.Invoke(this, false);
+      // The timer of an attempt still under way, such as one to another lubricator, is stopped.
+      StopTimeoutMonitoring();
       this.connectingTimeout = new Timer();
       // 20000 ms, so a connection that stays in Connecting for 20 seconds counts as timed out.
       this.connectingTimeout.Interval = 20000;
@@ -139,13 +141,17 @@ namespace norvilor.BTApp.Foundation {
     /// never triggers a retry.
     /// </summary>
     private void Lubricator_FakeConnectionStateChanged(object sender, LubricatorConnectionState e) {
+      // A lubricator connected before the current target only loses this handler.
+      if (sender != lubricatorToConnect) {
+        ((FakeLubricator)sender).ConnectionChanged -= Lubricator_FakeConnectionStateChanged;
+        return;
+      }
       if (e != LubricatorConnectionState.Connecting) {
         StopTimeoutMonitoring();
       } else if (e == default(LubricatorConnectionState)) {
         lubricatorToConnect.ConnectionChanged -= Lubricator_FakeConnectionStateChanged;
       }
-      // The state is taken from the event, not from sender, so it always lands on the current
-      // connection target.
+      // The sender is the current connection target, whose state the event carries.
       lubricatorToConnect.ConnectionState = e;
       LubricatorConnectionChanged?.Invoke(lubricatorToConnect, e);
     }
@@ -251,6 +257,8 @@ namespace norvilor.BTApp.Foundation {
           FakeLubricator fakeLubricator = new FakeLubricator();
 
           fakeLubricator.CustomerAreaId = Models.DataAccess.UserDataAccess.GetUser.UserModel.AreaId;
+          // Subscribed before the broadcast flag is set, so a scan under way starts its timer.
+          fakeLubricator.BroadcastChanged += Lubricator_BroadcastChanged;
 
           // With unlinked allowed, a 15 passed to the random helper decides if the lubricator has
           // no id and comes from ZALVEVEL data.
@@ -279,7 +287,6 @@ namespace norvilor.BTApp.Foundation {
           // Stores an independent copy with its own UId in the main lubricator store, so later
           // changes to the fake do not reach it.
           Models.LubricatorAccess.Shared.InsertOrReplace(Lubricator.Clone(fakeLubricator));
-          fakeLubricator.BroadcastChanged += Lubricator_BroadcastChanged;
           Logging.Instance.Log($"Fake Lubricator {fakeLubricator.Id} created!", NLog.LogLevel.Info);
           return fakeLubricator;
         } catch (Exception e) {

@@ -106,6 +106,8 @@ namespace norvilor.BTApp.Foundation.Models
                 // cycle repeats.
                 if (this.simulateConnectionFailCount++ % 5 != 0)
                 {
+                    // The timer of a connection not ended by Disconnect would end this one.
+                    this.maxConnectionTime?.Dispose();
                     this.maxConnectionTime = new Timer();
                     // 100000 ms: a successful connection drops on its own after 100 seconds.
                     this.maxConnectionTime.Interval = 100000; 
