@@ -47,6 +47,9 @@ namespace norvilor.BTApp.Foundation
 			// event raiser or the cancellation callback.
 			var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 			IDisposable dispose = null;
+			// Added before the registration, whose callback runs at once for a token already
+			// cancelled and must find the handler to remove.
+			addEventHandler(HandleEvent);
 			if (cancellationToken.CanBeCanceled)
 			{
 				dispose = cancellationToken.Register(() =>
@@ -57,7 +60,6 @@ namespace norvilor.BTApp.Foundation
 				});
 			}
 
-			addEventHandler(HandleEvent);
 			return tcs.Task;
 
 			void HandleEvent(object sender, T e)
@@ -132,15 +134,16 @@ namespace norvilor.BTApp.Foundation
 	        // Zero means wait without a time limit.
 	        if (timeout < TimeSpan.Zero)
 	        {
-				throw new ArgumentOutOfRangeException("Timeout must be non-negative.", nameof(timeout));
+				throw new ArgumentOutOfRangeException(nameof(timeout), "Timeout must be non-negative.");
 			}
 
 	        var tcs = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
 	        var cancellationToken = CancellationToken.None;
+	        CancellationTokenSource timeoutSource = null;
 	        // When the timeout expires, HandleCancelled runs and the task yields -1.
 	        if (timeout > TimeSpan.Zero)
 	        {
-		        var timeoutSource = new CancellationTokenSource();
+		        timeoutSource = new CancellationTokenSource();
 		        cancellationToken = timeoutSource.Token;
 		        timeoutSource.CancelAfter(timeout);
 	        }
@@ -210,7 +213,15 @@ namespace norvilor.BTApp.Foundation
 		        {
 			        throw new InvalidOperationException("Operation not allowed. MultiSignalTask is already waiting for completion.");
 		        }
-				
+
+		        if (signalSources == null)
+		        {
+			        throw new InvalidOperationException("Operation not allowed. MultiSignalTask has no signal sources.");
+		        }
+
+		        // Set before attaching, so that a signal or time-out met while attaching ends the wait
+		        // for good.
+		        isActive = true;
 		        try
 		        {
 			        // Subscribes to Signaled before Attach, so an event raised while attaching is
@@ -220,7 +231,8 @@ namespace norvilor.BTApp.Foundation
 				        signalSource.Signaled += HandleEvent;
 			        }
 
-			        for (int index = 0; index < signalSources.Length; index++)
+			        // A source that signaled while attaching has ended the wait and detached them all.
+			        for (int index = 0; index < signalSources.Length && !signaled; index++)
 			        {
 				        try
 				        {
@@ -233,7 +245,7 @@ namespace norvilor.BTApp.Foundation
 						}
 			        }
 
-			        if (cancellationToken.CanBeCanceled)
+			        if (cancellationToken.CanBeCanceled && !signaled)
 			        {
 				        disposeCancellationRegistration = cancellationToken.Register(HandleCancelled);
 			        }
@@ -242,12 +254,10 @@ namespace norvilor.BTApp.Foundation
 		        {
 			        // Undoes partial subscriptions and ignores Detach errors, so the original
 			        // exception propagates.
+			        isActive = false;
 			        Cleanup(true);
 			        throw;
 		        }
-
-	            // Set only after every source is attached and the timeout is registered.
-	            isActive = true;
 	        }
 
 	        return tcs.Task;
@@ -267,6 +277,8 @@ namespace norvilor.BTApp.Foundation
 	        void Cleanup(bool ignoreErrors)
 	        {
 		        disposeCancellationRegistration?.Dispose();
+		        // Also stops the timer of a wait that a signal ended early.
+		        timeoutSource?.Dispose();
 
 		        foreach (var signalSource in signalSources)
 		        {

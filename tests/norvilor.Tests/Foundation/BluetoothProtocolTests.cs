@@ -191,5 +191,20 @@ namespace norvilor.Tests.Foundation
 
             Assert.Empty(errors);
         }
+
+        [Fact]
+        public void SignalWait_EndedWhileAttaching_LeavesNoSourceAttached_AndCanWaitAgain()
+        {
+            // The first source's event is raised as soon as it is subscribed to, as for a state
+            // that already holds; the second must then not stay subscribed.
+            EventHandler second = null;
+            var wait = new MultiSignalTask(
+                new EventSignalSource(h => h(null, EventArgs.Empty), h => { }),
+                new EventSignalSource(h => second += h, h => second -= h));
+
+            Assert.Equal(0, wait.WaitForSignalAsync().Result);
+            Assert.Null(second);
+            Assert.Equal(0, wait.WaitForSignalAsync().Result);
+        }
     }
 }
