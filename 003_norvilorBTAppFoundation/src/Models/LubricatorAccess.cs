@@ -63,7 +63,7 @@ namespace norvilor.BTApp.Foundation.Models
             lock (this.cacheSyncRoot)
             {
                 if (this.plantAreaPointCache.TryGetValue(customerArea, out var cachedPlants))
-                    return cachedPlants.GetPlants();
+                    return cachedPlants.GetPlants().ToList();
                 // An unknown customer area gives an empty list, never null.
                 return new List<string>();
             }
@@ -80,7 +80,7 @@ namespace norvilor.BTApp.Foundation.Models
             lock (this.cacheSyncRoot)
             {
                 if (this.plantAreaPointCache.TryGetValue(customerArea, out var cachedPlants))
-                    return cachedPlants.GetAreas(forPlant?.Trim());
+                    return cachedPlants.GetAreas(forPlant?.Trim()).ToList();
                 return new List<string>();
             }
         }
@@ -96,7 +96,7 @@ namespace norvilor.BTApp.Foundation.Models
             lock (this.cacheSyncRoot)
             {
                 if (this.plantAreaPointCache.TryGetValue(customerArea, out var cachedPlants))
-                    return cachedPlants.GetPoints(forPlant?.Trim(), forArea?.Trim());
+                    return cachedPlants.GetPoints(forPlant?.Trim(), forArea?.Trim()).ToList();
                 return new List<string>();
             }
         }
@@ -461,11 +461,11 @@ namespace norvilor.BTApp.Foundation.Models
 
                     var updatedLubricator = lubricator;
                     var historicLubricator = existingLubricator;
-                    // Get may return the very instance passed in, taken from the cache. Without
-                    // the clone, setting IsLatest false on the history copy would also clear it on
-                    // the new version.
+                    // Get may return the very instance passed in, taken from the cache, and so
+                    // already changed. The history copy is then cloned from the stored version,
+                    // which also keeps setting IsLatest false on it from clearing the new version.
                     if (lubricator == existingLubricator)
-                        historicLubricator = Lubricator.Clone(lubricator);
+                        historicLubricator = Lubricator.Clone(this.GetExactLubricatorVersion(lubricator.UId));
 
                     updatedLubricator.IsLatest = true;
                     historicLubricator.IsLatest = false;
@@ -847,7 +847,7 @@ namespace norvilor.BTApp.Foundation.Models
             {
                 // A call with neither version has nothing to add or remove.
                 if (newVersion == null && oldVersion == null)
-                    throw new ArgumentNullException("At least one lubricator, newVersion or oldVersion, must not be null.", nameof(newVersion));
+                    throw new ArgumentNullException(nameof(newVersion), "At least one lubricator, newVersion or oldVersion, must not be null.");
 
                 this.Update(
                     newVersion?.CustomerAreaId,
@@ -877,12 +877,12 @@ namespace norvilor.BTApp.Foundation.Models
                 newPoint = newPoint?.Trim();
                 oldPoint = oldPoint?.Trim();
 
-                // This comparison is ordinal and case-sensitive, while the dictionaries ignore
-                // case.
+                // This comparison ignores case as the dictionaries do, since a change of case only
+                // would add nothing and then remove the location.
                 if (string.Equals(newCustomerAreaId, oldCustomerAreaId)
-                    && string.Equals(newPlant, oldPlant)
-                    && string.Equals(newArea, oldArea)
-                    && string.Equals(newPoint, oldPoint))
+                    && string.Equals(newPlant, oldPlant, StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(newArea, oldArea, StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(newPoint, oldPoint, StringComparison.OrdinalIgnoreCase))
                 {
                     return; // Location unchanged, no need to update the cache
                 }
