@@ -373,23 +373,18 @@ namespace norvilor.Tests.LubricatorJobs
         }
 
         [Fact]
-        public void Location_ChangedOnlyInItsCase_StaysInUse()
+        public void Lubricator_ChangedInStore_KeepsItsFormerVersionAndItsLocation()
         {
             Start();
+            // A point renamed only in its case stays in use.
             Store("C4-7F-51-0A-30-01", "oil feed", c => { });
             var renamed = Lubricator.Clone(LubricatorAccess.Shared.Get("C4-7F-51-0A-30-01"));
             renamed.ConnectionData.Point = "Oil Feed";
             LubricatorAccess.Shared.InsertOrReplace(renamed);
-
             Assert.True(LubricatorAccess.Shared.IsLocationAlreadyInUse("11", "Plant", "Area", "Oil Feed"));
-        }
 
-        [Fact]
-        public void Lubricator_ChangedWhereItIsKept_KeepsItsFormerVersionAndMovesItsLocation()
-        {
             // Without a customer area, as one that broadcast and was configured, until the user's
             // area is given to the very object the store returned, as the location editor does.
-            Start();
             Store("C4-7F-51-0A-30-02", "Dosing point", c => c.CustomerAreaId = null);
             var lubricator = LubricatorAccess.Shared.Get("C4-7F-51-0A-30-02");
             lubricator.CustomerAreaId = "11";
