@@ -351,6 +351,7 @@ namespace norvilor.Tests.LubricatorJobs
                 EditLubricant(vm, "Simulated oil");
                 Until(() => FakeLubricatorAccess.Shared.GetAll().Single(f => f.Id == fake.Id).ConnectionData.Lubricant == "Simulated oil", "not stored");
                 AppHost.WaitForText("Simulated oil");
+                Until(() => vm.SelectedValue == string.Empty, "save not finished");
 
                 // A temperature beyond the device's range is refused with the app's notice, and the
                 // editor stays open for another value.
