@@ -1192,16 +1192,18 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 {
                     PinOk = false;
                     IsAlreadyConnecting = true;
-                    await CommunicationManager.Instance.ComAdapter.ConnectToLubricator(Lubricator.Id);
 
                     // Waits up to 15 seconds for a Connected state; a timeout or any other state
-                    // counts as failure and raises ConnectionFailed, which offers a retry.
-                    bool isConnectionResult = await DetailSignalTask.WaitForEventAsync<LubricatorConnectionState>(
+                    // counts as failure and raises ConnectionFailed, which offers a retry. The wait
+                    // starts before the connect, which may report Connected before it returns.
+                    var connectionResult = DetailSignalTask.WaitForEventAsync<LubricatorConnectionState>(
                         new Action<EventHandler<LubricatorConnectionState>>(handler => CommunicationManager.Instance.ConnectionChanged += handler),
                         new Action<EventHandler<LubricatorConnectionState>>(handler => CommunicationManager.Instance.ConnectionChanged -= handler),
                         new Predicate<LubricatorConnectionState>((e) => e == LubricatorConnectionState.Connected),
                         DetailSignalTask.GetTimeoutSecondsToken(15)
                     );
+                    await CommunicationManager.Instance.ComAdapter.ConnectToLubricator(Lubricator.Id);
+                    bool isConnectionResult = await connectionResult;
                     if (!isConnectionResult)
                     {
                         ConnectionFailed?.Invoke(this, new EventArgs());

@@ -363,6 +363,8 @@ namespace norvilor.Tests.LubricatorJobs
                 vm.EditNumericvalue = "70";
                 vm.SaveDialogActionCommand.Execute(null);
                 Until(() => FakeLubricatorAccess.Shared.GetAll().Single(f => f.Id == fake.Id).ConnectionData.MaxTemperature == 70, "temperature not stored");
+                // The page waited for the connection while the simulator connected: no failure notice follows.
+                Assert.False(Screen.RunUntil(() => Screen.Dialogs.Any(d => d.Message == ResourceLoader.Instance["Bluetooth_Connection_failed"]), TimeSpan.FromSeconds(16)), "connection failure notice");
                 Screen.CurrentPage.Navigation.PopAsync();
                 Until(() => fake.ConnectionState == LubricatorConnectionState.NotConnected, "still connected");
             }
