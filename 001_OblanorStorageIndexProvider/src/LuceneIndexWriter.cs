@@ -198,13 +198,13 @@ namespace Oblanor.Storage.Index.Provider
                 if (!changedDocs.TryGetValue(id, out changed))
                 {
                     Document oldDoc = deleted ? null : SearchById(id);
-                    bool newDoc = oldDoc != null;
-                    if (!newDoc)
+                    bool isExisting = oldDoc != null;
+                    if (!isExisting)
                     {
                         oldDoc = CreateDocument(id);
                     }
 
-                    changed = new LuceneWriterDocument(this, newDoc, oldDoc);
+                    changed = new LuceneWriterDocument(this, isExisting, oldDoc);
                     this.changedDocs[id] = changed;
                 }
                 return changed;
