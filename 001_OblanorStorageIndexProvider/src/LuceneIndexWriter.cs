@@ -65,7 +65,7 @@ namespace Oblanor.Storage.Index.Provider
             // next commit. The "modified" stamp is taken once per writer instance, not once per
             // commit.
             this.userData = new Dictionary<string, string>(this.writer.CommitData);
-            this.userData["modified"] = LuceneIndex.CreateTimeStamp();
+            this.userData[LuceneIndex.USER_DATA_MODIFIED] = LuceneIndex.CreateTimeStamp();
 
             this.indexWriterLock = indexWriterLock;
         }
@@ -325,11 +325,11 @@ namespace Oblanor.Storage.Index.Provider
                     // carry forward the version loaded from the previous commit.
                     if (changeTrackingVersion != null)
                     {
-                        this.userData["change_tracking_version"] = changeTrackingVersion.Value.ToString();
+                        this.userData[LuceneIndex.USER_DATA_CHANGE_TRACKING_VERSION] = changeTrackingVersion.Value.ToString();
                     }
                     else
                     {
-                        this.userData["change_tracking_version"] = "";
+                        this.userData[LuceneIndex.USER_DATA_CHANGE_TRACKING_VERSION] = "";
                     }
                     this.writer.SetCommitData(this.userData);
                     this.writer.Commit();
