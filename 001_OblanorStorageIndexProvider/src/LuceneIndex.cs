@@ -255,8 +255,7 @@ namespace Oblanor.Storage.Index.Provider
 			}
 			else
 			{
-				DateTime now = DateTime.UtcNow;
-				refresh = this.reader.Created.AddMilliseconds(maxAge) < now;
+				refresh = this.reader.Created.AddMilliseconds(maxAge) < DateTime.UtcNow;
 			}
 			if (refresh)
 			{
@@ -349,8 +348,7 @@ namespace Oblanor.Storage.Index.Provider
 					// The existing commit data is carried over so that keys other than the
 					// optimisation time survive the new commit.
 					IDictionary<string, string> newUserData = new Dictionary<string, string>(indexWriter.CommitData);
-					string lastOptimized = CreateTimeStamp();
-					newUserData[USER_DATA_OPTIMIZED] = lastOptimized;
+					newUserData[USER_DATA_OPTIMIZED] = CreateTimeStamp();
 					indexWriter.ForceMerge(1);
 					indexWriter.SetCommitData(newUserData);
 					indexWriter.Commit();

@@ -77,8 +77,7 @@ namespace Oblanor.Storage.Index.Provider
 			string[] fieldToLoad = this.Index.StringIndexAccessStatistics.OrderByDescending(i => i.Value).Select(j => j.Key).ToArray();
 			for (int i = 0; (i < fieldToLoad.Length) && (i < MAX_PRELOADED); i++)
 			{
-				string key = fieldToLoad[i];
-				this.GetStringIndex(key);
+				this.GetStringIndex(fieldToLoad[i]);
 			}
 		}
 

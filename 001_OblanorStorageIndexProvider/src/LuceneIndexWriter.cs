@@ -113,8 +113,7 @@ namespace Oblanor.Storage.Index.Provider
 
         private static Term CreateTerm(LuceneTerm id)
         {
-            Term term = new Term(id.FieldName, id.Value);
-            return term;
+            return new Term(id.FieldName, id.Value);
         }
 
         private Document SearchById(LuceneTerm id)

@@ -115,9 +115,8 @@ namespace Oblanor.Storage.Index.Provider
             }
 
             reader.GetStringIndex(clause.Field);
-            IList<string> terms = clause.Values;
 
-            return new ConstantScoreQuery(new LuceneContainsFilter(clause.Field, !clause.IsNotIn, terms));
+            return new ConstantScoreQuery(new LuceneContainsFilter(clause.Field, !clause.IsNotIn, clause.Values));
         }
 
         private Query CreateExpression(QueryExpressionClause clause)

@@ -48,8 +48,7 @@ namespace Oblanor.Storage.Index.Provider
             String[] split = pattern.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < split.Length; i++)
             {
-                string s = split[i];
-                split[i] = s.ToLowerInvariant();
+                split[i] = split[i].ToLowerInvariant();
             }
 
             return split;
