@@ -17,7 +17,7 @@ namespace Oblanor.Storage.Index.Provider
     /// </summary>
     class SuggestionSeeker
     {
-        private static readonly LuceneOccurrence[] EMPTY_OCCURENCES = new LuceneOccurrence[0];
+        private static readonly LuceneOccurrence[] EMPTY_OCCURRENCES = new LuceneOccurrence[0];
 
         private readonly IndexReader reader;
 
@@ -215,13 +215,13 @@ namespace Oblanor.Storage.Index.Provider
 
             if (parameters.SearchFields == null || parameters.SearchFields.Count == 0)
             {
-                return EMPTY_OCCURENCES;
+                return EMPTY_OCCURRENCES;
             }
 
             int splitPosition = SplitPattern(pattern, out var prefixes, out string suffix);
             if (splitPosition < 0)
             {
-                return EMPTY_OCCURENCES;
+                return EMPTY_OCCURRENCES;
             }
 
             if (prefixes != null && prefixes.Count > 0)
@@ -259,7 +259,7 @@ namespace Oblanor.Storage.Index.Provider
                 // enumeration is skipped.
                 if (docFilter.Count == 0)
                 {
-                    return EMPTY_OCCURENCES;
+                    return EMPTY_OCCURRENCES;
                 }
 
                 foreach (string fieldName in parameters.SearchFields)
