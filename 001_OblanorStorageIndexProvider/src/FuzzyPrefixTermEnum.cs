@@ -59,17 +59,17 @@ namespace Oblanor.Storage.Index.Provider
                 int count = Math.Min(this.text.Length, termText.Length - this.prefix.Length);
 
                 var txt = termText.AsSpan().Slice(this.prefix.Length, count);
-                float dist = this.levenshtein.GetSimilarity(txt);
+                float tailSimilarity = this.levenshtein.GetSimilarity(txt);
 
                 // The prefix counts as a perfect match. Example: prefix length 2, tail length 3
                 // and tail similarity 2/3 give (2 + 2) / 5 = 0.8.
-                this.similarity = ((dist * this.text.Length) + this.prefix.Length) / (this.text.Length + this.prefix.Length);
+                this.similarity = ((tailSimilarity * this.text.Length) + this.prefix.Length) / (this.text.Length + this.prefix.Length);
                 return this.similarity >= this.minSimilarity ? AcceptStatus.YES : AcceptStatus.NO;
             }
             return AcceptStatus.END;
         }
 
-        public float Difference()
+        public float Similarity()
         {
             return this.similarity;
         }

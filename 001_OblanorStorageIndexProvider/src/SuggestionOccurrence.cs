@@ -1,17 +1,17 @@
 namespace Oblanor.Storage.Index.Provider
 {
     /// <summary>
-    /// A suggested term with its count and difference from the input.
+    /// A suggested term with its count and similarity to the input.
     /// </summary>
     internal sealed class SuggestionOccurrence
     {
         #region Constructors (1)
 
-        public SuggestionOccurrence(string term, int count, float difference)
+        public SuggestionOccurrence(string term, int count, float similarity)
         {
             this.Term = term;
             this.Count = count;
-            this.Difference = difference;
+            this.Similarity = similarity;
         }
 
         #endregion Constructors
@@ -23,7 +23,7 @@ namespace Oblanor.Storage.Index.Provider
             get; private set;
         }
 
-        public float Difference
+        public float Similarity
         {
             get; private set;
         }
@@ -32,8 +32,8 @@ namespace Oblanor.Storage.Index.Provider
         {
             get
             {
-                // Example: count 4 with difference 0.5 ranks 2.
-                return this.Count * this.Difference;
+                // Example: count 4 with similarity 0.5 ranks 2.
+                return this.Count * this.Similarity;
             }
         }
 

@@ -294,9 +294,9 @@ namespace Oblanor.Storage.Index.Provider
                         }
 
                         // A plain prefix match counts as no difference.
-                        float ranking = (termEnum as FuzzyPrefixTermEnum)?.Difference() ?? 1.0f;
+                        float similarity = (termEnum as FuzzyPrefixTermEnum)?.Similarity() ?? 1.0f;
 
-                        var so = new SuggestionOccurrence(termEnum.Term.Utf8ToString(), count, ranking);
+                        var so = new SuggestionOccurrence(termEnum.Term.Utf8ToString(), count, similarity);
                         so = topOccurrences.InsertWithOverflow(so);
                         // Once the queue is full, InsertWithOverflow returns the evicted
                         // or rejected entry, and its count becomes the bar a later term
