@@ -122,17 +122,17 @@ namespace Oblanor.Storage.Index.Provider
         public DocIdSetIterator CreateDocIdSetIterator(IndexReader reader, bool equals, string value)
         {
             int index = this.BinarySearchLookup(value);
-            int lookup = 0;
+            int mask = 0;
             if (index > 0)
             {
-                lookup |= 1 << (index - 1);
+                mask |= 1 << (index - 1);
             }
             else if (index < 0)
             {
-                lookup |= HIGH_BIT;
+                mask |= HIGH_BIT;
             }
 
-            return new BitsDocIdSetIterator(reader, this.bitSet, equals, lookup);
+            return new BitsDocIdSetIterator(reader, this.bitSet, equals, mask);
         }
 
         /// <summary>
@@ -143,25 +143,25 @@ namespace Oblanor.Storage.Index.Provider
         /// </summary>
         public DocIdSetIterator CreateDocIdSetIterator(IndexReader reader, bool isIn, IList<string> values)
         {
-            int lookup = 0;
+            int mask = 0;
             bool noValue = false;
             for (int i = 0; i < values.Count; i++)
             {
                 int index = this.BinarySearchLookup(values[i]);
                 if (index > 0)
                 {
-                    lookup |= 1 << (index - 1);
+                    mask |= 1 << (index - 1);
                 }
                 else if (index < 0)
                 {
-                    lookup |= HIGH_BIT;
+                    mask |= HIGH_BIT;
                 }
                 else
                 {
                     noValue = true;
                 }
             }
-            return new BitsDocIdSetIterator(reader, this.bitSet, isIn, lookup, noValue);
+            return new BitsDocIdSetIterator(reader, this.bitSet, isIn, mask, noValue);
         }
 
         private class BitsDocIdSetIterator : DocIdSetIterator
@@ -171,17 +171,17 @@ namespace Oblanor.Storage.Index.Provider
             private readonly int maxDoc;
 
             private readonly bool equals;
-            private readonly int lookup;
+            private readonly int mask;
             private readonly bool noValue;
             private int current = -1;
 
-            public BitsDocIdSetIterator(IndexReader reader, IDocumentBitSet bitSet, bool equals, int lookup, bool noValue = false)
+            public BitsDocIdSetIterator(IndexReader reader, IDocumentBitSet bitSet, bool equals, int mask, bool noValue = false)
             {
                 this.liveDocs = MultiFields.GetLiveDocs(reader);
                 this.bitSet = bitSet;
                 this.maxDoc = bitSet.MaxDocs;
                 this.equals = equals;
-                this.lookup = lookup;
+                this.mask = mask;
                 this.noValue = noValue;
             }
 
@@ -219,7 +219,7 @@ namespace Oblanor.Storage.Index.Provider
                         // A zero mask tests "has no value"; otherwise any shared bit counts as a
                         // match, and so does no value at all when noValue is set. Equals false
                         // inverts the result.
-                        if (this.lookup == 0)
+                        if (this.mask == 0)
                         {
                             if ((bits == 0) == this.equals)
                             {
@@ -228,7 +228,7 @@ namespace Oblanor.Storage.Index.Provider
                         }
                         else
                         {
-                            if ((((bits & this.lookup) > 0) || (this.noValue && bits == 0)) == this.equals)
+                            if ((((bits & this.mask) > 0) || (this.noValue && bits == 0)) == this.equals)
                             {
                                 return target;
                             }
