@@ -54,18 +54,18 @@ namespace Oblanor.Storage.Index.Provider
 				this.stopWordSets.TryRemove(culture.Name, out tmp);
 				return;
 			}
-			CharArraySet sorted = words as CharArraySet;
-			if (sorted == null)
+			CharArraySet stopWords = words as CharArraySet;
+			if (stopWords == null)
 			{
-				sorted = new CharArraySet(LUCENE_VERSION, words.Count, true);
-				sorted.UnionWith(words);
+				stopWords = new CharArraySet(LUCENE_VERSION, words.Count, true);
+				stopWords.UnionWith(words);
 			}
 			// The stored set is read-only, so analyzers that share it cannot change it.
-			if (!sorted.IsReadOnly)
+			if (!stopWords.IsReadOnly)
 			{
-				sorted = sorted.AsReadOnly();
+				stopWords = stopWords.AsReadOnly();
 			}
-			this.stopWordSets[culture.Name] = sorted;
+			this.stopWordSets[culture.Name] = stopWords;
 		}
 
 		public ISet<string> GetStopWords(CultureInfo culture)
@@ -312,10 +312,10 @@ namespace Oblanor.Storage.Index.Provider
 			// A missing or non-numeric value yields null.
 			if (!String.IsNullOrEmpty(sValue))
 			{
-				long hlp = 0;
-				if (long.TryParse(sValue, out hlp))
+				long parsed = 0;
+				if (long.TryParse(sValue, out parsed))
 				{
-					value = hlp;
+					value = parsed;
 				}
 			}
 			return value;
