@@ -38,9 +38,9 @@ namespace Oblanor.Storage.Index.Provider
             this.minSimilarity = minSimilarity;
 
             int length = term.Text.Length;
-            int num = prefixLength <= length ? prefixLength : length;
-            this.prefix = term.Text.Substring(0, num);
-            this.text = term.Text.Substring(num);
+            int prefixEnd = prefixLength <= length ? prefixLength : length;
+            this.prefix = term.Text.Substring(0, prefixEnd);
+            this.text = term.Text.Substring(prefixEnd);
             this.levenshtein = new LevenshteinDistance(this.text);
             // Starts at the first term at or after the prefix. Terms are sorted, so all candidates
             // follow it.
