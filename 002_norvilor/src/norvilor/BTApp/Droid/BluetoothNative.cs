@@ -219,7 +219,7 @@ namespace norvilor.BTApp.Droid
                 if (micService != null)
                 {
                     dataRead = micService.GetCharacteristic(BluetoothVariables.DATA_READ_MIC);
-                    await SubscribeAsync(connected, dataRead, BluetoothVariables.NOTYFY_DESCRIPTOR_MIC);
+                    await SubscribeAsync(connected, dataRead, BluetoothVariables.NOTIFY_DESCRIPTOR_MIC);
                     BluetoothVariables.receiveDataSubscribed = true;
                     dataWrite = micService.GetCharacteristic(BluetoothVariables.DATA_WRITE_MIC);
                 }
@@ -228,12 +228,12 @@ namespace norvilor.BTApp.Droid
                     var telitService = connected.GetService(BluetoothVariables.DATA_SERVICE_TELIT)
                         ?? throw new InvalidOperationException("The lubricator has no data service.");
                     creditsRead = telitService.GetCharacteristic(BluetoothVariables.DATA_READ_CREDITS_TELIT);
-                    await SubscribeAsync(connected, creditsRead, BluetoothVariables.NOTYFY_DESCRIPTOR_TELIT);
+                    await SubscribeAsync(connected, creditsRead, BluetoothVariables.NOTIFY_DESCRIPTOR_TELIT);
                     BluetoothVariables.receiveCreditsSubscribed = true;
                     mtuRead = telitService.GetCharacteristic(BluetoothVariables.DATA_READ_MTU_TELIT);
-                    await SubscribeAsync(connected, mtuRead, BluetoothVariables.NOTYFY_DESCRIPTOR_TELIT);
+                    await SubscribeAsync(connected, mtuRead, BluetoothVariables.NOTIFY_DESCRIPTOR_TELIT);
                     dataRead = telitService.GetCharacteristic(BluetoothVariables.DATA_READ_TELIT);
-                    await SubscribeAsync(connected, dataRead, BluetoothVariables.NOTYFY_DESCRIPTOR_TELIT);
+                    await SubscribeAsync(connected, dataRead, BluetoothVariables.NOTIFY_DESCRIPTOR_TELIT);
                     BluetoothVariables.receiveDataSubscribed = true;
 
                     // The largest packet this side takes, as 16-bit little-endian; the module

@@ -34,7 +34,7 @@ namespace norvilor.BTApp.Droid
         /// Standard Client Characteristic Configuration descriptor, written to turn on
         /// notifications.
         /// </summary>
-        public static readonly UUID NOTYFY_DESCRIPTOR_MIC = UUID.FromString("00002902-0000-1000-8000-00805f9b34fb");
+        public static readonly UUID NOTIFY_DESCRIPTOR_MIC = UUID.FromString("00002902-0000-1000-8000-00805f9b34fb");
 
         public static readonly UUID DATA_SERVICE_TELIT = UUID.FromString("0000fefb-0000-1000-8000-00805f9b34fb");
         public static readonly UUID DATA_READ_TELIT = UUID.FromString("00000002-0000-1000-8000-008025000000");
@@ -47,6 +47,6 @@ namespace norvilor.BTApp.Droid
         public static readonly UUID DATA_WRITE_CREDITS_TELIT = UUID.FromString("00000003-0000-1000-8000-008025000000");
         public static readonly UUID DATA_READ_MTU_TELIT = UUID.FromString("0000000A-0000-1000-8000-008025000000");
         public static readonly UUID DATA_WRITE_MTU_TELIT = UUID.FromString("00000009-0000-1000-8000-008025000000");
-        public static readonly UUID NOTYFY_DESCRIPTOR_TELIT = UUID.FromString("00002902-0000-1000-8000-00805F9B34fB");
+        public static readonly UUID NOTIFY_DESCRIPTOR_TELIT = UUID.FromString("00002902-0000-1000-8000-00805F9B34fB");
     }
 }
