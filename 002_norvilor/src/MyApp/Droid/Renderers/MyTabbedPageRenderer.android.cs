@@ -27,21 +27,21 @@ namespace MyApp.Droid.Renderers
             // them.
             base.OnElementChanged(e);
 
-            var tabLayoutList = GetAllChildViews(ViewGroup);
+            var childViews = GetAllChildViews(ViewGroup);
 
             var density = Resources.DisplayMetrics.Density;
             // Converts 9 dp to pixels, rounded to nearest; at density 2.0 this gives (int)(18 +
             // 0.5) = 18 px.
             int actualPx = (int)((9 * density) + 0.5f);
 
-            foreach (var tabLayout in tabLayoutList)
+            foreach (var childView in childViews)
             {
                 // Only the top padding changes; left, right and bottom keep their current values.
-                if (tabLayout is Android.Support.Design.Internal.BottomNavigationItemView navItem)
+                if (childView is Android.Support.Design.Internal.BottomNavigationItemView navItem)
                 {
                     navItem.SetPadding(navItem.PaddingLeft, actualPx, navItem.PaddingRight, navItem.PaddingBottom);
                 }
-                else if (tabLayout is TextView textView)
+                else if (childView is TextView textView)
                 {
                     // Labels text color
                     textView.SetTextColor(Android.Graphics.Color.Transparent);
