@@ -192,7 +192,7 @@ namespace norvilor.BTApp.Droid
             // The Foundation's decoder reads the signal strength from the byte after the record.
             OnScanCallback?.Invoke(this, new ScanData
             {
-                data = record.Concat(new[] { (byte)(sbyte)result.Rssi }).ToArray(),
+                data = record.Concat(new[] { (byte)result.Rssi }).ToArray(),
                 BleDevice = result.Device
             });
         }
