@@ -144,30 +144,30 @@ namespace norvilor.BTApp.Foundation
       }
 
       // decode MAC
-      int macLengtH = 6;
-      byte[] macBytes = new byte[macLengtH];
-      Array.Copy(manufacturerSpecificData, 1, macBytes, 0, macLengtH);
+      int macLength = 6;
+      byte[] macBytes = new byte[macLength];
+      Array.Copy(manufacturerSpecificData, 1, macBytes, 0, macLength);
       var manufacturerSpecific = new ManufacturerSpecificData();
       manufacturerSpecific.Mac = ByteArrayToString(macBytes);
 
       // decode RunTime base and value
-      byte RunTimeBase = manufacturerSpecificData[4 + macLengtH].GetRuntimeBase();
-      byte RunTimeValue = manufacturerSpecificData[4 + macLengtH].GetRuntimeValue();
+      byte RunTimeBase = manufacturerSpecificData[4 + macLength].GetRuntimeBase();
+      byte RunTimeValue = manufacturerSpecificData[4 + macLength].GetRuntimeValue();
 
       // decode LC level
       byte[] lcLevelBytes = new byte[2];
       // The level is stored low byte first. The bytes are swapped into big-endian hex and parsed
       // as a signed 16-bit value, e.g. 0x2C,0x01 → "012C" → 300.
-      lcLevelBytes[0] = manufacturerSpecificData[2 + macLengtH];
-      lcLevelBytes[1] = manufacturerSpecificData[1 + macLengtH];
+      lcLevelBytes[0] = manufacturerSpecificData[2 + macLength];
+      lcLevelBytes[1] = manufacturerSpecificData[1 + macLength];
       string stringLcLevel = String.Concat(Array.ConvertAll(lcLevelBytes, x => x.ToString("X2")));
       manufacturerSpecific.LcLevel = Convert.ToInt16(stringLcLevel, 16);
 
       // lower nibble: Canister Size
-      manufacturerSpecific.LCSize = (LubricatorCanisterType)(Enum.IsDefined(typeof(LubricatorCanisterType), manufacturerSpecificData[3 + macLengtH].LoNibble()) ? manufacturerSpecificData[3 + macLengtH].LoNibble() : (int)255);
+      manufacturerSpecific.LCSize = (LubricatorCanisterType)(Enum.IsDefined(typeof(LubricatorCanisterType), manufacturerSpecificData[3 + macLength].LoNibble()) ? manufacturerSpecificData[3 + macLength].LoNibble() : (int)255);
 
       // upper nibble: Lubricator Type
-      manufacturerSpecific.Type = (LubricatorType)(Enum.IsDefined(typeof(LubricatorType), manufacturerSpecificData[3 + macLengtH].HiNibble()) ? manufacturerSpecificData[3 + macLengtH].HiNibble() : (int)255);
+      manufacturerSpecific.Type = (LubricatorType)(Enum.IsDefined(typeof(LubricatorType), manufacturerSpecificData[3 + macLength].HiNibble()) ? manufacturerSpecificData[3 + macLength].HiNibble() : (int)255);
 
       // 2 bit: runtime base
       manufacturerSpecific.RunTimeUnit = (RunTimeBaseUnit)(Enum.IsDefined(typeof(RunTimeBaseUnit), RunTimeBase) ? RunTimeBase : (int)255);
@@ -176,10 +176,10 @@ namespace norvilor.BTApp.Foundation
       manufacturerSpecific.RunTimeValue = RunTimeValue;
 
       // hash
-      manufacturerSpecific.Hash = manufacturerSpecificData[5 + macLengtH];
+      manufacturerSpecific.Hash = manufacturerSpecificData[5 + macLength];
 
       // lubricator status
-      manufacturerSpecific.DeviceStatus = (LubricatorStatus)(manufacturerSpecificData[6 + macLengtH]);
+      manufacturerSpecific.DeviceStatus = (LubricatorStatus)(manufacturerSpecificData[6 + macLength]);
 
       return manufacturerSpecific;
     }
@@ -243,12 +243,12 @@ namespace norvilor.BTApp.Foundation
     {
       // The length is 13: type byte, 6 MAC bytes, 2 level bytes, drive/canister, runtime, hash and
       // status. Offsets here are one higher than in the decoder because of the length byte.
-      int manufacturerSpecifLength = 13;
+      int manufacturerSpecificLength = 13;
 
       byte[] deviceMac = EncodeLubricatorId(data);
 
-      byte[] result = new byte[manufacturerSpecifLength + 1];
-      result[0] = (byte)manufacturerSpecifLength;
+      byte[] result = new byte[manufacturerSpecificLength + 1];
+      result[0] = (byte)manufacturerSpecificLength;
       result[1] = 0xFF;   // 0xFF ~ manufacturer specific specfic identifier
 
       Array.Copy(deviceMac, 0, result, 2, deviceMac.Length);
