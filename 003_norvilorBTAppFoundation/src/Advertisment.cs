@@ -257,7 +257,7 @@ namespace norvilor.BTApp.Foundation
       Array.Copy(BitConverter.GetBytes(data.LcLevel), 0, result, 8, 2);
       result[10] = EncodeDeviceTypeData(data);
       result[11] = EncodeRuntimeData(data);
-      result[12] = (byte)CalculateHash(data);
+      result[12] = CalculateHash(data);
       result[13] = (byte)data.Status;
 
       return result;

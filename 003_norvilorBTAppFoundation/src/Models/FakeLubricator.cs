@@ -174,7 +174,7 @@ namespace norvilor.BTApp.Foundation.Models
             this.BroadcastData.LubricatorId = this.Id;
             // RSSI takes a random walk of up to ±5 per broadcast; once it reaches -90 it is held
             // between -90 and -85.
-            this.BroadcastData.Rssi = (sbyte)Randomization.GenerateRandomSByte(
+            this.BroadcastData.Rssi = Randomization.GenerateRandomSByte(
                 this.BroadcastData.Rssi <= -90 ? -90 : this.BroadcastData.Rssi - 5,
                 this.BroadcastData.Rssi <= -90 ? -85 : this.BroadcastData.Rssi + 5
             );

@@ -188,12 +188,12 @@ namespace norvilor.BTApp.Foundation.Models
                         {
                             this._LastExchangeTimestamp = 0;
                             this._LastExchange = null;
-                            return (DateTime?)null;
+                            return null;
                         }
                     }
                     else if (this._LastExchangeTimestamp == 0)
                     {
-                        return (DateTime?)null;
+                        return null;
                     }
                     else
                     {
@@ -202,7 +202,7 @@ namespace norvilor.BTApp.Foundation.Models
                 }
                 catch (Exception)
                 {
-                    return (DateTime?)null;
+                    return null;
                 }
             }
             set
