@@ -120,7 +120,6 @@ namespace norvilor.BTApp.Foundation
         // The sender must be the Lubricator. A failed cast is caught and logged below, and no
         // event is raised.
         var lubricator = (Lubricator)sender;
-        var connectionState = e;
         if (e == LubricatorConnectionState.Connected)
         {
           Logging.Instance.Log("Lubricator " + lubricator.Id + " is connected!");
@@ -128,11 +127,11 @@ namespace norvilor.BTApp.Foundation
           // A fresh connection immediately requests connection data from the current adapter.
           GetConnectionData();
         }
-        else if (connectionState == LubricatorConnectionState.NotConnected)
+        else if (e == LubricatorConnectionState.NotConnected)
         {
           Logging.Instance.Log("Lubricator " + lubricator.Id + " is now disconnected!");
         }
-        else if (connectionState == LubricatorConnectionState.Connecting)
+        else if (e == LubricatorConnectionState.Connecting)
         {
           Logging.Instance.Log("Lubricator " + lubricator.Id + " is now connecting!");
         }

@@ -20,7 +20,7 @@ namespace norvilor.BTApp.Foundation
 			{
 				// Assignments run in order, so the setters recompute the periods as inputs arrive.
 				// The last two assignments then overwrite them with the original's stored values.
-				var data = new LubricatorBroadcastData
+				return new LubricatorBroadcastData
 				{
 					LubricatorId = original.LubricatorId,
 					Rssi = original.Rssi,
@@ -34,8 +34,6 @@ namespace norvilor.BTApp.Foundation
 					DischargePeriod = original.DischargePeriod,
 					RemainingPeriod = original.RemainingPeriod
 				};
-
-				return data;
 			}
 
 			return null;

@@ -154,15 +154,13 @@ namespace norvilor.BTApp.Foundation.BTConnection
                     rawData = new byte[0];
                     break;
             }
-            byte[] fullpayload = PayloadLengthConverter.Encode(rawData.Length).Concat(rawData).ToArray(); // --> "000002 F114"
-            return fullpayload;
+            return PayloadLengthConverter.Encode(rawData.Length).Concat(rawData).ToArray(); // --> "000002 F114"
         }
 
         private static byte[] GetPayloadPrefixedByLength(PinStatus pinStatus, string pin)
         {
             byte[] rawData = PinConverter.EncodePin(pinStatus, pin);
-            byte[] fullpayload = PayloadLengthConverter.Encode(rawData.Length).Concat(rawData).ToArray();
-            return fullpayload;
+            return PayloadLengthConverter.Encode(rawData.Length).Concat(rawData).ToArray();
         }
 
         internal static bool StartsAsPermaMessage(byte[] receivedBytes, bool completeCheck = false, int startIndex = 0)

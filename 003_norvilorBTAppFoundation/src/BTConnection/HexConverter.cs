@@ -22,11 +22,10 @@ namespace norvilor.BTApp.Foundation.BTConnection
             }
             try
             {
-                byte[] buffer = Enumerable.Range(0, hexString.Length)
+                return Enumerable.Range(0, hexString.Length)
                     .Where(x => x % 2 == 0)
                     .Select(x => Convert.ToByte(hexString.Substring(x, 2), 16))
                     .ToArray();
-                return buffer;
             }
             catch (Exception e)
             {

@@ -25,8 +25,7 @@ namespace norvilor.BTApp.Foundation.BTConnection
             try
             {
                 byte[] bufferLittleEndianByteOrder = { payloadLengthBytes[2], payloadLengthBytes[1], payloadLengthBytes[0], 0 };
-                int length = BitConverter.ToInt32(bufferLittleEndianByteOrder, 0);
-                return length;
+                return BitConverter.ToInt32(bufferLittleEndianByteOrder, 0);
             }
             catch (Exception e)
             {

@@ -12,16 +12,15 @@ namespace norvilor.BTApp.Foundation.Support
         {
             if (x == null) return y == null;
 
-            var yy = y as LubricatorBroadcastData;
 			if (y == null) return false;
-			return x.CanisterSize == yy.CanisterSize &&
-				x.Drive == yy.Drive &&
-                x.LubricatorId == yy.LubricatorId &&
-                x.RunTimeBase == yy.RunTimeBase &&
-                x.RunTimeValue == yy.RunTimeValue &&
-                x.RemainingPeriod == yy.RemainingPeriod &&
-				x.DischargePeriod == yy.DischargePeriod &&
-                x.Status == yy.Status;
+			return x.CanisterSize == y.CanisterSize &&
+				x.Drive == y.Drive &&
+                x.LubricatorId == y.LubricatorId &&
+                x.RunTimeBase == y.RunTimeBase &&
+                x.RunTimeValue == y.RunTimeValue &&
+                x.RemainingPeriod == y.RemainingPeriod &&
+				x.DischargePeriod == y.DischargePeriod &&
+                x.Status == y.Status;
         }
 
         public int GetHashCode(LubricatorBroadcastData obj)

@@ -47,8 +47,7 @@ namespace norvilor.BTApp.Foundation.Models.DataAccess
             {
                 using (ILuceneIndexReader luceneIndexReader = LuceneDataManager.Shared.GetReader(typeof(UserData)))
                 {
-                    UserData instance = LuceneDataAccess.Get<UserData>(luceneIndexReader, "default");
-                    currentInstance = instance ?? new UserData();
+                    currentInstance = LuceneDataAccess.Get<UserData>(luceneIndexReader, "default") ?? new UserData();
                 }
             }
 
