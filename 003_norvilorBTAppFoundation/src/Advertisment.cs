@@ -111,7 +111,7 @@ namespace norvilor.BTApp.Foundation
 
     private static string DecodeLocalName(byte[] localName)
     {
-      if (localName[0] != 0x09)
+      if (localName[0] != (byte)AdvertismentType.CompleteLocalName)
       {
         // not the Local Name field
         return null;
@@ -122,7 +122,7 @@ namespace norvilor.BTApp.Foundation
 
     private static int DecodePowerLevel(byte[] powerLevel)
     {
-      if (powerLevel[0] != 0x0A)
+      if (powerLevel[0] != (byte)AdvertismentType.TxPowerLevel)
       {
         // not the Power Level field
         return 0;
@@ -137,7 +137,7 @@ namespace norvilor.BTApp.Foundation
     /// </summary>
     private static ManufacturerSpecificData DecodeManufacturerSpecificData(byte[] manufacturerSpecificData)
     {
-      if (manufacturerSpecificData[0] != 0xFF || manufacturerSpecificData.Length < 13)
+      if (manufacturerSpecificData[0] != (byte)AdvertismentType.ManufacturerSpecificData || manufacturerSpecificData.Length < 13)
       {
         // not the Manufacturer Specific field, or too short for a lubricator's
         return null;
@@ -164,13 +164,13 @@ namespace norvilor.BTApp.Foundation
       manufacturerSpecific.LcLevel = Convert.ToInt16(stringLcLevel, 16);
 
       // lower nibble: Canister Size
-      manufacturerSpecific.LCSize = (LubricatorCanisterType)(Enum.IsDefined(typeof(LubricatorCanisterType), manufacturerSpecificData[3 + macLength].LoNibble()) ? manufacturerSpecificData[3 + macLength].LoNibble() : (int)255);
+      manufacturerSpecific.LCSize = (LubricatorCanisterType)(Enum.IsDefined(typeof(LubricatorCanisterType), manufacturerSpecificData[3 + macLength].LoNibble()) ? manufacturerSpecificData[3 + macLength].LoNibble() : (int)LubricatorCanisterType.notDefined);
 
       // upper nibble: Lubricator Type
-      manufacturerSpecific.Type = (LubricatorType)(Enum.IsDefined(typeof(LubricatorType), manufacturerSpecificData[3 + macLength].HiNibble()) ? manufacturerSpecificData[3 + macLength].HiNibble() : (int)255);
+      manufacturerSpecific.Type = (LubricatorType)(Enum.IsDefined(typeof(LubricatorType), manufacturerSpecificData[3 + macLength].HiNibble()) ? manufacturerSpecificData[3 + macLength].HiNibble() : (int)LubricatorType.notDefined);
 
       // 2 bit: runtime base
-      manufacturerSpecific.RunTimeUnit = (RunTimeBaseUnit)(Enum.IsDefined(typeof(RunTimeBaseUnit), RunTimeBase) ? RunTimeBase : (int)255);
+      manufacturerSpecific.RunTimeUnit = (RunTimeBaseUnit)(Enum.IsDefined(typeof(RunTimeBaseUnit), RunTimeBase) ? RunTimeBase : (int)RunTimeBaseUnit.notDefined);
 
       // 6 bit: runtime value
       manufacturerSpecific.RunTimeValue = RunTimeValue;
@@ -216,7 +216,7 @@ namespace norvilor.BTApp.Foundation
       completeLocalName[0] = (byte)actLocalNameLength;
 
       // 0x09 ~ complete local name identifier
-      completeLocalName[1] = 0x09;
+      completeLocalName[1] = (byte)AdvertismentType.CompleteLocalName;
       Array.Copy(bytes, 0, completeLocalName, 2, bytes.Length);
 
       return completeLocalName;
@@ -228,7 +228,7 @@ namespace norvilor.BTApp.Foundation
 
       byte[] result = new byte[txPowerLength + 1];
       result[0] = (byte)txPowerLength;
-      result[1] = 0x0A;   // 0x0A ~ tx power level identifier
+      result[1] = (byte)AdvertismentType.TxPowerLevel;   // 0x0A ~ tx power level identifier
       result[2] = (byte)txPower;
 
       return result;
@@ -249,7 +249,7 @@ namespace norvilor.BTApp.Foundation
 
       byte[] result = new byte[manufacturerSpecificLength + 1];
       result[0] = (byte)manufacturerSpecificLength;
-      result[1] = 0xFF;   // 0xFF ~ manufacturer specific specfic identifier
+      result[1] = (byte)AdvertismentType.ManufacturerSpecificData;   // 0xFF ~ manufacturer specific specfic identifier
 
       Array.Copy(deviceMac, 0, result, 2, deviceMac.Length);
       // BitConverter produces the platform byte order, and the decoder assumes the low byte comes

@@ -46,7 +46,7 @@ namespace norvilor.BTApp.Foundation.Models
                 if (value < 64)
                 {
                     // This supports Weeks and days
-                    yield return (value, (RunTimeBaseUnit)1); // These are days
+                    yield return (value, RunTimeBaseUnit.DAYS); // These are days
                 }
 
                 if (value % 7 == 0)
@@ -54,7 +54,7 @@ namespace norvilor.BTApp.Foundation.Models
                     var localValue = value / 7;
                     if (localValue < 64)
                     {
-                        yield return (localValue, (RunTimeBaseUnit)2); // These are Weeks
+                        yield return (localValue, RunTimeBaseUnit.WEEKS); // These are Weeks
                     }
                 }
 
@@ -63,7 +63,7 @@ namespace norvilor.BTApp.Foundation.Models
                 var months = (int)Math.Floor(1.0f * value / 30);
                 if (value == Math.Floor(1.0f * months * 30) && months < 64)
                 {
-                    yield return (months, (RunTimeBaseUnit)3); // These are months ( also supported by weeks and days )
+                    yield return (months, RunTimeBaseUnit.MONTHS); // These are months ( also supported by weeks and days )
                 }
             }
         }).ToArray();

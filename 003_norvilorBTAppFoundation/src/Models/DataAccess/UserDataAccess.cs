@@ -47,7 +47,7 @@ namespace norvilor.BTApp.Foundation.Models.DataAccess
             {
                 using (ILuceneIndexReader luceneIndexReader = LuceneDataManager.Shared.GetReader(typeof(UserData)))
                 {
-                    currentInstance = LuceneDataAccess.Get<UserData>(luceneIndexReader, "default") ?? new UserData();
+                    currentInstance = LuceneDataAccess.Get<UserData>(luceneIndexReader, UserData.DefaultId) ?? new UserData();
                 }
             }
 
