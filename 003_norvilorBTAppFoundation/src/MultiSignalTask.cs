@@ -13,13 +13,13 @@ namespace norvilor.BTApp.Foundation
 		/// Obtain simple CancellationToken with a timeout set
 		/// </summary>
 		/// <returns>The timeout to CancellationToken conversion.</returns>
-		/// <param name="to">Timeout in seconds</param>
-		public CancellationToken GetTimeoutSecondsToken(int to) 
+		/// <param name="timeoutSeconds">Timeout in seconds</param>
+		public CancellationToken GetTimeoutSecondsToken(int timeoutSeconds) 
 		{
 			// Each call creates its own source. Passing 1 gives a token that cancels after one
 			// second.
 			var cts = new CancellationTokenSource();
-			cts.CancelAfter(TimeSpan.FromSeconds(to));
+			cts.CancelAfter(TimeSpan.FromSeconds(timeoutSeconds));
 			return cts.Token;
 		}
 

@@ -92,16 +92,16 @@ namespace norvilor.BTApp.Foundation.BTConnection
                 {
                     baseData = new LubricatorConnectionData();
                 }
-                int lengthNew = startIndex;
-                while (lengthNew < receivedBytes.Length)
+                int position = startIndex;
+                while (position < receivedBytes.Length)
                 {
-                    byte length = receivedBytes[lengthNew];
-                    if (lengthNew + length + 1 > receivedBytes.Length)
+                    byte length = receivedBytes[position];
+                    if (position + length + 1 > receivedBytes.Length)
                     {
                         throw new ArgumentException("The payload is cut and does not include the entire data defined by length.");
                     }
-                    SetValueToConnectionData((BTDataType)receivedBytes[lengthNew + 1], receivedBytes, lengthNew + 2, length - 1, baseData);
-                    lengthNew += length + 1;
+                    SetValueToConnectionData((BTDataType)receivedBytes[position + 1], receivedBytes, position + 2, length - 1, baseData);
+                    position += length + 1;
                 }
                 return baseData;
             }
