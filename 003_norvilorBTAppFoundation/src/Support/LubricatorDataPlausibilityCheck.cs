@@ -1,6 +1,6 @@
 using System;
 using norvilor.BTApp.Foundation.Models;
-using BackgroundTasks = System.Threading.Tasks;
+using System.Threading.Tasks;
 
 namespace norvilor.BTApp.Foundation.Support
 {
@@ -68,7 +68,7 @@ namespace norvilor.BTApp.Foundation.Support
         /// stores it. It then waits up to 1 s for LubricatorChanged; a timeout ends the wait
         /// without an error.
         /// </summary>
-        public static async BackgroundTasks.Task SetBroadcastDataConsistentToConnectionDataAsync(LubricatorConnectionData data)
+        public static async Task SetBroadcastDataConsistentToConnectionDataAsync(LubricatorConnectionData data)
         {
             var lub = Lubricator.Clone(LubricatorAccess.Shared.Get(data.MacAddress));
             lub.ConnectionData = data;
