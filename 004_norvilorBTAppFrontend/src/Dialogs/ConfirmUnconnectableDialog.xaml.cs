@@ -26,10 +26,10 @@ namespace norvilor.BTApp.Frontend.Dialogs
         {
             InitializeComponent();
 
-            SetBindingContex();
+            SetBindingContext();
         }
 
-        private void SetBindingContex()
+        private void SetBindingContext()
         {
             // Navigation and this dialog are handed to the view model, so it is built here rather
             // than as a field initializer.

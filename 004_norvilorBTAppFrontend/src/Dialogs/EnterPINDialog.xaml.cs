@@ -24,10 +24,10 @@ namespace norvilor.BTApp.Frontend.Dialogs
 
       // The binding context has to be set after InitializeComponent so the loaded bindings pick up
       // PinDialogVM.
-      SetBindingContex();
+      SetBindingContext();
     }
 
-    public void SetBindingContex()
+    public void SetBindingContext()
     {
       BindingContext = ViewModel.SetPinDialogVM.PinDialogVM;
     }

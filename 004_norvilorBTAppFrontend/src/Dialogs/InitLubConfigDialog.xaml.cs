@@ -28,7 +28,7 @@ namespace norvilor.BTApp.Frontend.Dialogs
         public InitLubConfigDialog(LubricatorConnectionData connectionData)
         {
             InitializeComponent();
-            SetBindingContex(connectionData);
+            SetBindingContext(connectionData);
         }
 
         protected override void OnBindingContextChanged()
@@ -39,7 +39,7 @@ namespace norvilor.BTApp.Frontend.Dialogs
             BindingContext = ViewModel.InitLubConfigDialogVM.Instance;
         }
 
-        public void SetBindingContex(LubricatorConnectionData data)
+        public void SetBindingContext(LubricatorConnectionData data)
         {
             // The shared view model must receive the connection data, navigation and this dialog
             // before the bindings attach, so the first values shown belong to this lubricator.

@@ -21,7 +21,7 @@ namespace norvilor.BTApp.Frontend.Dialogs
         public PurgeDialog(Foundation.Models.LubricatorConnectionData.ePurgeState ePurgeState)
         {
             InitializeComponent();
-            SetBindingContex(ePurgeState);
+            SetBindingContext(ePurgeState);
         }
 
         #endregion Construction
@@ -41,7 +41,7 @@ namespace norvilor.BTApp.Frontend.Dialogs
 
         #region Public
 
-        public void SetBindingContex(Foundation.Models.LubricatorConnectionData.ePurgeState ePurgeState)
+        public void SetBindingContext(Foundation.Models.LubricatorConnectionData.ePurgeState ePurgeState)
         {
             // Each call builds a fresh view model and replaces the binding context. The state
             // label, progress bar, button colours, enabled flags and commands in the XAML all
