@@ -12,7 +12,7 @@ namespace norvilor.BTApp.Frontend.Dialogs
         /// View model for this dialog; created in the constructor after InitializeComponent, so
         /// Title and OnDialogDisappearing need the constructor to have run.
         /// </summary>
-        private ConfirmUnconnectableDialogVM ConfirmUnconnectableDialogVM;
+        private ConfirmUnconnectableDialogVM viewModel;
 
         public override PresentationMode PresentationMode => PresentationMode.Popup;
 
@@ -20,7 +20,7 @@ namespace norvilor.BTApp.Frontend.Dialogs
 
         public override bool IsClosable => true;
 
-        public override string Title => ConfirmUnconnectableDialogVM.Title;
+        public override string Title => viewModel.Title;
 
         public ConfirmUnconnectableDialog()
         {
@@ -33,14 +33,14 @@ namespace norvilor.BTApp.Frontend.Dialogs
         {
             // Navigation and this dialog are handed to the view model, so it is built here rather
             // than as a field initializer.
-            ConfirmUnconnectableDialogVM = new ConfirmUnconnectableDialogVM(Navigation, this);
-            BindingContext = ConfirmUnconnectableDialogVM;
+            viewModel = new ConfirmUnconnectableDialogVM(Navigation, this);
+            BindingContext = viewModel;
         }
 
         public override void OnDialogDisappearing()
         {
             // Forwards the disappearing notice so the view model can react when the dialog closes.
-            ConfirmUnconnectableDialogVM.OnDisappearing();
+            viewModel.OnDisappearing();
         }
     }
 }
