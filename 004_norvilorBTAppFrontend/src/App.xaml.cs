@@ -244,7 +244,7 @@ namespace norvilor.BTApp.Frontend {
                 {
                     try
                     {
-                        SynchronizationManager.StartSynchronization((IUserContext)UserDataAccess.GetUser.UserModel);
+                        SynchronizationManager.StartSynchronization(UserDataAccess.GetUser.UserModel);
                         return;
                     }
                     catch (InvalidOperationException)
