@@ -218,11 +218,6 @@ namespace norvilor.BTApp.Frontend {
 
         private void OnLubricatorChanged(object sender, LubricatorChangedEventArgs e)
         {
-            var _zalvevelUpdatedAt = e.Lubricator._ZalvevelUpdatedAt?.ToString();
-            var ZalvevelUpdatedAt = e.Lubricator.ZalvevelUpdatedAt?.ToString();
-            var TimeReceivedUtc = e.Lubricator.TimeReceivedUtc.ToString();
-            var TicksReceivedUtc = e.Lubricator.TimeReceivedUtc.Ticks.ToString();
-
             // Only changes to the latest record that did not come from the server trigger a sync.
             // Server data therefore does not start a new sync round.
             if (e.ChangeType != LubricatorChangeType.Insert && e.Lubricator.IsLatest && e.Lubricator.Source != norvilor.BTApp.Foundation.Lubricator.DataSource.ZALVEVEL)
