@@ -145,7 +145,7 @@ namespace norvilor.BTApp.Frontend {
         /// <returns>culture info</returns>
         public string GetLanguage() 
         {
-            string customLanguage = string.Empty;
+            string deviceLanguage = string.Empty;
             string defaultLanguage = string.Empty;
 
             if(Application.Current.Properties.ContainsKey("UICulture"))
@@ -155,10 +155,10 @@ namespace norvilor.BTApp.Frontend {
                 preSelectedUICulture = Application.Current.Properties["UICulture"] as string;
             }			
 
-			customLanguage = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+			deviceLanguage = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
 			// An unsupported device language falls back to the stored choice, or else to the
 			// configured default. That result is then stored.
-			if (!AppSettings.Instance.SupportedLanguages.Contains(customLanguage))
+			if (!AppSettings.Instance.SupportedLanguages.Contains(deviceLanguage))
 			{
 				defaultLanguage = string.IsNullOrEmpty(preSelectedUICulture) ? AppSettings.Instance.DefaultLanguage : preSelectedUICulture;
 				Application.Current.Properties["UICulture"] = defaultLanguage;
@@ -169,7 +169,7 @@ namespace norvilor.BTApp.Frontend {
 			// A stored choice always wins.
 			if (string.IsNullOrEmpty(preSelectedUICulture))
 			{
-				defaultLanguage = customLanguage;
+				defaultLanguage = deviceLanguage;
 				Application.Current.Properties["UICulture"] = defaultLanguage;
 				return defaultLanguage;
 			}
