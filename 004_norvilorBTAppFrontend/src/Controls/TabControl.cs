@@ -139,9 +139,9 @@ namespace norvilor.BTApp.Frontend.Controls
     {
         public Tab SelectedTab;
 
-        public TabChangedEventArgs(Tab Tab)
+        public TabChangedEventArgs(Tab tab)
         {
-            SelectedTab = Tab;
+            SelectedTab = tab;
         }
     }
 }
