@@ -2,12 +2,12 @@ namespace norvilor.BTApp.Foundation.ApiConnection
 {
     public class AuthRequestResult
     {
-        public bool IsSucess { get;  }
+        public bool IsSuccess { get;  }
         public string Response { get;  }
 
-        public AuthRequestResult(bool isSucess, string response)
+        public AuthRequestResult(bool isSuccess, string response)
         {
-            IsSucess = isSucess;
+            IsSuccess = isSuccess;
             Response = response;
         }
     }

@@ -51,7 +51,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection
                 {
                     var reAuth = await AuthenticationManager.Instance.Login(currentUser.Login, currentUser.Password);
 
-                    if (reAuth.IsSucess)
+                    if (reAuth.IsSuccess)
                     {
                         // The retry's result replaces the first one, so its error is what the
                         // caller sees if it also fails.
@@ -88,7 +88,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection
                 {
                     var reAuth = await AuthenticationManager.Instance.Login(currentUser.Login, currentUser.Password);
 
-                    if (reAuth.IsSucess)
+                    if (reAuth.IsSuccess)
                     {
                         // Same single re-login-and-retry rule as for customers, reusing the same
                         // customer id.

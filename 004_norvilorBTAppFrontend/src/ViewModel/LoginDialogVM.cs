@@ -263,7 +263,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
             IsBusy = true;
             AuthRequestResult result = await AuthenticationManager.Instance.Login(this.UserName, this.Password);
             IsBusy = false;
-            if (result.IsSucess)
+            if (result.IsSuccess)
             {
                 // On success the sync starts with this page's navigation, so OnAppearing must have
                 // run first.

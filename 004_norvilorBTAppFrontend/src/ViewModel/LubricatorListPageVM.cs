@@ -431,7 +431,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 var result = await AuthenticationManager.Instance.Logout(_user.ApiKey);
                 // A logout that fails as "Unauthorized" is treated like a successful one: local
                 // user data is deleted and the app returns to the login page.
-                if (result.IsSucess || result.Response.Contains("Unauthorized"))
+                if (result.IsSuccess || result.Response.Contains("Unauthorized"))
                 {
                     UserDataAccess.DeleteUser();
                     Application.Current.MainPage = new NavigationPage(new LoginDialog());

@@ -71,7 +71,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
             AuthRequestResult result = await AuthenticationManager.Instance.Logout(user?.ApiKey);
 
             // A key the server no longer knows counts as logged out, as after a 401 during sync.
-            if (result.IsSucess || (result.Response != null && result.Response.Contains("Unauthorized")))
+            if (result.IsSuccess || (result.Response != null && result.Response.Contains("Unauthorized")))
             {
                 UserDataAccess.DeleteUser();
                 Application.Current.MainPage = new NavigationPage(new LoginDialog());

@@ -174,7 +174,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
 
                 // An "Unauthorized" logout response also counts, so the user is still signed out
                 // locally when the key is already rejected.
-                if (result.IsSucess || result.Response.Contains("Unauthorized"))
+                if (result.IsSuccess || result.Response.Contains("Unauthorized"))
                 {
                     UserDataAccess.DeleteUser();
                     Application.Current.MainPage = new NavigationPage(new LoginDialog());

@@ -29,7 +29,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi
 
             var result = await AuthenticationManager.Instance.Login(user.Login, user.Password);
 
-            return result.IsSucess ? result.Response : null;
+            return result.IsSuccess ? result.Response : null;
         }
     }
 }
