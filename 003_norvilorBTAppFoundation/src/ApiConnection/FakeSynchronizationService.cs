@@ -82,7 +82,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection
         /// Refuses to start while suspended. Pauses happen only between steps, never before the
         /// first one.
         /// </summary>
-        public async Task<SynchronizationProcessSummary> PerformSychronizationAsync(IUserContext userContext, bool includePictures, IProgress<SynchronizationProgressReport> progress = null, CancellationToken cancellationToken = default)
+        public async Task<SynchronizationProcessSummary> PerformSynchronizationAsync(IUserContext userContext, bool includePictures, IProgress<SynchronizationProgressReport> progress = null, CancellationToken cancellationToken = default)
         {
             if (applicationLifetime.IsSuspended)
             {

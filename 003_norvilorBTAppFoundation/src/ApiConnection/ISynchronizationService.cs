@@ -22,7 +22,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection
         /// Unlike the two methods below, this one has no default cancellation token, so a token
         /// must always be passed.
         /// </summary>
-        Task<SynchronizationProcessSummary> PerformSychronizationAsync(IUserContext userContext, bool includePictures, IProgress<SynchronizationProgressReport> progress, CancellationToken cancellationToken);
+        Task<SynchronizationProcessSummary> PerformSynchronizationAsync(IUserContext userContext, bool includePictures, IProgress<SynchronizationProgressReport> progress, CancellationToken cancellationToken);
 
         Task SendLubricatorAsync(IUserContext userContext, Lubricator lubricator, CancellationToken cancellationToken = default);
 

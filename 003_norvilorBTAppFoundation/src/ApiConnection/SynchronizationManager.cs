@@ -161,7 +161,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection
             SynchronizationResult result;
             try
             {
-                var summary = await synchronizationService.PerformSychronizationAsync(user, includePictures, progress, cancellationToken).ConfigureAwait(false);
+                var summary = await synchronizationService.PerformSynchronizationAsync(user, includePictures, progress, cancellationToken).ConfigureAwait(false);
                 result = new SynchronizationResult(SynchronizationResultType.Completed, summary);
             }
             catch (Exception) when (cancellationToken.IsCancellationRequested)

@@ -34,7 +34,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection
 		#endregion
 		#region Methods
 
-		public async Task<SynchronizationProcessSummary> PerformSychronizationAsync(
+		public async Task<SynchronizationProcessSummary> PerformSynchronizationAsync(
 			IUserContext userContext,
 			bool includePictures,
 			IProgress<SynchronizationProgressReport> progress,
@@ -584,7 +584,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection
 
 				Client = client ?? throw new ArgumentNullException(nameof(client));
 				// This is captured after master data has loaded, so it is later than the summary
-				// time taken in PerformSychronizationAsync.
+				// time taken in PerformSynchronizationAsync.
 				Now = DateTime.UtcNow;
 				CustomerId = userContext.CustomerId;
 				AreaId = userContext.AreaId;

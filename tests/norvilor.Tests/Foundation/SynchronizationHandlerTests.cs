@@ -98,7 +98,7 @@ namespace norvilor.Tests.Foundation
             });
             try
             {
-                var run = new FakeSynchronizationService(SynchronizationManager.ApplicationLifetime).PerformSychronizationAsync(null, false, progress);
+                var run = new FakeSynchronizationService(SynchronizationManager.ApplicationLifetime).PerformSynchronizationAsync(null, false, progress);
                 Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref reports) >= 3, 5000));
                 Thread.Sleep(500);
                 Assert.False(run.IsCompleted);
