@@ -8,7 +8,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi
     /// </summary>
     public static class Eventlog
     {
-        public static void outputDisplay(string message, int level)
+        public static void Log(string message, int level)
         {
             Logging.Instance.Log(message, LogLevel.FromOrdinal(level));
         }
