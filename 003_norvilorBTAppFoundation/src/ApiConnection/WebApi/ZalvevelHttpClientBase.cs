@@ -230,7 +230,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi
             else
             {
                 // A body that deserializes to null is reported as NotAcceptable with no message.
-                Eventlog.Log(new ZalvevelApiResponseException(HttpStatusCode.NotAcceptable, null).Message.ToString(), 1);
+                Eventlog.Log(new ZalvevelApiResponseException(HttpStatusCode.NotAcceptable, null).Message, 1);
                 return new ZalvevelApiResponseException(HttpStatusCode.NotAcceptable, null);
             }
         }

@@ -52,9 +52,9 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi
         /// </summary>
         protected virtual bool IsTransientError(Exception exception)
             => exception is TimeoutException
-               || (exception as WebException is WebException webException)
+               || (exception is WebException webException)
                && TransientWebExceptionStatuses.Contains(webException.Status)
-               || (exception as AggregateException is AggregateException aggregateException)
+               || (exception is AggregateException aggregateException)
                && aggregateException.InnerExceptions.Any(innerException => IsTransientError(innerException))
                || exception.InnerException != null && IsTransientError(exception.InnerException);
 
