@@ -478,9 +478,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection
 						return null; // lubricator not known to ZALVEVEL
 					}
 
-					var lubricator = ProcessRetrievedUserApplicationInternal(userApplication, masterData, false);
-
-					return lubricator;
+					return ProcessRetrievedUserApplicationInternal(userApplication, masterData, false);
 				}
 				catch (Exception ex) when (!CriticalExceptions.IsCriticalApplicationException(ex) && !(ex is RetrievingLubricatorFailedException))
 				{

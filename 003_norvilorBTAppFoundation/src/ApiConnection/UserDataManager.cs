@@ -192,10 +192,9 @@ namespace norvilor.BTApp.Foundation.ApiConnection
                             // Matching is exact and case-sensitive; an unknown id gives an empty
                             // list, not a failure.
                             var areaList = jsonData.Where(item => item.CustomerId == customerId).ToList();
-                            var counter = areaList.Count;
                             // ResultsTotal is recounted after filtering, e.g. 5 areas returned
                             // with 2 for this customer gives 2.
-                            responseResult.Response = new UserCustomerArea { ResultsTotal = counter, Data = areaList };
+                            responseResult.Response = new UserCustomerArea { ResultsTotal = areaList.Count, Data = areaList };
                             responseResult.IsSuccess = true;
                         }
                         else
