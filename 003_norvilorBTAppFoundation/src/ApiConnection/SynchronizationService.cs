@@ -116,9 +116,9 @@ namespace norvilor.BTApp.Foundation.ApiConnection
 
 					try
 					{
-						var loadAsyncFunc = await action();
+						var firstPage = await action();
 
-						items = await loadAsyncFunc.LoadAllToArrayAsync(cancellationToken);
+						items = await firstPage.LoadAllToArrayAsync(cancellationToken);
 					}
 					catch (Exception ex) when (!CriticalExceptions.IsCriticalApplicationException(ex))
 					{
@@ -147,7 +147,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection
 
 			void ReportProgress() => context.ReportProgress(new SynchronizationProgressReport(SynchronizationProcessStage.SendingData, done, total));
 
-			IEnumerable<(UserApplication sut, Lubricator lubricator)> EnumerateUserApplications(IEnumerable<Lubricator> source)
+			IEnumerable<(UserApplication userApplication, Lubricator lubricator)> EnumerateUserApplications(IEnumerable<Lubricator> source)
 			{
 				foreach (var lubricator in source)
 				{
@@ -278,11 +278,11 @@ namespace norvilor.BTApp.Foundation.ApiConnection
 
 		private async Task SendLubricatorsInternalAsync(
 			IZalvevelApiClient client,
-			(UserApplication sut, Lubricator lubricator)[] data,
+			(UserApplication userApplication, Lubricator lubricator)[] data,
 			IProgress<int> progress,
 			CancellationToken cancellationToken)
 		{
-			var userApplications = data.Select(item => item.sut).ToArray();
+			var userApplications = data.Select(item => item.userApplication).ToArray();
 
 			// Results are matched back by MAC address, ignoring case. Two lubricators with the
 			// same Id in one chunk make ToDictionary throw before anything is sent.
