@@ -185,12 +185,12 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi
         {
             // The whole body is read as text so that the shape of the error can be checked before
             // it is used.
-            string str = await content.ReadAsStringAsync();
+            string body = await content.ReadAsStringAsync();
 
             DefaultET errorResult;
             try
             {
-                errorResult = JsonConvert.DeserializeObject<DefaultET>(str);
+                errorResult = JsonConvert.DeserializeObject<DefaultET>(body);
             }
             catch (JsonException)
             {
@@ -206,15 +206,15 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi
                     return null;
                 }
 
-                foreach (var t in errorResult.Response.GeneralMessages)
+                foreach (var generalMessage in errorResult.Response.GeneralMessages)
                 {
-                    t.Text += "generalMessage:MsgId: " + t.MsgId + " ;";
+                    generalMessage.Text += "generalMessage:MsgId: " + generalMessage.MsgId + " ;";
                 }
-                foreach (var t in errorResult.Response.FieldMessages)
+                foreach (var fieldMessage in errorResult.Response.FieldMessages)
                 {
-                    foreach (var y in t.ModelState)
+                    foreach (var field in fieldMessage.ModelState)
                     {
-                        y.Value[0].MsgId += "Fieldmessage:MsgId: " + y.Value[0].MsgId + " ;";
+                        field.Value[0].MsgId += "Fieldmessage:MsgId: " + field.Value[0].MsgId + " ;";
                     }
                 }
                 // The first general message becomes the exception text; without one, the first

@@ -18,23 +18,23 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi.Converters
 			if (reader.TokenType != JsonToken.String)
 				throw new FormatException ("Unexpected token type. Expected data uri.");
 
-			var str = (string)reader.Value;
+			var dataUri = (string)reader.Value;
 
-			if (string.IsNullOrEmpty (str))
+			if (string.IsNullOrEmpty (dataUri))
 				return null;
 
-			if (!str.StartsWith ("data:"))
+			if (!dataUri.StartsWith ("data:"))
 				throw new FormatException ("Value is not a valid data uri.");
 
-			int dataSeparatorIndex = str.IndexOf (',');
+			int dataSeparatorIndex = dataUri.IndexOf (',');
 
 			if (dataSeparatorIndex == -1)
 				throw new FormatException ("Value is not a valid data uri. Missing data separator.");
 
 			// Takes the text between "data:" and the first comma. For
 			// "data:image/png;base64,<payload>" the parameters are ["image/png", "base64"].
-			var parameters = str.Substring (5, dataSeparatorIndex - 5).Split (';');
-			var data = str.Substring (dataSeparatorIndex + 1);
+			var parameters = dataUri.Substring (5, dataSeparatorIndex - 5).Split (';');
+			var data = dataUri.Substring (dataSeparatorIndex + 1);
 			var encoding = parameters.LastOrDefault ();
 			// Only the last parameter decides the encoding, so the media type is ignored.
 			if (encoding != "base64")
