@@ -129,7 +129,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection
                     if (Connectivity.NetworkAccess != NetworkAccess.Internet)
                     {
                         responseResult.IsSuccess = false;
-                        responseResult.Error = "408";
+                        responseResult.Error = ConnectionErrorCode.ConnectionError;
                     }
                     else
                     {
@@ -153,7 +153,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection
             catch (System.Net.WebException)
             {
                 responseResult.IsSuccess = false;
-                responseResult.Error = "408";
+                responseResult.Error = ConnectionErrorCode.ConnectionError;
             }
             catch (Exception e)
             {
@@ -180,7 +180,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection
                     if (Connectivity.NetworkAccess != NetworkAccess.Internet)
                     {
                         responseResult.IsSuccess = false;
-                        responseResult.Error = "408";
+                        responseResult.Error = ConnectionErrorCode.ConnectionError;
                     }
                     else
                     {
@@ -208,7 +208,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection
             catch (System.Net.WebException)
             {
                 responseResult.IsSuccess = false;
-                responseResult.Error = "408";
+                responseResult.Error = ConnectionErrorCode.ConnectionError;
             }
             catch (Exception e)
             {
