@@ -84,7 +84,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi {
                 // The invariant culture keeps the Gregorian calendar and the quoted separators
                 // under every culture. The DateTime is formatted as given, with no time-zone
                 // conversion.
-                queryParameters.Add(new KeyValuePair<string, string>("updated", modifiedSince.Value.ToString("yyyy'-'MM'-'dd' 'HH':'mm':'ss", CultureInfo.InvariantCulture)));
+                queryParameters.Add(new KeyValuePair<string, string>("updated", modifiedSince.Value.ToString(ZalvevelApiDefaults.DateTimeFormat, CultureInfo.InvariantCulture)));
             }
 
             // A null value omits the filter, so the server applies no Bluetooth restriction.
@@ -551,12 +551,12 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi {
             // Read once per request, so a change of UI culture applies to the next call without
             // rebuilding the client.
             string culture = Culture;
-            if (queryParameters == null || !queryParameters.Any(param => string.Equals(param.Key, "culture", StringComparison.OrdinalIgnoreCase))) {
+            if (queryParameters == null || !queryParameters.Any(param => string.Equals(param.Key, ZalvevelApiDefaults.CultureQueryParameter, StringComparison.OrdinalIgnoreCase))) {
                 // Concat leaves the caller's sequence unchanged; the culture entry is appended
                 // after the caller's parameters.
                 queryParameters = (queryParameters == null)
-                    ? new[] { new KeyValuePair<string, string>("culture", culture) }
-                    : queryParameters.Concat(new[] { new KeyValuePair<string, string>("culture", culture) });
+                    ? new[] { new KeyValuePair<string, string>(ZalvevelApiDefaults.CultureQueryParameter, culture) }
+                    : queryParameters.Concat(new[] { new KeyValuePair<string, string>(ZalvevelApiDefaults.CultureQueryParameter, culture) });
             }
             return base.SendAsync<T>(
                 method,

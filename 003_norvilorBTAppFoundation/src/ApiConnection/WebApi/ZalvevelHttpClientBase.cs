@@ -35,7 +35,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi
             // The second argument hands ownership of the handler to the HttpClient, so Dispose
             // releases both.
             _client = new HttpClient(handler, true);
-            _client.DefaultRequestHeaders.Add("x-requested-with", "XMLHttpRequest");
+            _client.DefaultRequestHeaders.Add(ZalvevelHttpHeaders.RequestedWith, "XMLHttpRequest");
             _client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(JsonMediaType));
             // No-cache keeps intermediate caches from serving stale records for these JSON calls.
             _client.DefaultRequestHeaders.CacheControl = new CacheControlHeaderValue { NoCache = true };

@@ -85,8 +85,8 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi
             }
             // Any existing key header is removed first, because Add would otherwise keep both the
             // old and the new value.
-            request.Headers.Remove("zalvevel-apikey");
-            request.Headers.Add("zalvevel-apikey", apiKey);
+            request.Headers.Remove(ZalvevelHttpHeaders.ApiKey);
+            request.Headers.Add(ZalvevelHttpHeaders.ApiKey, apiKey);
 
             return true;
         }

@@ -8,7 +8,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection.WebApi.Converters
 		{
 			// A space is used instead of 'T' and there is no zone, so parsed values have
 			// DateTimeKind.Unspecified.
-			DateTimeFormat = "yyyy'-'MM'-'dd' 'HH':'mm':'ss'.'ffffff";
+			DateTimeFormat = ZalvevelApiDefaults.DateTimeWithUsFormat;
 		}
 	}
 }
