@@ -209,7 +209,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
             await this.signalTaskCmd.WaitForEventAsync<BTCommand>(
                 ev => DataTransfer.Instance.AckReceivedEvent += ev,
                 ev => DataTransfer.Instance.AckReceivedEvent -= ev,
-                e => (byte)e == (byte)BTCommand.Ack,
+                e => e == BTCommand.Ack,
                 this.signalTaskCmd.GetTimeoutSecondsToken(3));
 
             // A one second pause gives the lubricator time to change state before its connection

@@ -183,7 +183,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                     // The unit goes in the top two bits and the count in the low six. If the unit
                     // were 1 and the count 4, the result would be 64 | 4 = 68. Units above 3 would
                     // be cut off by the byte cast; counts up to 26 fit in six bits.
-                    ConnectionData.SetPeriod = (byte)((byte)SelectedRuntimeBaseUnit << 6);
+                    ConnectionData.SetPeriod = (byte)(SelectedRuntimeBaseUnit << 6);
                     ConnectionData.SetPeriod |= (byte)int.Parse(editNumericvalue);
                     return false;
                 }

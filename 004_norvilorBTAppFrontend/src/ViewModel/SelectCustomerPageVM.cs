@@ -134,7 +134,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
         #region Commands
 
         /// <summary>
-        /// A new command instance is built on every get; the busy flag is set before the cast, so a
+        /// A new command instance is built on every get; the busy flag is set before the type test, so a
         /// tap on an item that is not a CustomerListItemVM leaves IsBusy true.
         /// </summary>
         public ICommand CustomerTappedCommand
@@ -145,7 +145,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 {
                     IsBusy = true;
 
-                    if ((listItem.Item as CustomerListItemVM) is CustomerListItemVM customerListItem)
+                    if (listItem.Item is CustomerListItemVM customerListItem)
                     {
                         var userData = UserDataAccess.GetUser;
                         // The user is only saved when the customer id actually changes, so tapping

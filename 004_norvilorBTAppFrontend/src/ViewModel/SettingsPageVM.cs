@@ -50,7 +50,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
             {
                 return new Xamarin.Forms.Command<ItemTappedEventArgs>(listItem =>
                 {
-                    if ((listItem.Item as LanguageListItemVM) is LanguageListItemVM languageItem)
+                    if (listItem.Item is LanguageListItemVM languageItem)
                     {
                         // Only the two-letter ISO code is persisted, for example "de", not the
                         // full culture name.

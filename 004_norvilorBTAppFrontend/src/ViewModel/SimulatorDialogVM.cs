@@ -261,7 +261,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                     {
                         this.CanExecuteTap = false;
 
-                        if ((listItem.Item as FakeLubricator) is FakeLubricator lubricatorItem)
+                        if (listItem.Item is FakeLubricator lubricatorItem)
                         {
                             await this.Navigation.PushModalAsync(new FakeLubricatorInfoDialog(lubricatorItem));
                         }
