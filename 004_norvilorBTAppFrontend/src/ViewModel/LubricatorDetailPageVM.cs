@@ -399,7 +399,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 await DetailSignalTask.WaitForEventAsync<BTCommand>(
                         new Action<EventHandler<BTCommand>>(handler => DataTransfer.Instance.AckReceivedEvent += handler),
                         new Action<EventHandler<BTCommand>>(handler => DataTransfer.Instance.AckReceivedEvent -= handler),
-                        new Predicate<BTCommand>((e) => e == (BTCommand)0xFF), DetailSignalTask.GetTimeoutSecondsToken(3));
+                        new Predicate<BTCommand>((e) => e == BTCommand.Ack), DetailSignalTask.GetTimeoutSecondsToken(3));
             }
         }
 
