@@ -172,7 +172,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
         {
             get
             {
-                return string.Equals("Overview_tab.png", ImageSource);
+                return string.Equals(ImageHandler.LubricatorPlaceholderImage, ImageSource);
             }
         }
 

@@ -115,7 +115,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
             }
         }
 
-        public bool IsPlaceholderImage => string.Equals("Overview_tab.png", ImageSource);
+        public bool IsPlaceholderImage => string.Equals(ImageHandler.LubricatorPlaceholderImage, ImageSource);
 
         public string TimeReceived => LubricatorHistoryVM.LubricatorReceivedDate + " " + LubricatorHistoryVM.LubricatorReceivedTime;
 
