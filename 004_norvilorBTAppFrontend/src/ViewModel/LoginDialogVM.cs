@@ -5,6 +5,7 @@ using System.Windows.Input;
 
 using norvilor.BTApp.Foundation;
 using norvilor.BTApp.Foundation.ApiConnection;
+using norvilor.BTApp.Foundation.ApiConnection.Helper;
 using norvilor.BTApp.Foundation.Models;
 using norvilor.BTApp.Frontend.ViewModel.Base;
 using norvilor.BTApp.Foundation.Models.DataAccess;
@@ -245,9 +246,9 @@ namespace norvilor.BTApp.Frontend.ViewModel
             // Matched by substring in the service response, tested in order: text containing both
             // 401 and 408 maps to the authentication error. The message must not be null. Any
             // other case appends the raw response to the generic text.
-            if (errorMessage.Contains("401"))
+            if (errorMessage.Contains(ConnectionErrorCode.AuthenticationError))
                 return ResourceLoader.Instance["LoginDialog_Error_AuthenticationError"];
-            else if (errorMessage.Contains("408"))
+            else if (errorMessage.Contains(ConnectionErrorCode.ConnectionError))
                 return ResourceLoader.Instance["LoginDialog_Error_ConnectionError"];
             else
                 return ResourceLoader.Instance["LoginDialog_Error_OtherError"] + " " + errorMessage;

@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Windows.Input;
 using norvilor.BTApp.Foundation.ApiConnection;
+using norvilor.BTApp.Foundation.ApiConnection.Helper;
 using norvilor.BTApp.Foundation.Models.DataAccess;
 using norvilor.BTApp.Frontend.Dialogs;
 using norvilor.BTApp.Frontend.Pages;
@@ -172,12 +173,12 @@ namespace norvilor.BTApp.Frontend.ViewModel
         /// </summary>
         private void ShowErrorDialog(string error)
         {
-            if (error != null && error.Contains("401"))
+            if (error != null && error.Contains(ConnectionErrorCode.AuthenticationError))
             {
                 Application.Current.MainPage = new NavigationPage(new LoginDialog());
                 return;
             }
-            else if (error != null && error.Contains("408"))
+            else if (error != null && error.Contains(ConnectionErrorCode.ConnectionError))
             {
                 ErrorMessage = ResourceLoader.Instance["LoginDialog_Error_ConnectionError"];
             }

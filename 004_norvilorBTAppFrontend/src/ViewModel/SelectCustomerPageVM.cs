@@ -1,4 +1,5 @@
 using norvilor.BTApp.Foundation.ApiConnection;
+using norvilor.BTApp.Foundation.ApiConnection.Helper;
 using norvilor.BTApp.Foundation.Models;
 using norvilor.BTApp.Foundation.Models.DataAccess;
 using norvilor.BTApp.Frontend.Dialogs;
@@ -240,11 +241,11 @@ namespace norvilor.BTApp.Frontend.ViewModel
         /// </summary>
         private void EvaluateError(string errorMessage)
         {
-            if (errorMessage.Contains("401"))
+            if (errorMessage.Contains(ConnectionErrorCode.AuthenticationError))
             {
                 Application.Current.MainPage = new NavigationPage(new LoginDialog());
             }
-            else if (errorMessage.Contains("408"))
+            else if (errorMessage.Contains(ConnectionErrorCode.ConnectionError))
             {
                 ErrorMessage = ResourceLoader.Instance["LoginDialog_Error_ConnectionError"];
             }
