@@ -349,7 +349,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
             {
                 return new Command(() =>
                 {
-                    SendComandAsync(new BTData(BTCommand.Identify, BTDataType.Pct, null));
+                    SendCommandAsync(new BTData(BTCommand.Identify, BTDataType.Pct, null));
                 });
             }
         }
@@ -372,7 +372,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
 
 
 
-        public async void SendComandAsync(BTData data)
+        public async void SendCommandAsync(BTData data)
         {
             // Commands are only sent over the Bluetooth adapter; on any other adapter this does
             // nothing.
@@ -1079,7 +1079,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
         private void ComAdapter_LubricatorConnectionChanged(object sender, LubricatorConnectionState e)
         {
             // The model's state is updated first because ConnectToLubricatorAsync and
-            // SendComandAsync check it.
+            // SendCommandAsync check it.
             Lubricator.ConnectionState = e;
             if (e == LubricatorConnectionState.Connected)
             {

@@ -40,7 +40,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
 
         public string ImageSource => ImageHandler.GetImageSource(LubricatorItemVM.Lubricator);
 
-        public double ImageWidthRequest => CalculateLubriatorImageWidth();
+        public double ImageWidthRequest => CalculateLubricatorImageWidth();
        
 
         public ObservableCollection<LubricatorHistoryListItemVM> LubricatorHistory
@@ -66,7 +66,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
             }
         }
 
-        private double CalculateLubriatorImageWidth()
+        private double CalculateLubricatorImageWidth()
         {
             var displayInfo = DeviceDisplay.MainDisplayInfo;
             var width = displayInfo.Width / displayInfo.Density;
@@ -115,12 +115,12 @@ namespace norvilor.BTApp.Frontend.ViewModel
             if (!token.IsCancellationRequested)
             {
                 var item = listItem.Item;
-                if (item is LubricatorHistoryListItemVM histroyItem)
+                if (item is LubricatorHistoryListItemVM historyItem)
                 {
                     // Navigation has to run on the main thread.
                     Device.BeginInvokeOnMainThread(async () =>
                     {
-                        await navigation.PushAsync(new LubricatorHistoryDetailPage(histroyItem));
+                        await navigation.PushAsync(new LubricatorHistoryDetailPage(historyItem));
                     });
                 }
             }

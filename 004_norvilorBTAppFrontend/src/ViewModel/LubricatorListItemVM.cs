@@ -84,7 +84,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
 
         public string ImageSource => ImageHandler.GetImageSource(Lubricator);
 
-        public double ImageWidthRequest => CalculateLubriatorImageWidth();
+        public double ImageWidthRequest => CalculateLubricatorImageWidth();
 
         /// <summary>
         /// A broadcast whose drive is UNCONF counts as not configured.
@@ -109,7 +109,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
         /// </summary>
         public bool IsReceiving => DateTime.UtcNow - Lubricator.TimeReceivedUtc < TimeSpan.FromSeconds(12);
         public bool IsInConflict => Lubricator.InConflict;
-        public bool IsWarningAvaliable => IsInConflict || !IsInitilized;
+        public bool IsWarningAvailable => IsInConflict || !IsInitilized;
 
         public string WarningText
         {
@@ -184,7 +184,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
             }
         }
 
-        private double CalculateLubriatorImageWidth()
+        private double CalculateLubricatorImageWidth()
         {
             var displayInfo = DeviceDisplay.MainDisplayInfo;
             var width = displayInfo.Width / displayInfo.Density;
@@ -262,7 +262,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
 
                     RefreshProperty(nameof(IsInConflict),
                         nameof(WarningText),
-                        nameof(IsWarningAvaliable));
+                        nameof(IsWarningAvailable));
                 }
             }
         }
@@ -292,7 +292,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
 
                     RefreshProperty(nameof(IsInConflict),
                         nameof(WarningText),
-                        nameof(IsWarningAvaliable));
+                        nameof(IsWarningAvailable));
                 }
             }
         }

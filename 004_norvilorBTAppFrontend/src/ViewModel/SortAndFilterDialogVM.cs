@@ -214,7 +214,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 // the selected index.
                 int sortIndex = SortBy,
                     primaryFilterIndex = PrimaryFilterBy,
-                    secondaryFiltertIndex = SecondaryFilterBy;
+                    secondaryFilterIndex = SecondaryFilterBy;
                 SortByCriteria.Clear();
                 SecondaryFilterOption.Clear();
                 // Initialize SortByCriteria
@@ -227,7 +227,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 // before.
                 SortBy = sortIndex;
                 PrimaryFilterBy = primaryFilterIndex;
-                SecondaryFilterBy= secondaryFiltertIndex;
+                SecondaryFilterBy= secondaryFilterIndex;
             }));
         }
         #region ICommands
