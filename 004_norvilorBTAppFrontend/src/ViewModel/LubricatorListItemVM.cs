@@ -27,7 +27,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
         /// Connection is allowed in the user's own area, or for any device that is not yet
         /// configured.
         /// </summary>
-        public bool IsConnectionAllowed => IsSelectedUserArea || !IsInitilized;
+        public bool IsConnectionAllowed => IsSelectedUserArea || !IsInitialized;
 
         /// <summary>
         /// False when the user has no area set, so an empty AreaId never matches an empty
@@ -38,7 +38,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
         /// Devices that have stopped broadcasting are hidden only if they are unconfigured or
         /// belong to another area.
         /// </summary>
-        public bool ShouldBeHidden => IsInitilized && !IsSelectedUserArea && !IsReceiving || !IsInitilized && !IsReceiving;
+        public bool ShouldBeHidden => IsInitialized && !IsSelectedUserArea && !IsReceiving || !IsInitialized && !IsReceiving;
         public string TypeVolume
         {
             get
@@ -89,7 +89,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
         /// <summary>
         /// A broadcast whose drive is UNCONF counts as not configured.
         /// </summary>
-        public bool IsInitilized => LubricatorBroadcastData != null && LubricatorBroadcastData.Drive != LubricatorType.UNCONF ? true : false;
+        public bool IsInitialized => LubricatorBroadcastData != null && LubricatorBroadcastData.Drive != LubricatorType.UNCONF ? true : false;
 
         /// <summary>
         /// Throws when BroadcastData is null, and CheckSignalStrength and
@@ -109,7 +109,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
         /// </summary>
         public bool IsReceiving => DateTime.UtcNow - Lubricator.TimeReceivedUtc < TimeSpan.FromSeconds(12);
         public bool IsInConflict => Lubricator.InConflict;
-        public bool IsWarningAvailable => IsInConflict || !IsInitilized;
+        public bool IsWarningAvailable => IsInConflict || !IsInitialized;
 
         public string WarningText
         {
@@ -117,7 +117,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
             {
 
                 if (IsInConflict) { return ResourceLoader.Instance["Lubricator_InConflict"]; }
-                if (!IsInitilized) { return ResourceLoader.Instance["LubricatorList_Unconfigured"]; }
+                if (!IsInitialized) { return ResourceLoader.Instance["LubricatorList_Unconfigured"]; }
                 return string.Empty;
             }
         }
@@ -127,7 +127,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
             get
             {
                 if (IsInConflict) { return ResourceLoader.Instance["Lubricator_InConflict"]; }
-                if (!IsInitilized) { return ResourceLoader.Instance["LubricatorList_Unconfigured"]; }
+                if (!IsInitialized) { return ResourceLoader.Instance["LubricatorList_Unconfigured"]; }
 
                 return ResourceLoader.Instance["Lubricator_Configured"];
             }
@@ -252,7 +252,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                     RefreshProperty(
                         nameof(IsReceiving));
 
-                    RefreshProperty(nameof(IsInitilized),
+                    RefreshProperty(nameof(IsInitialized),
                         nameof(SignalStrength),
                         nameof(LubricatorCurrentStatus));
 
@@ -282,7 +282,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                     Lubricator.BroadcastData = data;
                     RefreshProperty(nameof(LubricatorBroadcastData));
 
-                    RefreshProperty(nameof(IsInitilized),
+                    RefreshProperty(nameof(IsInitialized),
                         nameof(SignalStrength),
                         nameof(LubricatorCurrentStatus));
 

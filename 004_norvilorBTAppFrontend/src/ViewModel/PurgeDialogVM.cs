@@ -61,7 +61,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
             }
         }
 
-        public Color PurgeStatuColor => purgeStateValue == LubricatorConnectionData.ePurgeState.Canceled ? GetColor("NorvilorRed") : GetColor("LightGreen");
+        public Color PurgeStatusColor => purgeStateValue == LubricatorConnectionData.ePurgeState.Canceled ? GetColor("NorvilorRed") : GetColor("LightGreen");
 
         public double PurgeProgressPercentage
         {
@@ -147,7 +147,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
             IsStartButtonEnabled = !IsPurging;
             IsStopButtonEnabled = IsPurging;
             OnPropertyChanged(nameof(PurgeState));
-            OnPropertyChanged(nameof(PurgeStatuColor));
+            OnPropertyChanged(nameof(PurgeStatusColor));
             OnPropertyChanged(nameof(PurgeProgressPercentage));
             OnPropertyChanged(nameof(IsStartButtonEnabled));
             OnPropertyChanged(nameof(IsStopButtonEnabled));

@@ -426,10 +426,10 @@ namespace norvilor.BTApp.Frontend.ViewModel
         public List<LubricatorListItemVM> SortAndFilter(ObservableCollection<LubricatorListItemVM> Lubricators)
         {
             var makePredicate = PredicateBuilder.True<LubricatorListItemVM>();
-            // The names are swapped against the flag: items with IsInitilized true go into
+            // The names are swapped against the flag: items with IsInitialized true go into
             // partlyinitializedList and come last in the result.
-            var partlyinitializedList = Lubricators.Where(c => c.IsInitilized).ToList();
-            var initializedList = Lubricators.Where(c => !c.IsInitilized).ToList();
+            var partlyinitializedList = Lubricators.Where(c => c.IsInitialized).ToList();
+            var initializedList = Lubricators.Where(c => !c.IsInitialized).ToList();
             switch (ActivePrimaryFilter)
             {
                 case PrimaryFilterOptions.Area:
