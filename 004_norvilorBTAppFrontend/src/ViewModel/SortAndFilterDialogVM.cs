@@ -426,10 +426,9 @@ namespace norvilor.BTApp.Frontend.ViewModel
         public List<LubricatorListItemVM> SortAndFilter(ObservableCollection<LubricatorListItemVM> Lubricators)
         {
             var makePredicate = PredicateBuilder.True<LubricatorListItemVM>();
-            // The names are swapped against the flag: items with IsInitialized true go into
-            // partlyinitializedList and come last in the result.
-            var partlyinitializedList = Lubricators.Where(c => c.IsInitialized).ToList();
-            var initializedList = Lubricators.Where(c => !c.IsInitialized).ToList();
+            // The initialized items come last in the result.
+            var initializedList = Lubricators.Where(c => c.IsInitialized).ToList();
+            var uninitializedList = Lubricators.Where(c => !c.IsInitialized).ToList();
             switch (ActivePrimaryFilter)
             {
                 case PrimaryFilterOptions.Area:
@@ -480,27 +479,27 @@ namespace norvilor.BTApp.Frontend.ViewModel
             }
             // Compiled once and used on both groups, so both go through exactly the same filter.
             var filterPredicate = makePredicate.Compile();
-            var filteredPartlyinitList = partlyinitializedList.Where(filterPredicate).ToList();
-            var filteredInitList = initializedList.Where(filterPredicate).ToList();
-            List<LubricatorListItemVM> initializedPLubs = new List<LubricatorListItemVM>();
-            List<LubricatorListItemVM> partlyInitializedLubs = new List<LubricatorListItemVM>();
+            var filteredInitializedList = initializedList.Where(filterPredicate).ToList();
+            var filteredUninitializedList = uninitializedList.Where(filterPredicate).ToList();
+            List<LubricatorListItemVM> uninitializedLubs = new List<LubricatorListItemVM>();
+            List<LubricatorListItemVM> initializedLubs = new List<LubricatorListItemVM>();
             var sortedList = new List<LubricatorListItemVM>();
             // Any SortBy value other than these two cases leaves sortedList empty, so the page
             // shows no items.
             switch (SortBy)
             {
                 case (int)SortCriteria.Id:
-                    initializedPLubs = filteredInitList.OrderBy(x => x.Id).ToList();
-                    partlyInitializedLubs = filteredPartlyinitList.OrderBy(x => x.Id).ToList();
-                    sortedList = initializedPLubs.ToList<LubricatorListItemVM>();
-                    sortedList.AddRange(partlyInitializedLubs);
+                    uninitializedLubs = filteredUninitializedList.OrderBy(x => x.Id).ToList();
+                    initializedLubs = filteredInitializedList.OrderBy(x => x.Id).ToList();
+                    sortedList = uninitializedLubs.ToList<LubricatorListItemVM>();
+                    sortedList.AddRange(initializedLubs);
                     break;
                 case (int)SortCriteria.LastTimeReceived:
                     // Newest first: items received most recently lead within each group.
-                    initializedPLubs = filteredInitList.OrderByDescending(x => x.Lubricator.TimeReceivedUtc).ToList();
-                    partlyInitializedLubs = filteredPartlyinitList.OrderByDescending(x => x.Lubricator.TimeReceivedUtc).ToList();
-                    sortedList = initializedPLubs.ToList<LubricatorListItemVM>();
-                    sortedList.AddRange(partlyInitializedLubs);
+                    uninitializedLubs = filteredUninitializedList.OrderByDescending(x => x.Lubricator.TimeReceivedUtc).ToList();
+                    initializedLubs = filteredInitializedList.OrderByDescending(x => x.Lubricator.TimeReceivedUtc).ToList();
+                    sortedList = uninitializedLubs.ToList<LubricatorListItemVM>();
+                    sortedList.AddRange(initializedLubs);
                     break;
             }
             return sortedList;
