@@ -202,8 +202,8 @@ namespace norvilor.BTApp.Frontend.ViewModel
             Lubricator = lubricator;
             // Removing the handler before adding it keeps the same handler from being registered
             // twice on this instance.
-            CommunicationManager.Instance.LubricatorBroadcastReceived -= Instance_LubricatorDiscovered;
-            CommunicationManager.Instance.LubricatorBroadcastReceived += Instance_LubricatorDiscovered;
+            CommunicationManager.Instance.LubricatorBroadcastReceived -= Instance_LubricatorBroadcastReceived;
+            CommunicationManager.Instance.LubricatorBroadcastReceived += Instance_LubricatorBroadcastReceived;
             LubricatorAccess.Shared.LubricatorChanged -= Shared_LubricatorChanged;
             LubricatorAccess.Shared.LubricatorChanged += Shared_LubricatorChanged;
             CommunicationManager.Instance.ConnectionChanged -= Instance_ConnectionChanged;
@@ -231,7 +231,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 // reacting.
                 if (e.ChangeType == LubricatorChangeType.Delete)
                 {
-                    CommunicationManager.Instance.LubricatorBroadcastReceived -= Instance_LubricatorDiscovered;
+                    CommunicationManager.Instance.LubricatorBroadcastReceived -= Instance_LubricatorBroadcastReceived;
                     LubricatorAccess.Shared.LubricatorChanged -= Shared_LubricatorChanged;
                     CommunicationManager.Instance.ConnectionChanged -= Instance_ConnectionChanged;
                 }
@@ -267,7 +267,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
             }
         }
 
-        private void Instance_LubricatorDiscovered(object sender, LubricatorBroadcastData data)
+        private void Instance_LubricatorBroadcastReceived(object sender, LubricatorBroadcastData data)
         {
             if (string.Equals(Id, data.LubricatorId))
             {

@@ -36,8 +36,8 @@ namespace norvilor.BTApp.Frontend.ViewModel
         private string _title;
         private System.Timers.Timer isReceivingRefreshTimer;
         private INavigation _navigation;
-        private AdapterInfo iAdapterInfo;
-        private CancellationTokenSource _cancellationToken = new CancellationTokenSource();
+        private AdapterInfo adapterInfo;
+        private CancellationTokenSource _searchCancelTokenSource = new CancellationTokenSource();
         private List<LubricatorListItemVM> DeleteItemList = new List<LubricatorListItemVM>();
         private User _currentUser;
         private string filterImg;
@@ -95,10 +95,10 @@ namespace norvilor.BTApp.Frontend.ViewModel
 
         public AdapterInfo AdapterInfo
         {
-            get => iAdapterInfo;
+            get => adapterInfo;
             set
             {
-                iAdapterInfo = value;
+                adapterInfo = value;
                 OnPropertyChanged(nameof(ShouldShowStatusMessage));
                 OnPropertyChanged(nameof(StatusMessageText));
             }
@@ -293,11 +293,11 @@ namespace norvilor.BTApp.Frontend.ViewModel
             {
                 // Swaps in a fresh source and cancels the old one in one step, so each keystroke
                 // aborts the previous pending search.
-                Interlocked.Exchange(ref _cancellationToken, new CancellationTokenSource()).Cancel();
+                Interlocked.Exchange(ref _searchCancelTokenSource, new CancellationTokenSource()).Cancel();
                 // The continuation runs only if the delay completed, so a cancelled delay never
                 // searches. It runs on the captured context, which is the main thread because
                 // DoSearch starts this there.
-                await Task.Delay(TimeSpan.FromMilliseconds(700), _cancellationToken.Token) // Very short delay that avoids unnecessary database lookups while the user is typing
+                await Task.Delay(TimeSpan.FromMilliseconds(700), _searchCancelTokenSource.Token) // Very short delay that avoids unnecessary database lookups while the user is typing
                     .ContinueWith(task =>
                     {
                         Search();
