@@ -55,8 +55,8 @@ namespace norvilor.BTApp.Frontend.ViewModel
             // The user name is taken from the stored user, or left empty when there is none, and
             // the password is always cleared so it is never shown again.
             Navigation = navigation;
-            User u = UserDataAccess.GetUser.UserModel;
-            UserName = u == null? string.Empty : u.Login;
+            User user = UserDataAccess.GetUser.UserModel;
+            UserName = user == null? string.Empty : user.Login;
             Password = string.Empty;
             // These notifications make sure the view refreshes even when the setters skip an
             // unchanged value.

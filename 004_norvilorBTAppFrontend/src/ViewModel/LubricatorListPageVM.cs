@@ -427,8 +427,8 @@ namespace norvilor.BTApp.Frontend.ViewModel
             if (exceptionInfo.SourceException.GetBaseException() is UnauthorizedAccessException)
             {
                 await MessageBox.ShowMessageBoxAsync("", ResourceLoader.Instance["UnAuthorizedExceptionInfo"], ResourceLoader.Instance["LoginDialog_Error_Ok"]);
-                User _user = UserDataAccess.GetUser.UserModel;
-                var result = await AuthenticationManager.Instance.Logout(_user.ApiKey);
+                User user = UserDataAccess.GetUser.UserModel;
+                var result = await AuthenticationManager.Instance.Logout(user.ApiKey);
                 // A logout that fails as "Unauthorized" is treated like a successful one: local
                 // user data is deleted and the app returns to the login page.
                 if (result.IsSuccess || result.Response.Contains("Unauthorized"))

@@ -219,9 +219,9 @@ namespace norvilor.BTApp.Frontend.ViewModel
         {
             if (string.IsNullOrWhiteSpace(this.PinValueNew))
             {
-                var b = await Application.Current.MainPage.DisplayAlert(ResourceLoader.Instance["SetPinDialog_ResetPinTitle"],
+                var resetConfirmed = await Application.Current.MainPage.DisplayAlert(ResourceLoader.Instance["SetPinDialog_ResetPinTitle"],
                             string.Format(ResourceLoader.Instance["SetPinDialog_ResetPinConfirm"]), ResourceLoader.Instance["Accept"], ResourceLoader.Instance["Cancel"]);
-                if (b)
+                if (resetConfirmed)
                 {
                     DataTransfer.Instance.Pin = "0000";
                     CommunicationManager.Instance.ComAdapter.SendPinData(PinStatus.ComputerInput, DataTransfer.Instance.Pin);

@@ -398,10 +398,10 @@ namespace norvilor.BTApp.Frontend.ViewModel
 
         private async void PurgeLocalDataCommandAction()
         {
-            var action = await MessageBox.ShowMessageBoxAsync(ResourceLoader.Instance["DeleteDBConfirmationDialog_Title"], ResourceLoader.Instance["DeleteDBConfirmationDialog_Msg"],
+            var confirmed = await MessageBox.ShowMessageBoxAsync(ResourceLoader.Instance["DeleteDBConfirmationDialog_Title"], ResourceLoader.Instance["DeleteDBConfirmationDialog_Msg"],
                 ResourceLoader.Instance["Accept"], ResourceLoader.Instance["Cancel"]);
 
-            if (action)
+            if (confirmed)
             {
                 Logging.Instance.Log("Create and recreate database");
 
@@ -409,11 +409,11 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 // told how the deletion takes effect.
                 if (Application.Current.Properties.ContainsKey("DeleteLocalDB"))
                 {
-                    Application.Current.Properties["DeleteLocalDB"] = action.ToString();
+                    Application.Current.Properties["DeleteLocalDB"] = confirmed.ToString();
                 }
                 else
                 {
-                    Application.Current.Properties.Add("DeleteLocalDB", action.ToString());
+                    Application.Current.Properties.Add("DeleteLocalDB", confirmed.ToString());
                 }
 
                 await MessageBox.ShowMessageBoxAsync(ResourceLoader.Instance["Info"], ResourceLoader.Instance["DeleteDB_UserInfo"],

@@ -386,10 +386,10 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 lubricatorListPageVM.Lubricators = lubricatorListPageVM.LubricatorsOriginalList;
                 // Runs synchronously here so the list is rebuilt from the reset settings before
                 // the dialog closes.
-                var temp = SortAndFilter(Lubricators);
+                var sortedLubricators = SortAndFilter(Lubricators);
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    lubricatorListPageVM.Lubricators = new ObservableCollection<LubricatorListItemVM>(temp);
+                    lubricatorListPageVM.Lubricators = new ObservableCollection<LubricatorListItemVM>(sortedLubricators);
                 });
                 await Navigation.PopModalAsync();
                 canExecuteClearAction = true;
@@ -409,10 +409,10 @@ namespace norvilor.BTApp.Frontend.ViewModel
             var lubricators = new ObservableCollection<LubricatorListItemVM>(Lubricators);
             await Task.Run(() =>
             {
-                var temp = SortAndFilter(lubricators);
+                var sortedLubricators = SortAndFilter(lubricators);
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    lubricatorListPageVM.Lubricators = new ObservableCollection<LubricatorListItemVM>(temp);
+                    lubricatorListPageVM.Lubricators = new ObservableCollection<LubricatorListItemVM>(sortedLubricators);
                 });
             });
             IsBusy = false;
