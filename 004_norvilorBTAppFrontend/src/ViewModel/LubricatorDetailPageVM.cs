@@ -378,7 +378,6 @@ namespace norvilor.BTApp.Frontend.ViewModel
             // nothing.
             if (CommunicationManager.Instance.ComAdapter is BluetoothAdapter)
             {
-                var adapter = CommunicationManager.Instance.ComAdapter;
                 if (Lubricator.ConnectionState != LubricatorConnectionState.Connected)
                 {
                     await ConnectToLubricatorAsync();
@@ -1203,8 +1202,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
                         DetailSignalTask.GetTimeoutSecondsToken(15)
                     );
                     await CommunicationManager.Instance.ComAdapter.ConnectToLubricator(Lubricator.Id);
-                    bool isConnectionResult = await connectionResult;
-                    if (!isConnectionResult)
+                    if (!await connectionResult)
                     {
                         ConnectionFailed?.Invoke(this, new EventArgs());
                     }

@@ -88,9 +88,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
 
             foreach (var lubr in historyLubricators)
             {
-                var lubricatorHistoryItemVM = new LubricatorHistoryListItemVM(lubr);
-
-                LubricatorHistory.Add(lubricatorHistoryItemVM);
+                LubricatorHistory.Add(new LubricatorHistoryListItemVM(lubr));
             }
         }
 
@@ -114,8 +112,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
 
             if (!token.IsCancellationRequested)
             {
-                var item = listItem.Item;
-                if (item is LubricatorHistoryListItemVM historyItem)
+                if (listItem.Item is LubricatorHistoryListItemVM historyItem)
                 {
                     // Navigation has to run on the main thread.
                     Device.BeginInvokeOnMainThread(async () =>

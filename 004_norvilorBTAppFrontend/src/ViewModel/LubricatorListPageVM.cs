@@ -318,8 +318,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
 
         private void Search()
         {
-            DataFetchModel model = DataFetchModelAccess.Current;
-            Instance_FetchData(this, model);
+            Instance_FetchData(this, DataFetchModelAccess.Current);
         }
 
 
@@ -640,8 +639,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
         /// </summary>
         public void UpdateList()
         {
-            DataFetchModel model = DataFetchModelAccess.Current;
-            Instance_FetchData(this, model);
+            Instance_FetchData(this, DataFetchModelAccess.Current);
             // The lock is taken separately for each id, so other locked work can run between
             // removals.
             foreach (LubricatorListItemVM vm in DeleteItemList)
