@@ -127,8 +127,8 @@ namespace norvilor.BTApp.Frontend.ViewModel
         /// Rows only present for connection data collapse to zero height for broadcast readings
         /// instead of being hidden.
         /// </summary>
-        public GridLength IsRowVisible => Lubricator.Source != Lubricator.DataSource.Broadcast ? new Xamarin.Forms.GridLength(40, Xamarin.Forms.GridUnitType.Absolute) : noGrid;
-        public GridLength IsLineVisible => Lubricator.Source != Lubricator.DataSource.Broadcast ? new Xamarin.Forms.GridLength(1.0, Xamarin.Forms.GridUnitType.Absolute) : noGrid;
+        public GridLength RowHeight => Lubricator.Source != Lubricator.DataSource.Broadcast ? new Xamarin.Forms.GridLength(40, Xamarin.Forms.GridUnitType.Absolute) : noGrid;
+        public GridLength LineHeight => Lubricator.Source != Lubricator.DataSource.Broadcast ? new Xamarin.Forms.GridLength(1.0, Xamarin.Forms.GridUnitType.Absolute) : noGrid;
 
         public string DeviceStateText
         {
