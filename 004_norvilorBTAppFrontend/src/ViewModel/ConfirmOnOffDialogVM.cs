@@ -58,10 +58,10 @@ namespace norvilor.BTApp.Frontend.ViewModel
         /// </summary>
         /// <param name="status">The status.</param>
         /// <param name="navi">The navigation.</param>
-        /// <param name="configView">The configuration view.</param>
-        public ConfirmOnOffDialogVM(LubricatorStatus? status, INavigation navi, ConfirmOnOffDialog configView)
+        /// <param name="view">The dialog view.</param>
+        public ConfirmOnOffDialogVM(LubricatorStatus? status, INavigation navi, ConfirmOnOffDialog view)
         {
-            this.view = configView;
+            this.view = view;
             this.navigation = navi;
             this.status = status;
             this.Title = ResourceLoader.Instance["ConfirmOnOffDialog_Title"];

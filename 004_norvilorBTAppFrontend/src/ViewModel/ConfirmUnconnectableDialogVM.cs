@@ -34,10 +34,10 @@ namespace norvilor.BTApp.Frontend.ViewModel
         /// Initializes a new instance of the <see cref="ConfirmUnconnectableDialogVM" /> class.
         /// </summary>
         /// <param name="navi">The navigation.</param>
-        /// <param name="configView">The configuration view.</param>
-        public ConfirmUnconnectableDialogVM(INavigation navi, ConfirmUnconnectableDialog configView)
+        /// <param name="view">The dialog view.</param>
+        public ConfirmUnconnectableDialogVM(INavigation navi, ConfirmUnconnectableDialog view)
         {
-            this.view = configView;
+            this.view = view;
             this.navigation = navi;
             // This dialog shows no title, only the content text.
             this.Title = string.Empty;
