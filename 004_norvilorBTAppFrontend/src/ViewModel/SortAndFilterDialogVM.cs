@@ -423,12 +423,12 @@ namespace norvilor.BTApp.Frontend.ViewModel
         /// Returns a new list and leaves the input as it was: the predicate keeps AND-combining one
         /// condition per active filter, starting from true.
         /// </summary>
-        public List<LubricatorListItemVM> SortAndFilter(ObservableCollection<LubricatorListItemVM> Lubricators)
+        public List<LubricatorListItemVM> SortAndFilter(ObservableCollection<LubricatorListItemVM> lubricators)
         {
             var makePredicate = PredicateBuilder.True<LubricatorListItemVM>();
             // The initialized items come last in the result.
-            var initializedList = Lubricators.Where(c => c.IsInitialized).ToList();
-            var uninitializedList = Lubricators.Where(c => !c.IsInitialized).ToList();
+            var initializedList = lubricators.Where(c => c.IsInitialized).ToList();
+            var uninitializedList = lubricators.Where(c => !c.IsInitialized).ToList();
             switch (ActivePrimaryFilter)
             {
                 case PrimaryFilterOptions.Area:
