@@ -385,8 +385,8 @@ namespace norvilor.BTApp.Frontend.ViewModel
                     // sending; if it never comes, the connection state decides whether anything is
                     // sent.
                     await DetailSignalTask.WaitForEventAsync<LubricatorConnectionData>(
-                            new Action<EventHandler<LubricatorConnectionData>>(handler => CommunicationManager.Instance.ComAdapter.NewDataReceived += handler),
-                            new Action<EventHandler<LubricatorConnectionData>>(handler => CommunicationManager.Instance.ComAdapter.NewDataReceived -= handler),
+                            handler => CommunicationManager.Instance.ComAdapter.NewDataReceived += handler,
+                            handler => CommunicationManager.Instance.ComAdapter.NewDataReceived -= handler,
                             null, DetailSignalTask.GetTimeoutSecondsToken(2));
                 }
                 if (Lubricator.ConnectionState == LubricatorConnectionState.Connected)
@@ -396,9 +396,9 @@ namespace norvilor.BTApp.Frontend.ViewModel
                 // Waits up to 3 seconds for an acknowledgement matching the predicate; this wait
                 // runs even when nothing was sent, and then it only ends by the timeout.
                 await DetailSignalTask.WaitForEventAsync<BTCommand>(
-                        new Action<EventHandler<BTCommand>>(handler => DataTransfer.Instance.AckReceivedEvent += handler),
-                        new Action<EventHandler<BTCommand>>(handler => DataTransfer.Instance.AckReceivedEvent -= handler),
-                        new Predicate<BTCommand>((e) => e == BTCommand.Ack), DetailSignalTask.GetTimeoutSecondsToken(3));
+                        handler => DataTransfer.Instance.AckReceivedEvent += handler,
+                        handler => DataTransfer.Instance.AckReceivedEvent -= handler,
+                        (e) => e == BTCommand.Ack, DetailSignalTask.GetTimeoutSecondsToken(3));
             }
         }
 
@@ -1063,8 +1063,8 @@ namespace norvilor.BTApp.Frontend.ViewModel
                                 Lubricator.CustomerAreaId = UserDataAccess.GetUser.UserModel.AreaId;
                                 LubricatorAccess.Shared.InsertOrReplace(Lubricator);
                                 await DetailSignalTask.WaitForEventAsync<LubricatorChangedEventArgs>(
-                                    new Action<EventHandler<LubricatorChangedEventArgs>>(handler => LubricatorAccess.Shared.LubricatorChanged += handler),
-                                    new Action<EventHandler<LubricatorChangedEventArgs>>(handler => LubricatorAccess.Shared.LubricatorChanged -= handler),
+                                    handler => LubricatorAccess.Shared.LubricatorChanged += handler,
+                                    handler => LubricatorAccess.Shared.LubricatorChanged -= handler,
                                     null,
                                     DetailSignalTask.GetTimeoutSecondsToken(1));
                             }
@@ -1196,9 +1196,9 @@ namespace norvilor.BTApp.Frontend.ViewModel
                     // counts as failure and raises ConnectionFailed, which offers a retry. The wait
                     // starts before the connect, which may report Connected before it returns.
                     var connectionResult = DetailSignalTask.WaitForEventAsync<LubricatorConnectionState>(
-                        new Action<EventHandler<LubricatorConnectionState>>(handler => CommunicationManager.Instance.ConnectionChanged += handler),
-                        new Action<EventHandler<LubricatorConnectionState>>(handler => CommunicationManager.Instance.ConnectionChanged -= handler),
-                        new Predicate<LubricatorConnectionState>((e) => e == LubricatorConnectionState.Connected),
+                        handler => CommunicationManager.Instance.ConnectionChanged += handler,
+                        handler => CommunicationManager.Instance.ConnectionChanged -= handler,
+                        (e) => e == LubricatorConnectionState.Connected,
                         DetailSignalTask.GetTimeoutSecondsToken(15)
                     );
                     await CommunicationManager.Instance.ComAdapter.ConnectToLubricator(Lubricator.Id);
