@@ -20,20 +20,20 @@ namespace norvilor.BTApp.Frontend.Pages
         }
 
         /// <summary>
-        /// searchButon is the search row Grid; when visible, focus the search bar, otherwise drop
-        /// focus and fade the row out.
+        /// When the search row is visible, focus the search bar, otherwise drop focus and fade the
+        /// row out.
         /// </summary>
         private void TapGestureRecognizer_Tapped(object sender, EventArgs e)
         {
-            if (searchButon.IsVisible)
+            if (searchRow.IsVisible)
             {
                 searchBar.Focus();
-                searchButon.FadeTo(1.0, 700, Easing.BounceOut);
+                searchRow.FadeTo(1.0, 700, Easing.BounceOut);
             }
             else
             {
                 searchBar.Unfocus();
-                searchButon.FadeTo(0.0, 700, Easing.BounceIn);
+                searchRow.FadeTo(0.0, 700, Easing.BounceIn);
             }
         }
 

@@ -152,7 +152,7 @@ namespace norvilor.Tests.Screens
             var list = StartOnList();
             var vm = (LubricatorListPageVM)list.BindingContext;
             var searchBar = list.FindByName<SearchBar>("searchBar");
-            var searchRow = list.FindByName<Grid>("searchButon");
+            var searchRow = list.FindByName<Grid>("searchRow");
             Assert.False(searchRow.IsVisible);
 
             vm.SearchCommand.Execute(null);
