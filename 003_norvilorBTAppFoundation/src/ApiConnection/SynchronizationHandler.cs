@@ -150,7 +150,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection
             lubricator.Source = Lubricator.DataSource.ZALVEVEL;
             lubricator.InConflict = app.HasConflict ?? false;
             lubricator.IsLatest = true;
-            lubricator.TimeReceivedUtc = app.LastConnection ?? DateTime.UtcNow;
+            lubricator.TimeReceivedUtc = app.LastConnection ?? lubricator.TimeReceivedUtc;
 
             return lubricator;
         }

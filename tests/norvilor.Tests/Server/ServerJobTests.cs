@@ -243,6 +243,15 @@ namespace norvilor.Tests.Server
                 Assert.True(Screen.RunUntil(() => !listView.IsRefreshing, AppHost.Timeout));
                 AppHost.WaitForText("Pulled point");
 
+                // Edited on the web a second later: the copy retrieved without connect_ts is not
+                // sent back, so the edit comes without a conflict.
+                Thread.Sleep(1100);
+                SaveOnServer(web, "Pulled point (edited)");
+                listView.BeginRefresh();
+                Assert.True(Screen.RunUntil(() => !listView.IsRefreshing, AppHost.Timeout));
+                AppHost.WaitForText("Pulled point (edited)");
+                Assert.False(LubricatorAccess.Shared.Get(web).InConflict);
+
                 // Pulled while an automatic synchronization runs: the spinner stops with it.
                 SynchronizationManager.StartSynchronization(UserDataAccess.GetUser.UserModel);
                 listView.BeginRefresh();
