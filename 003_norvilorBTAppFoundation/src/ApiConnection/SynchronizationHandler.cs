@@ -81,7 +81,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection
                 Lubricant = connectionData?.Lubricant,
                 LastExchange = connectionData?.LastExchange,
                 ConnectNextExchange = connectionData?.NextExchange,
-                DeviceState = (connectionData?.DeviceState ?? broadcastData.Status)?.ToString(),
+                DeviceState = (lubricator.Source == Lubricator.DataSource.Broadcast ? broadcastData.Status : connectionData?.DeviceState ?? broadcastData.Status)?.ToString(),
                 BatteryLevel = connectionData?.BatteryLevel,
                 ActualTemperature = connectionData?.ActualTemperature,
                 MinimumTemperature = connectionData?.MinTemperature,
@@ -89,7 +89,7 @@ namespace norvilor.BTApp.Foundation.ApiConnection
                 SoftwareVersion = connectionData?.SwVersion,
                 OverallDispense = (decimal?)connectionData?.OverallDispenserValue,
                 PurgeCount = connectionData?.NumberPurges,
-                FillLevel = (decimal?)connectionData?.RemainingVolume ?? broadcastData.LcLevel,
+                FillLevel = lubricator.Source == Lubricator.DataSource.Broadcast ? broadcastData.LcLevel : (decimal?)connectionData?.RemainingVolume ?? broadcastData.LcLevel,
                 LastConnection = lubricator.TimeReceivedUtc
             };
         }

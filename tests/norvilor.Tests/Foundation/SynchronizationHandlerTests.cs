@@ -30,6 +30,7 @@ namespace norvilor.Tests.Foundation
         {
             Id = "AB-12-CD-34-EF-56",
             CustomerAreaId = "7",
+            Source = Lubricator.DataSource.Connection,
             TimeReceivedUtc = new DateTime(2026, 3, 1, 8, 0, 0, DateTimeKind.Utc),
             BroadcastData = new LubricatorBroadcastData
             {

@@ -297,6 +297,14 @@ namespace norvilor.Tests.Server
 
             Assert.True(Screen.RunUntil(() => OnServer(mac)?.Point == "After", AppHost.Timeout), "change not sent");
             WaitForAutomaticSync();
+
+            // A broadcast with another level than the connection data: its level is sent.
+            var broadcast = LubricatorBroadcastData.Clone(LubricatorAccess.Shared.Get(mac).BroadcastData);
+            broadcast.LcLevel = 180;
+            LubricatorAccess.Shared.InsertOrReplace(broadcast);
+            Assert.True(Screen.RunUntil(() => OnServer(mac)?.FillLevel == 180, AppHost.Timeout), "broadcast level not sent");
+            WaitForAutomaticSync();
+            Assert.Equal(180, LubricatorAccess.Shared.Get(mac).BroadcastData.LcLevel);
         }
 
         [Fact]
