@@ -318,7 +318,7 @@ namespace norvilor.BTApp.Frontend.ViewModel
 
         private void Search()
         {
-            Instance_FetchData(this, DataFetchModelAccess.Current);
+            UpdateList();
         }
 
 

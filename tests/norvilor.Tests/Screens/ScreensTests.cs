@@ -256,6 +256,15 @@ namespace norvilor.Tests.Screens
 
                 SortAndFilter(list, "Lubricator_Area", "ScrArea2", SecondayFilterOption.All);
                 Assert.Equal(new[] { "ScrPlantC" }, Listed(list));
+
+                // A search narrows the filtered rows too; an empty one lists them again.
+                vm.SearchCommand.Execute(null);
+                var searchBar = list.FindByName<SearchBar>("searchBar");
+                searchBar.Text = "nolubricatorhasthis";
+                Assert.True(Screen.RunUntil(() => Listed(list).Count == 0, TimeSpan.FromSeconds(5)), "filtered rows kept by the search");
+                searchBar.Text = string.Empty;
+                Assert.True(Screen.RunUntil(() => Listed(list).SequenceEqual(new[] { "ScrPlantC" }), AppHost.Timeout));
+                vm.CancelSearchOperationCommand.Execute(null);
             }
             finally
             {
